@@ -1,0 +1,13 @@
+namespace Selbevex.Core;
+
+/// <summary>What a user is granted for a module.</summary>
+public enum ModuleGrant
+{
+    /// <summary>
+    /// None is the first value, meaning no grant.
+    /// </summary>
+    None,
+    Own,
+    Listen,
+    Author,
+}

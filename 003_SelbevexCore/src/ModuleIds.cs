@@ -1,0 +1,38 @@
+using System.Numerics;
+
+namespace Selbevex.Core;
+
+/// <summary>
+/// Deterministic module identifiers derived from structural coordinates.
+///
+/// Re-expanding the same definition must reproduce the same module ids. A
+/// random id would orphan every nested component on each re-expansion.
+///
+/// Each id is derived from the device instance id and a key naming the slot,
+/// custom port, wire or chain member.
+/// </summary>
+public static partial class ModuleIds
+{
+    public static Guid ForSlot(Guid deviceId, string slotKey)
+    {
+        ArgumentNullException.ThrowIfNull(slotKey);
+        return Derive(deviceId, slotKey);
+    }
+
+    /// <summary>
+    /// The "port:" and "wire:" prefixes keep port and wire keys apart even when both come from the
+    /// same definition id.
+    /// </summary>
+    public static Guid ForCustomPort(Guid deviceId, Guid definitionPortId)
+        => Derive(deviceId, "port:" + definitionPortId.ToString("N"));
+
+    public static Guid ForWire(Guid deviceId, Guid definitionWireId)
+        => Derive(deviceId, "wire:" + definitionWireId.ToString("N"));
+
+    /// <summary>
+    /// The index is appended after the slot path, so the same position under another path gives a
+    /// different key.
+    /// </summary>
+    public static Guid ForChainMember(Guid deviceId, string chainSlotPath, int index)
+        => Derive(deviceId, chainSlotPath + "/" + index);
+}

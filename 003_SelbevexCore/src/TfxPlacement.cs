@@ -1,0 +1,12 @@
+namespace Selbevex.Core;
+
+/// <summary>Where an effect is placed in processing.</summary>
+public enum TfxPlacement
+{
+    /// <summary>
+    /// Where an effect runs in processing.
+    /// </summary>
+    PreEffects,
+    PostEffects,
+    NonRealTime,
+}

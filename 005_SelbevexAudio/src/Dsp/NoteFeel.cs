@@ -1,0 +1,3 @@
+namespace Selbevex.Audio.Dsp;
+
+public enum NoteFeel { Straight, Dotted, Triplet }
