@@ -27,7 +27,7 @@ public static class AutomationRegion
             if (p.Beats < startBeats || p.Beats > endBeats) continue;
             // Values are stored in parameter units, which keeps the snippet free of this lane's
             // transform. Paste converts them back with ToRaw for its own lane.
-            float natural = LaneTransformMath.ToParam(lane.Transform, p.Value);
+            float natural = LaneTransformMath.ToParam(lane.Transform ?? LaneTransform.None, p.Value);
             var shifted = AutomationCurve.Copy(p, p.Beats - startBeats);
             shifted.Value = natural;
             snippet.Points.Add(shifted);
@@ -78,7 +78,7 @@ public static class AutomationRegion
         foreach (int i in chosen.OrderBy(i => lane.Points[i].Beats))
         {
             var p = lane.Points[i];
-            float natural = LaneTransformMath.ToParam(lane.Transform, p.Value);
+            float natural = LaneTransformMath.ToParam(lane.Transform ?? LaneTransform.None, p.Value);
             var shifted = AutomationCurve.Copy(p, p.Beats - startBeats);
             shifted.Value = natural;
             snippet.Points.Add(shifted);
@@ -109,7 +109,7 @@ public static class AutomationRegion
             // range gives 125.
             float natural = sameRange ? src.Value : Denormalise(snippet, i, min, max);
             var d = AutomationCurve.Copy(src, atBeats + src.Beats);
-            d.Value = LaneTransformMath.ToRaw(lane.Transform, natural);
+            d.Value = LaneTransformMath.ToRaw(lane.Transform ?? LaneTransform.None, natural);
             points.Add(d);
         }
         // The pasted points were appended after the kept ones, so the list is sorted again by

@@ -10,7 +10,8 @@ public enum AutomationMode
     Read,
     Touch,
     Latch,
-    Write
+    Write,
+    Off
 }
 
 public enum AutomationShape
@@ -37,7 +38,8 @@ public enum BpmSource
     None,
     Metadata,
     Detected,
-    User
+    User,
+    Auto = Metadata
 }
 
 public enum CleanUpMethod
@@ -45,31 +47,6 @@ public enum CleanUpMethod
     Balanced,
     Forwards,
     Backwards
-}
-
-public enum ClipClickAction
-{
-    SelectOnly,
-    Add,
-    ClearAll,
-    KeepSelected,
-    SelectOnlyLater
-}
-
-public enum ClipGlueKind
-{
-    Nothing,
-    Patterns,
-    Samples,
-    Mixed
-}
-
-public enum ClipInstanceKind
-{
-    Clip,
-    Pattern,
-    Loop,
-    Sample
 }
 
 public enum ControlCurve

@@ -22,7 +22,7 @@ public sealed record InstalledListing
 
     public bool UsedByThisSong { get; init; }
 
-    public string SizeLabel => InstalledContentBrowse.SizeLabel(Bytes);
+    public string SizeLabel => ModulePublish.Bytes(Bytes);
 
     /// <summary>
     /// Empty or whitespace-only author names show as "unknown", so the by-line is never blank.
@@ -33,7 +33,7 @@ public sealed record InstalledListing
 /// <summary>
 /// A group of installed modules that share one author.
 /// </summary>
-public sealed record InstalledModuleGroup(string AuthorName, IReadOnlyList<InstalledModuleEntry> Modules);
+public sealed record InstalledModuleGroup(string AuthorName, IReadOnlyList<InstalledListing> Modules);
 
 /// <summary>
 /// An unconnected input or output: its <c>Guid</c>, a name, input vs output, and audio vs control.

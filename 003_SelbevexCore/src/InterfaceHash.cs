@@ -111,7 +111,7 @@ public static class InterfaceHash
                     ParamId: "value",
                     Min: component.DisplayMin,
                     Max: component.DisplayMax,
-                    SnapCount: component.DisplayChoices?.Count ?? 0,
+                    Choices: component.DisplayChoices?.Count ?? 0,
                     Label: string.IsNullOrWhiteSpace(component.Name) ? slotted.SlotPath : component.Name
                 ));
             }

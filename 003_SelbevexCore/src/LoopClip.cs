@@ -144,7 +144,7 @@ public sealed class LoopClip
                     return true;
                 // A trick whose type is None counts as unset, even on a segment sitting at the
                 // base value.
-                if (segment.Trick is not null && segment.Trick.Type != TrickType.None)
+                if (segment.Trick is not null && segment.Trick.Type != 0)
                     return true;
             }
         }

@@ -260,12 +260,12 @@ public static class ModuleBundle
             // An image with the same bytes as a font shares that asset entry.
             var sha = Sha256Hex(image.Bytes);
             assets[sha] = image.Bytes;
-            manifest.Images.Add(new ModuleBundleImage { AssetId = image.Id, Name = image.Name ?? "", Sha256 = sha });
+            manifest.Images.Add(new BundleImage(image.Id, image.Name ?? "", sha));
         }
 
         manifest.Format = FormatMarker;
         manifest.Version = CurrentVersion;
-        manifest.FormatVersion = SongSerializer.CurrentFormatVersion;
+        manifest.FormatVersion = Song.CurrentFormatVersion;
         manifest.ModuleId = content.Definition.Id;
         manifest.Name = content.Definition.Name ?? "";
         // A definition knows how many voices it has; the header repeats it so the store
@@ -352,7 +352,7 @@ public static class ModuleBundle
         // and the install can offer exactly these presets.
         manifest.Format = FormatMarker;
         manifest.Version = CurrentVersion;
-        manifest.FormatVersion = SongSerializer.CurrentFormatVersion;
+        manifest.FormatVersion = Song.CurrentFormatVersion;
         // Kind is set here so that Read refuses this file as a module.
         manifest.Kind = KindPresetPack;
         manifest.TargetTypeId = target;
@@ -837,12 +837,12 @@ public static class ModuleBundle
             catch (Exception ex) { return (null, new Failure($"That bundle's presets are not readable ({ex.Message}).")); }
         }
 
-        var images = new List<ModuleBundleImageAsset>();
+        var images = new List<PackageImage>();
         foreach (var image in manifest.Images)
         {
             var (data, failure) = Asset(zip, image.Sha256, $"image “{image.Name}”");
             if (failure != null) return (null, failure);
-            images.Add(new ModuleBundleImageAsset { Id = image.AssetId, Name = image.Name ?? "", Bytes = data });
+            images.Add(new PackageImage { Id = image.Id, Name = image.Name ?? "", Bytes = data });
         }
 
         // Nested is every definition after the root, in file order.
@@ -894,11 +894,11 @@ public static class ModuleBundle
         }
         // The format version is checked before the bundle version, so a newer app gets the
         // "update" message.
-        if (manifest.FormatVersion > SongSerializer.CurrentFormatVersion)
+        if (manifest.FormatVersion > Song.CurrentFormatVersion)
         {
             zip.Dispose();
             return (null, null, new Failure(
-                $"That was saved by a newer version of selbevex studio (format {manifest.FormatVersion}; this build reads up to {SongSerializer.CurrentFormatVersion}). "
+                $"That was saved by a newer version of selbevex studio (format {manifest.FormatVersion}; this build reads up to {Song.CurrentFormatVersion}). "
                 + "Update, and it will import."));
         }
         // Any other bundle version, older or newer, is refused.

@@ -60,7 +60,7 @@ public sealed class ModuleBundleContent
     public ModuleDefinition Definition { get; set; } = new();
     public List<ModuleDefinition> Nested { get; set; } = [];
     public List<Preset> Presets { get; set; } = [];
-    public List<ModuleBundleImageAsset> Images { get; set; } = [];
+    public List<PackageImage> Images { get; set; } = [];
     /// <summary>
     /// Null when the bundle carries no layout.
     /// </summary>

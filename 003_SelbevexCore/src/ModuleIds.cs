@@ -35,4 +35,20 @@ public static partial class ModuleIds
     /// </summary>
     public static Guid ForChainMember(Guid deviceId, string chainSlotPath, int index)
         => Derive(deviceId, chainSlotPath + "/" + index);
+
+    /// <summary>
+    /// The same (id, key) pair always gives the same id: the first 16 bytes of SHA-256 over the
+    /// id and the key, stamped as a version-5 style Guid.
+    /// </summary>
+    public static Guid Derive(Guid deviceId, string key)
+    {
+        Span<byte> input = stackalloc byte[16 + System.Text.Encoding.UTF8.GetByteCount(key)];
+        deviceId.TryWriteBytes(input);
+        System.Text.Encoding.UTF8.GetBytes(key, input[16..]);
+        Span<byte> hash = stackalloc byte[32];
+        System.Security.Cryptography.SHA256.HashData(input, hash);
+        hash[7] = (byte)((hash[7] & 0x0F) | 0x50);
+        hash[8] = (byte)((hash[8] & 0x3F) | 0x80);
+        return new Guid(hash[..16]);
+    }
 }

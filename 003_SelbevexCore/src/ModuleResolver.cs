@@ -47,24 +47,24 @@ public static class ModuleResolver
         // 1. Removed. Wins over everything, including a stale install.
         if (facts.Revoked)
             return new ModuleRequirement(reference, ModuleResolutionState.Removed, facts,
-                Resolvable: false, Reason: ModuleResolver.Reasons.Removed);
+                CanHear: false, ReasonKey: ModuleResolver.Reasons.Removed);
 
         // 2. Needs a newer Studio. Before refresh-units: there is nothing to do until the app
         // is updated.
         if (NeedsNewerStudio(facts.MinAppVersion, appVersion))
             return new ModuleRequirement(reference, ModuleResolutionState.NeedsNewerStudio, facts,
-                Resolvable: false, Reason: ModuleResolver.Reasons.NeedsNewerStudio);
+                CanHear: false, ReasonKey: ModuleResolver.Reasons.NeedsNewerStudio);
 
         // 3. Installed, but at an older version than this song asks for.
         if (facts.Installed && facts.InstalledLatest >= 1 &&
-            reference.Version.HasValue && reference.Version.Value > facts.InstalledLatest)
+            reference.Version > facts.InstalledLatest)
             return new ModuleRequirement(reference, ModuleResolutionState.NeedsRefresh, facts,
-                Resolvable: false, Reason: ModuleResolver.Reasons.VersionNotInstalled);
+                CanHear: false, ReasonKey: ModuleResolver.Reasons.VersionNotInstalled);
 
         // 4. Ready to run. No account is needed for this.
         if (facts.Installed && facts.InstalledLatest >= 1)
             return new ModuleRequirement(reference, ModuleResolutionState.Installed, facts,
-                Resolvable: true, Reason: "licensed");
+                CanHear: true, ReasonKey: "licensed");
 
         // 5. Signed out and not installed: listen-only if the licence permits it, otherwise
         // the player has to sign in first.
@@ -74,42 +74,42 @@ public static class ModuleResolver
             // signed-out player without hearing rights can do nothing until signing in.
             if (!listenOnlyAllowed)
                 return new ModuleRequirement(reference, ModuleResolutionState.NeedsSignIn, facts,
-                    Resolvable: false, Reason: "sign-in-to-verify");
+                    CanHear: false, ReasonKey: "sign-in-to-verify");
             return new ModuleRequirement(reference, ModuleResolutionState.ListenOnly, facts,
-                Resolvable: true, Reason: "listen-only");
+                CanHear: true, ReasonKey: "listen-only");
         }
 
         // 6. Entitled but not on disk here.
         if (facts.Entitled)
             return new ModuleRequirement(reference, ModuleResolutionState.EntitledNotInstalled, facts,
-                Resolvable: listenOnlyAllowed, Reason: ModuleResolver.Reasons.NotInstalled);
+                CanHear: listenOnlyAllowed, ReasonKey: ModuleResolver.Reasons.NotInstalled);
 
         // 7. Not entitled, but has an open listen session → listenable preview, nothing
         // persisted. A module whose licence does not allow listening cannot be previewed
         // while a session is open either.
         if (facts.ListenSessionOpen && listenOnlyAllowed)
             return new ModuleRequirement(reference, ModuleResolutionState.ListenOnly, facts,
-                Resolvable: true, Reason: "listen-only");
+                CanHear: true, ReasonKey: "listen-only");
 
         // 8/9/10. Not entitled and not in a session: the catalogue facts decide.
         if (!facts.InCatalogue)
             return new ModuleRequirement(reference, ModuleResolutionState.Unavailable, facts,
-                listenOnlyAllowed, Reason: ModuleResolver.Reasons.NotInstalled);
+                listenOnlyAllowed, ReasonKey: ModuleResolver.Reasons.NotInstalled);
 
         // Zero or any negative price counts as free. A missing price resolves to FreeClaimable
         // when its value is zero.
         if (facts.Price <= 0m)
             // free lab/module the song needs
             return new ModuleRequirement(reference, ModuleResolutionState.FreeClaimable, facts,
-                listenOnlyAllowed, Reason: ModuleResolver.Reasons.NotInstalled);
+                listenOnlyAllowed, ReasonKey: ModuleResolver.Reasons.NotInstalled);
 
         // Paid, not entitled, no session.
         if (!listenOnlyAllowed)
             return new ModuleRequirement(reference, ModuleResolutionState.Paid, facts,
-                Resolvable: false, Reason: "licence-required");
+                CanHear: false, ReasonKey: "licence-required");
         // Paid but hearable. The licence lets the song play, so it resolves and nothing is bought.
         return new ModuleRequirement(reference, ModuleResolutionState.ListenOnly, facts,
-            Resolvable: true, Reason: "listen-only");
+            CanHear: true, ReasonKey: "listen-only");
     }
 
     /// <summary>

@@ -76,20 +76,6 @@ public sealed record ModuleVersionOffer(
     }
 }
 
-/// <summary>How upgrading a song has to treat one thing it uses.</summary>
-public enum ModuleUpgradeMark
-{
-    Unused,
-
-    Unchanged,
-
-    Stranded,
-
-    Reinstated,
-
-    Removed,
-}
-
 /// <summary>One line of the upgrade message, already rendered.</summary>
 public sealed record ModuleUpgradeLine(ModuleUpgradeMark Mark, string Text);
 

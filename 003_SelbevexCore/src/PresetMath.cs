@@ -84,7 +84,7 @@ public static class PresetMath
     public static Dictionary<string, Dictionary<string, float>> CaptureValues(ChainDevice device)
     {
         var values = new Dictionary<string, Dictionary<string, float>>();
-        foreach (var (slotPath, component, _) in WalkSlots(device))
+        foreach (var (_, component, slotPath) in WalkSlots(device))
         {
             var componentValues = new Dictionary<string, float>();
             foreach (var (name, value) in component.Params)
@@ -109,7 +109,7 @@ public static class PresetMath
         // Wrapping the definition's own shipped lists in a throwaway ChainDevice gives an
         // "as shipped" view without mutating anything.
         var view = new ChainDevice { Components = definition.Components, SubDevices = definition.SubDevices };
-        foreach (var (slotPath, component, _) in WalkSlots(view))
+        foreach (var (_, component, slotPath) in WalkSlots(view))
             states[slotPath] = PresetComponentState.Capture(component);
         return states;
     }
@@ -203,7 +203,7 @@ public static class PresetMath
     {
         // Null input yields a non-match here, whereas ApplyValues throws on null.
         if (device == null || preset == null) return false;
-        foreach (var (slotPath, component, _) in WalkSlots(device))
+        foreach (var (_, component, slotPath) in WalkSlots(device))
         {
             // The walk runs over the device, not the preset, so preset slots absent from this tree
             // are never checked. A preset with empty Values always matches.

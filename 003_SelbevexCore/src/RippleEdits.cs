@@ -17,7 +17,7 @@ public static class RippleEdits
             int length = ClipPlacementMath.EffectiveLengthTicks(shift.Clip);
             int barEnd = shift.NewStartTick + length;
             // The bar is the first whole bar covered by the clip's moved span.
-            int bar = TimeSelectionMath.WholeBarFootprint(shift.NewStartTick, barEnd).Bar;
+            int bar = TimeSelectionMath.WholeBarFootprint(shift.NewStartTick, barEnd).startBar;
             // The stored start tick becomes -1 when the new start is a multiple of 192. For
             // example, 384 gives -1 and 400 gives 400.
             edits.Add(new MoveClipEdit(shift.Clip.Id, channel.Id, shift.Clip.Bar,
@@ -94,7 +94,7 @@ public static class RippleEdits
         System.ArgumentNullException.ThrowIfNull(channel);
         System.ArgumentNullException.ThrowIfNull(clip);
         int tickLength = System.Math.Max(1, newEndTick - clipStart);
-        int bars = TimeSelectionMath.WholeBarFootprint(clipStart, newEndTick).Bars;
+        int bars = TimeSelectionMath.WholeBarFootprint(clipStart, newEndTick).barCount;
         return new ResizeClipEdit(clip.Id, channel.Id, clip.LengthBars, bars,
             clip.LengthTicks, FineOrCoarse(tickLength, clipStart), null, null);
     }

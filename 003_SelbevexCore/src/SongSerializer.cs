@@ -91,7 +91,7 @@ public static class SongSerializer
     public static SongCapture Capture(Song song)
     {
         Prepare(song);
-        return SongCapture.Take(song, detachModuleState: true);
+        return SongCapture.Take(song, remember: true);
     }
 
     private static void Prepare(Song song)
@@ -238,7 +238,7 @@ public static class SongSerializer
             MigrateTricksToClipPhase(song);
 
         if (song.FormatVersion < 37)
-            SampleClipConversion.Convert(song, now: null);
+            SampleClipConversion.Convert(song, at: null);
 
         // These steps run for every song, the current version included.
         PatternBank.EnsureBanks(song);

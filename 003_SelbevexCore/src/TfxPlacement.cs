@@ -9,4 +9,5 @@ public enum TfxPlacement
     PreEffects,
     PostEffects,
     NonRealTime,
+    Pre = PreEffects,
 }

@@ -42,7 +42,7 @@ public static class UpdateChannels
     /// </summary>
     public static bool HasBetaAccess(bool signedIn, bool? liveAnswer, bool cachedEntitled,
                                      DateTime? cachedAtUtc, DateTime nowUtc)
-        => signedIn && BetaGate.Decide(signedIn: true, liveAnswer, cachedEntitled,
+        => signedIn && BetaGate.Decide(isBeta: true, liveAnswer, cachedEntitled,
                                        cachedAtUtc, nowUtc) == BetaGate.Decision.Allow;
 
     /// <summary>

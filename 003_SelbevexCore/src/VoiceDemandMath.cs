@@ -40,7 +40,7 @@ public static class VoiceDemandMath
     public static int Available(Channel channel)
     {
         // Only a Sampler in the first chain slot sets the pool.
-        if (channel == null || channel.Chain.Count == 0 || channel.Chain[0].Kind != DeviceKind.Sampler)
+        if (channel == null || channel.Chain.Count == 0 || channel.Chain[0].Kind != ChainDeviceKind.Generator)
             return 1;
         return Math.Max(1, channel.Chain[0].MaxVoices);
     }
