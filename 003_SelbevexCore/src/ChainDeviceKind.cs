@@ -8,4 +8,11 @@ public enum ChainDeviceKind
     /// </summary>
     Generator,
     Effect,
+    Instrument = Generator,
+    Midi = Generator,
+    Audio = Effect,
+    Synth,
+    Definition,
+    Composite,
+    LineGenerator,
 }

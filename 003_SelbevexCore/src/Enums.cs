@@ -46,7 +46,9 @@ public enum CleanUpMethod
 {
     Balanced,
     Forwards,
-    Backwards
+    Backwards,
+    Hierarchical = Balanced,
+    FreeArea
 }
 
 public enum ControlCurve
@@ -125,5 +127,6 @@ public enum TransferCurveMode
     Expander,
     Dynamics,
     Waveshaper,
-    Gate
+    Gate,
+    PowerWah = Dynamics
 }

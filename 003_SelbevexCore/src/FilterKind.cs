@@ -14,4 +14,9 @@ public enum FilterKind
     SideChain,
     InverseChain,
     Reverb,
+    Downsample = RateCrush,
+    Distortion = Clipper,
+    SideChainLow = SideChain,
+    SideChainHigh = InverseChain,
+    SideChainInverse = InverseChain,
 }

@@ -9,4 +9,5 @@ public enum LaneTransform
     None,
     LegacyGain,
     LegacyFilterAmount,
+    Direct = None,
 }

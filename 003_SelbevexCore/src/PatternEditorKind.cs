@@ -9,4 +9,7 @@ public enum PatternEditorKind
     WavePicker,
     /// <summary>One row of hits per voice.</summary>
     DrumLanes,
+    Notes = PianoRoll,
+    Beat = DrumLanes,
+    DrumKit = DrumLanes,
 }

@@ -10,4 +10,6 @@ public enum TfxPlacement
     PostEffects,
     NonRealTime,
     Pre = PreEffects,
+    Nrt = NonRealTime,
+    Master,
 }

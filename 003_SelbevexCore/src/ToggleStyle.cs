@@ -10,4 +10,5 @@ public enum ToggleStyle
     Button,
     Checkbox,
     Glyph,
+    Chip,
 }

@@ -8,4 +8,5 @@ public enum TransportLoop
     Off = 0,
     Song = 1,
     Selection = 2,
+    LoopSong = Song,
 }

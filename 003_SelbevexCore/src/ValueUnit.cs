@@ -18,4 +18,6 @@ public enum ValueUnit
     Note = 10,
     Division = 11,
     Degrees = 12,
+    Fraction = Percent,
+    Proportion = Percent,
 }

@@ -45,7 +45,7 @@ public static class ButterflyDemoSong
             Name = "Butterfly (liquid DnB port)",
             Author = "selbevex studio",
             Blurb = "A 152-bar liquid DnB arrangement in F minor at 172 BPM, ported note-for-note from a REAPER project — synth patches rebuilt as module graphs, the piano lines played by the built-in YDP sampled grand, plus the original break/crash/swell samples in the wave bank.",
-            Bpm = 172f,
+            Bpm = 172,
             LengthBars = 152,
         };
         // The song carries the definitions of the five modules whose devices the instrument

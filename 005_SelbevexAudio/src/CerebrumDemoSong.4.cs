@@ -9,11 +9,6 @@ namespace Selbevex.Audio;
 /// </summary>
 public static partial class CerebrumDemoSong
 {
-    /// <summary>
-    /// MIDI note 55 (G3). The kick uses it as the top of its pitch sweep range.
-    /// </summary>
-    private const float G3 = 55f;
-
     private static void AddMacroAutomation(Channel channel, string dialName, params (double Beats, float Value)[] points)
     {
         // Requires a first chain device holding a component with this exact name. First throws if

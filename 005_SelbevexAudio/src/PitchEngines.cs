@@ -11,8 +11,8 @@ public interface IPitchEngine
 
 public interface IStereoPitchEngine : IPitchEngine
 {
-    (short[], short[]) StretchStereo(short[] left, short[] right, int desiredLength);
-    (short[], short[]) PitchShiftStereo(short[] left, short[] right, float adjust);
+    (short[] Left, short[] Right) StretchStereo(short[] left, short[] right, int desiredLength);
+    (short[] Left, short[] Right) PitchShiftStereo(short[] left, short[] right, float adjust);
 }
 
 public interface IStreamingPitchShifter

@@ -4,7 +4,7 @@ public enum LegacyLimiterStaging { TwoTaps, OutputOnly, Off }
 
 public enum LfoMode { Once, Infinite, PingPong, Reverse }
 
-public enum LookaheadMode { Latent, Compensate }
+public enum LookaheadMode { Latent, Compensate, Scheduling = Compensate, Deferred = Compensate }
 
 public enum MetronomeSound { Click, Beep, Wood }
 

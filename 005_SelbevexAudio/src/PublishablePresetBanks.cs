@@ -1,3 +1,5 @@
+using Selbevex.Core;
+
 namespace Selbevex.Audio;
 
 /// <summary>

@@ -129,6 +129,13 @@ public sealed class Resampler
         outLeft = ReadCore(left, right, true, position, rate, tapsL, tapsR, out outRight);
     }
 
+    /// <summary>One mono sample at a fractional read position, as the stereo <see cref="Read{TSource}(in TSource, in TSource, double, double, out float, out float)"/> reads it.</summary>
+    public float Read<TSource>(in TSource source, double position, double rate) where TSource : struct, IResampleSource
+    {
+        Span<float> taps = stackalloc float[TapsFor(rate)];
+        return ReadCore(source, source, false, position, rate, taps, default, out _);
+    }
+
     /// <summary>
     /// The shared read path, mono or stereo. Returns the left (or only) channel and writes the
     /// right one to <paramref name="outRight"/>, zero when not stereo.

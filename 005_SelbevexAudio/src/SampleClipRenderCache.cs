@@ -35,8 +35,8 @@ public sealed class ClipLap
     }
 
     public PcmBuffer Audio { get; }
-    public short[] Left => Audio.RawLeft ?? Audio.ToArrays().left;
-    public short[] Right => Audio.RawRight ?? Audio.ToArrays().right;
+    public short[] Left => Audio.RawLeft ?? Audio.ToArrays().Left;
+    public short[] Right => Audio.RawRight ?? Audio.ToArrays().Right;
     public float Scale { get; }
     public int Length => Audio.Frames;
     public long Bytes => Audio.Bytes;

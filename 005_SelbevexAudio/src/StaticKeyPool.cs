@@ -3,12 +3,6 @@ namespace Selbevex.Audio;
 // Which band a split core belongs to.
 internal enum Mnts5Split { Harmonic, LowBand, None }
 
-// The onset positions a split core can step through.
-internal interface IMnts5Onsets
-{
-    double NextAfter(double position);
-}
-
 // Which PCM store a raw read serves from.
 public enum PcmReadKind { Other, PatternBody, ChannelWindow, ClipLap, ClipRegion, BankVoice }
 

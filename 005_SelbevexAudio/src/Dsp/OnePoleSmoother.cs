@@ -16,7 +16,7 @@ public struct OnePoleSmoother
     private float _decay;
     private float _snapBelow;
 
-    public OnePoleSmoother(float timeMs, float sampleRate, float initial)
+    public OnePoleSmoother(float timeMs, float sampleRate, float initial = 0f)
     {
         _current = initial;
         _target = initial;

@@ -1,0 +1,12 @@
+namespace Selbevex.Audio;
+
+/// <summary>
+/// A numbered set of 16-bit stereo samples that wave-bank players read from.
+/// </summary>
+public interface IWaveBankSampleSource
+{
+    int Count { get; }
+
+    /// <summary>On false the slot holds no sample and the outputs are not to be used.</summary>
+    bool TryGetSample(int slot, out short[] left, out short[] right, out int sampleRate);
+}
