@@ -1,0 +1,137 @@
+using Selbevex.Core;
+
+namespace Selbevex.Audio;
+
+/// <summary>
+/// One level of a module graph: the components of a device, definition or channel, their wires,
+/// and the level's own ports (wires whose module id is null). Renders a slice by running the
+/// delay lines' outputs, then every node after the nodes it reads, then summing the outer outputs.
+/// A loop without a delay line reads the value its source held the slice before.
+/// </summary>
+internal sealed class GraphLevel
+{
+    public readonly Dictionary<string, GraphSignal> Inputs = new(StringComparer.Ordinal);
+    public readonly Dictionary<string, (GraphInput Input, GraphSignal Signal)> Outputs = new(StringComparer.Ordinal);
+    public readonly Dictionary<Guid, GraphNode> Nodes = new();
+    private readonly Func<string, GraphSignal>? _provide;
+    private GraphNode[] _order = [];
+    private GraphNode[] _delays = [];
+
+    private GraphLevel(Func<string, GraphSignal>? provide) => _provide = provide;
+
+    /// <summary>An outer input, created on first use (from <c>provide</c> when the level was given one).</summary>
+    public GraphSignal Input(string id)
+    {
+        if (!Inputs.TryGetValue(id, out var signal))
+        {
+            Inputs[id] = signal = _provide?.Invoke(id) ?? new GraphSignal(true);
+            AttachParam(id, signal);
+        }
+        return signal;
+    }
+
+    public (GraphInput Input, GraphSignal Signal) Output(string id)
+    {
+        if (!Outputs.TryGetValue(id, out var output))
+            Outputs[id] = output = (new GraphInput(), new GraphSignal(true));
+        return output;
+    }
+
+    public static GraphLevel Build(GraphBuilder builder, IReadOnlyList<ModuleInstance> components, IReadOnlyList<Wire> wires,
+        Func<string, GraphSignal>? provide) =>
+        Compose(components.Select(c => (c.Id, builder.Node(c))).ToList(), wires, provide);
+
+    /// <summary>A level over nodes already made (null ones are left out), joined by the wires.</summary>
+    public static GraphLevel Compose(IReadOnlyList<(Guid Id, GraphNode? Node)> made, IReadOnlyList<Wire> wires,
+        Func<string, GraphSignal>? provide)
+    {
+        var level = new GraphLevel(provide);
+        var nodes = new List<GraphNode>();
+        foreach (var (id, node) in made)
+        {
+            if (node is null || !level.Nodes.TryAdd(id, node)) continue;
+            nodes.Add(node);
+        }
+
+        foreach (var wire in wires)
+        {
+            GraphSignal source;
+            (float, float) range;
+            GraphNode? from = null;
+            if (wire.FromModuleId is not { } fromId)
+            {
+                source = level.Input(wire.FromPortId);
+                range = OuterRange(wire.FromPortId);
+            }
+            else if (level.Nodes.TryGetValue(fromId, out from) && from.OutputPort(wire.FromPortId) is var port and >= 0)
+            {
+                source = from.Io[port];
+                range = from.OutputRange(port);
+            }
+            else continue;
+
+            if (wire.ToModuleId is not { } toId)
+                level.Output(wire.ToPortId).Input.Add(source, wire.ScaleMin, wire.ScaleMax, range);
+            else if (level.Nodes.TryGetValue(toId, out var to) && to.InputPort(wire.ToPortId) is var input and >= 0)
+            {
+                to.Inputs[input]!.Add(source, wire.ScaleMin, wire.ScaleMax, range);
+                if (from is not null) to.After.Add(from);
+            }
+        }
+
+        RouteNode.Link(nodes);
+        level.Order(nodes);
+        return level;
+    }
+
+    /// <summary>The range a scaled wire reads an outer input over: note pitch 0..127, audio ±1, else 0..1.</summary>
+    private static (float, float) OuterRange(string port) => port switch
+    {
+        ChainMath.NotesPitchPort => (0f, 127f),
+        "inL" or "inR" or "keyL" or "keyR" => (-1f, 1f),
+        _ => (0f, 1f),
+    };
+
+    /// <summary>A parameter port (<c>p:component:port</c>) drives that component's input from outside.</summary>
+    public void AttachParam(string id, GraphSignal signal)
+    {
+        if (ChainMath.TryParseParamPortId(id, out var component, out var port)
+            && Nodes.TryGetValue(component, out var node) && node.InputPort(port) is var index and >= 0)
+            node.Inputs[index]!.Sources.Add((signal, 1f, 0f));
+    }
+
+    private void Order(List<GraphNode> nodes)
+    {
+        var order = new List<GraphNode>();
+        var state = new Dictionary<GraphNode, bool>(ReferenceEqualityComparer.Instance);
+        void Visit(GraphNode node)
+        {
+            // A node met again while still on the walk closes a loop: it keeps the slice-old value.
+            if (!state.TryAdd(node, false)) return;
+            foreach (var before in node.After)
+                if (!before.Feedback) Visit(before);
+            state[node] = true;
+            if (!node.Feedback) order.Add(node);
+        }
+        foreach (var node in nodes) Visit(node);
+        _delays = nodes.Where(n => n.Feedback).ToArray();
+        order.AddRange(_delays);
+        _order = order.ToArray();
+    }
+
+    public void Render(GraphContext ctx, int n)
+    {
+        foreach (var node in _delays) node.RenderOut(ctx, n);
+        foreach (var node in _order)
+        {
+            node.Pull(ctx, n);
+            node.Render(ctx, n);
+        }
+        foreach (var (input, signal) in Outputs.Values) input.Fill(signal, n, ctx, true);
+    }
+
+    public void Reset()
+    {
+        foreach (var node in _order) node.Reset();
+    }
+}
