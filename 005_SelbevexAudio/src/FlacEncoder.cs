@@ -558,7 +558,7 @@ public static class FlacEncoder
             w.WriteBits(0x80u | (uint)((value >> shift) & 0x3F), 8);
     }
 
-    static uint Crc8(byte[] data, int from, int to)
+    internal static uint Crc8(byte[] data, int from, int to)
     {
         uint crc = 0;
         for (int i = from; i < to; i++)
@@ -570,7 +570,7 @@ public static class FlacEncoder
         return crc;
     }
 
-    static uint Crc16(byte[] data, int from, int to)
+    internal static uint Crc16(byte[] data, int from, int to)
     {
         uint crc = 0;
         for (int i = from; i < to; i++)

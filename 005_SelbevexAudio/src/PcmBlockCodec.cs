@@ -47,7 +47,9 @@ public static class PcmBlockCodec
             int len = Math.Min(BlockFrames, n - frame);
             // Frames are numbered by block index, which the frame header carries as a UTF-8-style
             // coded number.
+            int start = o.Length;
             w.EncodeBlock(left.AsSpan(frame, len), right.AsSpan(frame, len), len, block);
+            Seal(o.Buffer, start, o.Length, RateCode(sampleRate));
             // This step is a full block even on the last pass, because the loop exits once frame
             // reaches or passes n.
             frame += BlockFrames;
@@ -55,6 +57,32 @@ public static class PcmBlockCodec
         }
         return o.Buffer.AsSpan(0, o.Length).ToArray();
     }
+
+    /// <summary>
+    /// Makes one encoded frame a valid FLAC frame: EncodeBlock writes the 44.1 kHz rate code and
+    /// zero checksums, which a file decoder checks, so the rate code, the header's CRC-8 and the
+    /// frame's CRC-16 are written over them.
+    /// </summary>
+    static void Seal(byte[] bytes, int start, int end, int rateCode)
+    {
+        bytes[start + 2] = (byte)((bytes[start + 2] & 0xF0) | rateCode);
+        // The header is the 4 fixed bytes, the coded frame number and, for a short block, its
+        // 16-bit length; the CRC-8 byte follows it.
+        int lead = bytes[start + 4];
+        int numberBytes = lead < 0x80 ? 1 : lead < 0xE0 ? 2 : lead < 0xF0 ? 3 : lead < 0xF8 ? 4 : lead < 0xFC ? 5 : 6;
+        int crc8At = start + 4 + numberBytes + ((bytes[start + 2] >> 4) == 7 ? 2 : 0);
+        bytes[crc8At] = (byte)FlacEncoder.Crc8(bytes, start, crc8At);
+        uint crc16 = FlacEncoder.Crc16(bytes, start, end - 2);
+        bytes[end - 2] = (byte)(crc16 >> 8);
+        bytes[end - 1] = (byte)crc16;
+    }
+
+    /// <summary>The frame-header code of a sample rate; 0, "as in STREAMINFO", for a rate with no code.</summary>
+    static int RateCode(int sampleRate) => sampleRate switch
+    {
+        88200 => 1, 176400 => 2, 192000 => 3, 8000 => 4, 16000 => 5, 22050 => 6,
+        24000 => 7, 32000 => 8, 44100 => 9, 48000 => 10, 96000 => 11, _ => 0,
+    };
 
     public sealed class Encoder
     {
