@@ -43,7 +43,8 @@ public sealed class LimiterState : IMeterSource
     private readonly float[] _delayL;
     private readonly float[] _delayR;
 
-    // Sliding minimum over the last (window) desired-gain values.
+    // Sliding minimum over the last window + 1 desired-gain values: the sample being output and
+    // the window after it.
     private readonly long[] _minIndex;
     private readonly float[] _minValue;
     private int _head;
@@ -127,7 +128,8 @@ public sealed class LimiterState : IMeterSource
             _minValue[_minBack] = desired;
             _minIndex[_minBack] = _n;
             _minBack = (_minBack + 1) % _minValue.Length;
-            while (_minFront != _minBack && _minIndex[_minFront] <= _n - window)
+            // The sample output this frame is window frames old, so it stays in the minimum.
+            while (_minFront != _minBack && _minIndex[_minFront] < _n - window)
             {
                 _minFront = (_minFront + 1) % _minValue.Length;
             }
