@@ -61,8 +61,9 @@ public sealed class LegacyBiQuad
         double cos = Math.Cos(w);
         double alpha = Math.Sin(w) / (2.0 * Math.Max(_q, 0.01));
         double a0 = 1.0 + alpha;
+        // Low pass: b = (1 - cos)/2, 1 - cos, (1 - cos)/2; high pass: (1 + cos)/2, -(1 + cos), (1 + cos)/2.
         double b1 = _kind == Kind.Lowpass ? 1.0 - cos : -(1.0 + cos);
-        _b0 = b1 / 2.0 / a0;
+        _b0 = Math.Abs(b1) / 2.0 / a0;
         _b1 = b1 / a0;
         _b2 = _b0;
         _a1 = -2.0 * cos / a0;
