@@ -117,6 +117,14 @@ public class TimeKernelTests
         double a4 = Signals.Amplitude(rung, 440, Rate);
         Assert.True(a4 > 3 * Signals.Amplitude(rung, 430, Rate) && a4 > 3 * Signals.Amplitude(rung, 450, Rate));
 
+        // The plate's diffuser passes all the energy it is given, only spread out in time.
+        var diffuser = new PlateAllpass(256);
+        var diffused = impulse.Take(4800).Select(v => diffuser.Process(v, 0.6f, 100)).ToArray();
+        Assert.InRange(diffused.Sum(v => v * v), 0.999, 1.001);
+        Assert.Equal(0.6f, diffused[0], 5);
+        var damping = new PlateOnePole();
+        Assert.Equal([0.5f, 0.75f], new[] { damping.Process(1, 0.5f), damping.Process(1, 0.5f) });
+
         var reverb = new Reverb2State(Rate);
         var tail = Run(impulse, (l, r, n, ol, or) => reverb.Render(0.7f, 0.3f, 1, l, r, 0, n, ol, or)).L;
         Assert.True(Signals.Rms(tail.AsSpan(4800, 9600)) > 1e-3 && Signals.Rms(tail.AsSpan(4800, 9600)) > Signals.Rms(tail.AsSpan(38400, 9600)) * 2);
