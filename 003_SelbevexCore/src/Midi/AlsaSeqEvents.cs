@@ -115,7 +115,10 @@ public static class AlsaSeqEvents
         // Counts carry across calls through seen, so a fresh scan needs a fresh dictionary. The
         // third "Synth: Out" becomes "Synth: Out #3".
         var count = seen.TryGetValue(name, out var previous) ? previous + 1 : 1;
+        // A suffixed name may already stand ("Out", "Out", "Out #2"): count on past it.
+        while (count > 1 && seen.ContainsKey(name + " #" + count)) count++;
         seen[name] = count;
+        if (count > 1) seen.TryAdd(name + " #" + count, 1);
         return count <= 1 ? name : name + " #" + count;
     }
 

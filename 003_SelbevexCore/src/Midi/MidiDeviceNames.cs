@@ -12,6 +12,7 @@ public static class MidiDeviceNames
     {
         ArgumentNullException.ThrowIfNull(names);
         var counts = new Dictionary<string, int>(StringComparer.Ordinal);
+        var used = new HashSet<string>(StringComparer.Ordinal);
         var result = new List<string>(names.Count);
         for (var i = 0; i < names.Count; i++)
         {
@@ -20,8 +21,12 @@ public static class MidiDeviceNames
             var name = string.IsNullOrWhiteSpace(names[i]) ? "MIDI input " + (i + 1) : names[i].Trim();
             // Matching is ordinal, so names that differ only in case stay distinct and unsuffixed.
             var occurrence = counts.TryGetValue(name, out var previous) ? previous + 1 : 1;
+            // A suffixed name may already stand in the list ("A", "A", "A #2"): count on past it.
+            while (used.Contains(occurrence == 1 ? name : name + " #" + occurrence)) occurrence++;
             counts[name] = occurrence;
-            result.Add(occurrence == 1 ? name : name + " #" + occurrence);
+            var unique = occurrence == 1 ? name : name + " #" + occurrence;
+            used.Add(unique);
+            result.Add(unique);
         }
         return result;
     }
