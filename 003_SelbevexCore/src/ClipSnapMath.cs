@@ -140,9 +140,9 @@ public static class ClipSnapMath
             : -1;
 
     /// <summary>The footprint the transient per-bar fields set: whole bars the span claims,
-    /// rounded up (minimum 1).</summary>
+    /// rounded up (minimum 1), counted from the bar it starts in.</summary>
     public static int FootprintBars(int startTick, int lengthTicks)
-        => Math.Max(1, (lengthTicks + 192 - 1) / 192);
+        => TimeSelectionMath.WholeBarFootprint(startTick, startTick + lengthTicks).barCount;
 
     /// <summary>
     /// This is the catch radius in ticks; without a positive scale it is zero.
