@@ -403,9 +403,9 @@ public sealed class AutomationPass
     }
 
     /// <summary>
-    /// Only beat and value carry over. Shape and curve are left at the point type's defaults.
+    /// A full copy, shape and curve included, so untouched points and undo keep their segments.
     /// </summary>
-    private static AutomationPoint Copy(AutomationPoint p) => new() { Beats = p.Beats, Value = p.Value };
+    private static AutomationPoint Copy(AutomationPoint p) => AutomationCurve.Copy(p);
 
     private static List<AutomationPoint> Clone(List<AutomationPoint> points)
         => points.Select(Copy).ToList();
