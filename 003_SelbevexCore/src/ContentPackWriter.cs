@@ -61,17 +61,15 @@ public static class ContentPackWriter
         // method returns and the zip is disposed.
         using var zip = new ZipArchive(destination, ZipArchiveMode.Create, leaveOpen: true);
 
-        if (cover is not { Length: > 0 } == false)
-        {
-            // The cover path is not put in the used set below, but it is the only entry written
-            // before that set exists.
-            written.Art = ArtFolder + "/" + SafeName(coverFileName, "cover.png");
-            Add(zip, written.Art, cover);
-        }
-
         // Several items may share a name (two takes called "Warm brass"), and two art images may
         // share one; paths are the identity on disk, so each gets a distinct one.
         var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        if (cover is not { Length: > 0 } == false)
+        {
+            // The cover takes the first name in the used set, so no item's art can take it too.
+            written.Art = ArtFolder + "/" + Unique(used, SafeName(coverFileName, "cover.png"));
+            Add(zip, written.Art, cover);
+        }
 
         foreach (ContentPackEntry entry in entries)
         {
