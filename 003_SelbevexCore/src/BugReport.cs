@@ -189,7 +189,8 @@ public static class BugReport
             using var doc = JsonDocument.Parse(responseJson);
             // A url that is a number, null or an object counts as missing, as does a root that is
             // not an object.
-            if (doc.RootElement.TryGetProperty("url", out var url) &&
+            if (doc.RootElement.ValueKind == JsonValueKind.Object &&
+                doc.RootElement.TryGetProperty("url", out var url) &&
                 url.ValueKind == JsonValueKind.String)
             {
                 var value = url.GetString();
@@ -230,11 +231,12 @@ public static class BugReport
             using var doc = JsonDocument.Parse(responseJson);
             var root = doc.RootElement;
             // Only a JSON true counts; "true" as a string or 1 reads as not raised.
-            var raised = root.TryGetProperty("raised", out var r) && r.ValueKind == JsonValueKind.True;
+            var raised = root.ValueKind == JsonValueKind.Object &&
+                         root.TryGetProperty("raised", out var r) && r.ValueKind == JsonValueKind.True;
             // Occurrences are read only when raised, so an unraised reply always reports 0; a
             // non-integer or out-of-range count also gives 0.
             var occurrences = raised && root.TryGetProperty("occurrences", out var o) &&
-                              o.TryGetInt32(out var n) ? n : 0;
+                              o.ValueKind == JsonValueKind.Number && o.TryGetInt32(out var n) ? n : 0;
             return (raised, occurrences);
         }
         catch (JsonException)
