@@ -28,6 +28,7 @@ public sealed record BundleImage(Guid Id, string Name, string Sha256)
         {
             if (element.ValueKind == JsonValueKind.Object
                 && element.TryGetProperty("id", out JsonElement idElement)
+                && idElement.ValueKind == JsonValueKind.String
                 && Guid.TryParse(idElement.GetString(), out Guid id)
                 && element.TryGetProperty("sha256", out JsonElement shaElement)
                 && shaElement.ValueKind == JsonValueKind.String)

@@ -27,7 +27,7 @@ public sealed class SealedHeader
     public const string BodyAlgorithm = "A256GCM";
 
     /// The highest version the package carries.
-    public SealedVersion Latest => ModuleVersions.Latest(Versions);
+    public SealedVersion Latest => ModuleVersions.Latest(Versions) ?? Versions.MaxBy(v => v.N)!;
 
     /// The version with the given flc serial, or null.
     public SealedVersion? FindVersion(int n)

@@ -163,9 +163,11 @@ public static class SealedPackage
         if (grantKey.Length != KeySize)
             throw new SealedPackageException($"The grant key must be {KeySize} bytes; this one is {grantKey.Length}.");
 
-        var packageKey = crypto.AesGcmDecrypt(grantKey, header.Wrap.Nonce, header.Wrap.WrappedKey, header.Wrap.Tag);
-        // A null result means the wrap tag did not authenticate. A result of the wrong length is
-        // treated the same way.
+        byte[]? packageKey;
+        // The crypto throws when the wrap tag does not authenticate; that, a null result and a
+        // result of the wrong length are the same refusal.
+        try { packageKey = crypto.AesGcmDecrypt(grantKey, header.Wrap.Nonce, header.Wrap.WrappedKey, header.Wrap.Tag); }
+        catch (System.Security.Cryptography.CryptographicException) { packageKey = null; }
         if (packageKey is null || packageKey.Length != KeySize)
             throw new SealedPackageException(header.Grant.IsListen
                 ? "The package key does not unwrap with this session key."
@@ -188,18 +190,22 @@ public static class SealedPackage
         var packageKey = UnwrapPackageKey(header, grantKey, crypto);
 
         // (4): the body, and the header's hash of what comes out.
-        byte[] binary;
+        byte[]? binary;
         // The package key is cleared even if decryption throws.
         try
         {
             binary = crypto.AesGcmDecrypt(packageKey, header.Body.Nonce, parts.Ciphertext.Span, parts.Tag.Span);
+        }
+        catch (System.Security.Cryptography.CryptographicException)
+        {
+            binary = null;
         }
         finally
         {
             Array.Clear(packageKey);
         }
 
-        // A null result means the body tag failed to authenticate.
+        // A throw or a null result means the body tag failed to authenticate.
         if (binary is null)
             throw new SealedPackageException("The package body does not authenticate: it is damaged or has been tampered with.");
         if (binary.Length != header.Body.Length)
