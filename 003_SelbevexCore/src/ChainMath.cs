@@ -207,6 +207,7 @@ public static class ChainMath
 			return toDevice != null
 				&& toDevice.Kind == ChainDeviceKind.Generator
 				&& wire.FromPortId is NotesPitchPort or NotesGatePort or NotesTriggerPort or NotesVelocityPort or NotesOffsetPort
+					or NotesLengthPort or NotesSlidePort
 				&& string.Equals(wire.ToPortId, wire.FromPortId, StringComparison.Ordinal);
 		}
 		if (fromDevice == null)

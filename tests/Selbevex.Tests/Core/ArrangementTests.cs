@@ -172,4 +172,20 @@ public class ArrangementTests
         Assert.Equal((4.0, 6.0), TrickLaneMath.GapAt(placed, 5));
         Assert.Equal(1, TrickLaneMath.IndexAt(placed, 7));
     }
+
+    [Fact]
+    public void Chain_edits_regenerate_the_note_wires_once_each()
+    {
+        var song = SongFiles.Rich();
+        var lead = song.Channels[1];
+        var synth = lead.Chain[0];
+        synth.Wires.Add(new Wire { FromPortId = "noteLength", ToModuleId = Guid.NewGuid(), ToPortId = "hold" });
+        synth.Wires.Add(new Wire { FromPortId = "slide", ToModuleId = Guid.NewGuid(), ToPortId = "glide" });
+        lead.Wires.AddRange(ChainMath.DefaultFlowWires(lead.Chain));
+        Assert.All(lead.Wires, w => Assert.True(ChainMath.IsStandardFlowWire(lead.Chain, w)));
+        for (int i = 0; i < 3; i++) new AddChainDeviceEdit(lead.Id, new ChainDevice { Kind = ChainDeviceKind.Effect }).Apply(song);
+        Assert.Equal(1, lead.Wires.Count(w => w.FromPortId == "noteLength"));
+        Assert.Equal(1, lead.Wires.Count(w => w.FromPortId == "slide"));
+        Assert.Equal(2, lead.Wires.Count(w => w.ToModuleId == null));
+    }
 }
