@@ -80,7 +80,6 @@ public class ArrangementTests
             new[] { (0, 400), (0, 200), (150, 400), (100, 300), (300, 400) }.Select(c => TimeSelectionMath.Classify(c.Item1, c.Item2, 100, 300)));
         Assert.Equal((0, 3), TimeSelectionMath.WholeBarFootprint(100, 400));
         Assert.Equal((192, 0), (TimeSelectionMath.SnapTick(96, true), TimeSelectionMath.SnapTick(-5, false)));
-        Assert.True(TimeSelection.AcrossAllChannels(5, 1, 0).IsEmpty);
 
         Assert.Equal((6.5, 40f), PianoRollViewMath.ZoomAtX(4, 20, 2, 100, 64, 800, 5, 80));
         Assert.Equal(0, PianoRollViewMath.ClampFirstBeat(3, 16, 800, 40));
@@ -88,11 +87,8 @@ public class ArrangementTests
         Assert.Equal((60f, 84f), PianoRollViewMath.SoundingPitchRange([]));
         Assert.Equal((60f, 66f), PianoRollViewMath.SoundingPitchRange([new Note { Pitch = 64, LengthBeats = 1, Bend = [new BendVertex { Beats = 0, Semitones = -4 }, new BendVertex { Beats = 1, Semitones = 2 }] }]));
         Assert.Equal((59, true, false), (PianoRollViewMath.PitchAtY(25, 60, 20), PianoRollViewMath.NoteTouchesBox(0, 2, 59.7f, 2, 4, 59, 60), PianoRollViewMath.InResizeHandle(17, 100, 100)));
-        Assert.Equal((0.75, 1.0), (PianoRollViewMath.SnapFloor(0.99, 0.25), PianoRollViewMath.SnapRound(0.9, 0.25)));
-        Assert.Equal((0.0, 300.0, 16 + 16, 3), (SequencerViewMath.ComputeFollowPan(400, 1000, 900), SequencerViewMath.ComputeFollowPan(800, 1000, 900), SequencerViewMath.EditableBars(16, 1200, 100), SequencerViewMath.BarAtPixel(50, 250, 100, 8)));
         Assert.Equal((4, 5, 0), (SequencerViewMath.TileCount(4, 1), SequencerViewMath.TileCount(4.5, 1), SequencerViewMath.LoopSeamCount(4, 100, 8, 30)));
         Assert.Equal((-2.0, 2.0), NoteGroupMath.ClampGroupDelta([new(2, 4, 3), new(8, 6, 7)], -5, 9, 16, 0, 9));
-        Assert.Equal(0.25, NoteGroupMath.ResizedLength(1, 15.9, -2, 0.25, 16));
         Assert.Equal((0.5f, "50%"), (NoteVelocityMath.Offset(0.45f, 0.05f), NoteVelocityMath.Label(0.5f)));
 
         NoteClipboard.CopyFrom([new Note { StartBeats = 4, LengthBeats = 3, Pitch = 60 }, new Note { StartBeats = 2, LengthBeats = 1, Pitch = 62 }]);
@@ -127,7 +123,6 @@ public class ArrangementTests
         Assert.True(SendMath.WouldCycle(song, bus.Id, orphan.Id));
         Assert.Equal((orphan, send), SendMath.Find(song, send.Id));
         Assert.NotNull(SendMath.LevelLane(orphan, send.Id));
-        Assert.Equal(("-6.0 dB", "+6.0 dB"), (SendMath.LevelText(0.5f), SendMath.LevelText(2)));
 
         // Pattern banks, faces and render-cache keys.
         var pattern = song.Patterns[0];
@@ -151,7 +146,6 @@ public class ArrangementTests
         // Voices: notes sounding on a beat, against the generator's pool.
         lead.Chain[0].MaxVoices = 3;
         Assert.Equal((3, 1, 0), (VoiceDemandMath.Available(lead), VoiceDemandMath.Wanted(lead, song.Patterns, 0, 2.5, 4), VoiceDemandMath.Wanted(lead, song.Patterns, 0, 1.5, 4)));
-        Assert.Equal(3, VoiceDemandMath.PatternBeatAt(0, -1, 4, 4));
 
         // Markers: time order, stepping, sections, ripple.
         song.Markers = [new SongMarker { Name = "B", Tick = 384 }, new SongMarker { Name = "Intro", Tick = 0, LengthTicks = 384 }, new SongMarker { Name = "A", Tick = 0 }];

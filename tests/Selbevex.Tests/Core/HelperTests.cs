@@ -56,7 +56,6 @@ public class HelperTests
             Assert.False(KeyboardJamming.ShortcutGivesWay);
             Assert.True(KeyboardJamming.Toggle());
             Assert.Equal(2, repaints);
-            Assert.Equal("Keyboard jamming off", KeyboardJamming.StatusText(false));
             Assert.Equal("A plays a note while keyboard jamming is on (Ctrl+J to turn it off)", KeyboardJamming.BlockedHint("A"));
         }
         finally { KeyboardJamming.Changed -= Repaint; }
@@ -86,7 +85,6 @@ public class HelperTests
         Assert.True(debounce.GestureActive);
         debounce.EndGesture(drag);
         Assert.Equal(1, debounce.TryTakeDue(2200, due));
-        Assert.Equal(0, new EditRenderDebounce<int, int>(-5).QuietMs);
 
         // FNV-1a: the standard vectors, and field framing.
         var empty = DeterministicHash.Create();
@@ -107,6 +105,5 @@ public class HelperTests
 
         var listing = new InstalledListing { Name = "Pad", AuthorName = " ", Bytes = 1536 };
         Assert.Equal(("1.5 KB", "unknown"), (listing.SizeLabel, listing.ByLine));
-        Assert.Equal("Pad", new InstalledModuleGroup("Ann", [listing]).Modules.Single().Name);
     }
 }

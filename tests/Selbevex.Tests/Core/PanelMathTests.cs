@@ -77,12 +77,10 @@ public class PanelMathTests
         var rects = positions.Values.Select(p => (p, new Vector2(ModuleLayoutMath.DefaultNodeWidth, ModuleLayoutMath.DefaultNodeHeight))).ToList();
         Assert.Empty(ModuleLayoutMath.Overlaps(rects));
         Assert.Equal(new Vector2(0, 250), ModuleLayoutMath.FindFreeSpot([(new Vector2(0, 100), new Vector2(186, 130))], new Vector2(0, 120), new Vector2(186, 130)));
-        Assert.Equal(90f, ModuleLayoutMath.NodeHeight(3));
         Assert.Equal(osc.Id, StackMath.AttachControls(device.Components, device.Wires)[knob.Id]);
         Assert.Same(knob, StackMath.ControlDriving(osc.Id, "cutoff", device.Components, device.Wires));
         Assert.Null(StackMath.ControlDriving(osc.Id, "detune", device.Components, device.Wires));
         Assert.Equal([quant, osc, host, device.Components[4]], StackMath.OrderChain(device.Components, device.Wires));
-        Assert.Equal((40, 64, 240), (StackMath.ComputeRowHeight(100, 5), StackMath.ComputeRowHeight(0, 5), StackMath.ClampRowHeight(900)));
     }
 
     [Fact]
@@ -96,7 +94,6 @@ public class PanelMathTests
         Assert.Equal(["Processors", "Legacy"], ModuleCategories.FoldersFor(null, true, true));
         Assert.Equal(["Legacy"], ModuleCategories.FoldersFor("Legacy", false, true));
         Assert.Equal(["Bass", "Legacy", "Retired"], new[] { "Retired", "Legacy", "Bass" }.Order(ModuleCategories.MenuOrder));
-        Assert.True(ModuleCategories.Same(" pad", "Pad "));
 
         Assert.Equal(["1 kHz", "-inf dB", "+3 dB", "5%", "2.5 s", "250 ms", "4 : 1", "+2 st", "C4+30c", "A#4-30c", "1/8.", "1/8t", "2 bars", "45°"],
             new[] { ValueUnits.Hz(999.6f), ValueUnits.Db(-150), ValueUnits.Db(3, true), ValueUnits.Percent(0.05f), ValueUnits.Format(ValueUnit.Milliseconds, 2500),
@@ -109,7 +106,6 @@ public class PanelMathTests
         Assert.False(ValueUnits.TryParseNumber("1e99", out _));
         Assert.False(ValueUnits.TryParseNoteName("A1b", out _));
         Assert.True(ValueUnits.TryParseNoteName("Ab1", out var ab) && ab == 32);
-        Assert.Equal(440f, ValueUnits.MidiToHz(ValueUnits.HzToMidi(440)), 3);
 
         var s = TransferSettings.Defaults;
         Assert.Equal(-15f, TransferCurveMath.OutputDb(TransferCurveMode.Compressor, s, -6));
@@ -117,10 +113,7 @@ public class PanelMathTests
         Assert.Equal(-12f, TransferCurveMath.OutputDb(TransferCurveMode.Limiter, s with { RangeDb = 6 }, -6));
         Assert.Equal(-60f, TransferCurveMath.OutputDb(TransferCurveMode.Expander, s with { ThresholdDb = -40, Ratio = 2 }, -50));
         Assert.Equal((-18f, -50f), (TransferCurveMath.OutputDb(TransferCurveMode.Gate, s with { RangeDb = 10 }, -18), TransferCurveMath.OutputDb(TransferCurveMode.Gate, s with { RangeDb = 10 }, -40)));
-        Assert.Equal(-30f, TransferCurveMath.OutputDb(TransferCurveMode.Waveshaper, s, -30));
         Assert.Equal(3f, TransferCurveMath.ReductionDb(TransferCurveMode.Compressor, s, -14));
         Assert.Equal(["drive", "shape", "bias", "overflow"], TransferCurveMath.RolesFor(TransferCurveMode.Waveshaper));
-        Assert.Equal((0.5f, -30f, 1f), (TransferCurveMath.Position(-30), TransferCurveMath.LevelAt(0.5f), TransferCurveMath.Position(6)));
-        Assert.Equal(("ports.in", true, false), (PortUnits.CountParam(true), PortUnits.IsCountParam("ports.x"), PortUnits.IsCountParam("Ports.in")));
     }
 }

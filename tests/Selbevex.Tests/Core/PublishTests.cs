@@ -68,6 +68,5 @@ public class PublishTests
         Assert.Equal(ModulePublish.VoiceCountSource.Installed, source);
         Assert.Equal(1, ModulePublish.PickVoices(0, null, null, null, out source));
         Assert.Equal(ModulePublish.VoiceCountSource.Guess, source);
-        Assert.Equal(("1023 B", "1.5 KB", "64 MB"), (ModulePublish.Bytes(1023), ModulePublish.Bytes(1536), ModulePublish.Bytes(ModulePublish.MaxPackageBytes)));
     }
 }

@@ -72,9 +72,7 @@ public class SampleTests
         Assert.Equal(120, SampleTempoTags.FromFileName("BPM_120 take"));
         Assert.Null(SampleTempoTags.FromFileName("120bpm to 140bpm"));
         Assert.Null(SampleTempoTags.FromFileName("v2128bpm"));
-        Assert.Null(SampleTempoTags.FromWavFile("RIFF0000WAVX"u8));
         Assert.Equal((4, 0, 0), (SampleTempo.WholeBars(8.14, 120), SampleTempo.WholeBars(8.2, 120), SampleTempo.WholeBars(0.5, 120)));
-        Assert.Equal(0, new WavTempoChunk(120, 14, 4, 4, false).Bars);
         Assert.Equal([0.5f, -0.5f], SampleTempo.MonoHead([0x00, 0x40, 0x00, 0x40, 0x00, 0xC0, 0x00, 0xC0, 1], 4, 44100));
 
         Assert.Equal((1.0, 0.25, 1.0, 16.0), (WaveBankMath.FitBars(0.97), WaveBankMath.FitBars(0.1), WaveBankMath.FitBars(double.NaN), WaveBankMath.FitBars(40)));

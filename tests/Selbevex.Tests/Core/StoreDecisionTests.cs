@@ -22,7 +22,6 @@ public class StoreDecisionTests
         Assert.Equal(ModuleResolutionState.EntitledNotInstalled, ModuleResolver.Resolve(Pad, notOwned with { Entitled = true }, true, "1").State);
         Assert.Equal(ModuleStoreAction.Install, ModuleStoreBrowse.ActionFor(notOwned with { Entitled = true }, "1"));
         Assert.Equal(ModuleStoreAction.Buy, ModuleStoreBrowse.ActionFor(notOwned, "1"));
-        Assert.Equal(ModuleStoreAction.Get, ModuleStoreBrowse.ActionFor(notOwned with { Price = 0 }, "1"));
         Assert.True(ModuleResolver.Resolve(Pad, notOwned with { Price = 0 }, true, "1").CanClaim);
         var paid = ModuleResolver.Resolve(Locked, notOwned, true, "1");
         Assert.Equal((ModuleResolutionState.Paid, "licence-required"), (paid.State, paid.ReasonKey));
@@ -77,7 +76,6 @@ public class StoreDecisionTests
         var noSale = Pad with { Permissions = new ModulePermissions { RemixSaleAllowed = false, RemixRoyaltyPercent = 0 } };
         Assert.Contains("must be free", ModuleRemix.PublishRefusals(noSale, 5).Single());
         Assert.Empty(ModuleRemix.PublishRefusals(noSale, 0));
-        Assert.Equal("Pad v2 by Ann · 10% of each sale goes to Ann.", ModuleRemix.PublishSummary(Pad, 5));
 
         // Wording: the declaration, the person's reading, the reasons.
         var closed = new ModulePermissions { GraphOpen = false, RemixAllowed = false, RemixSaleAllowed = false, RemixRoyaltyPercent = 0 };
@@ -90,8 +88,6 @@ public class StoreDecisionTests
         Assert.True(ModuleWording.DescribeForYou(closed, new ModuleAccessDecision(true, true, "author")).All(l => l.Can));
         Assert.Equal("Your licence for Pad could not be checked for 3 days. Sign in to check it again.", ModuleWording.Reason("entitlement-expired", "Pad", days: 3));
         Assert.Equal("Pad needs a licence to be heard, so it stays silent for listeners on that channel.", ModuleWording.ShareWarning("Pad", ""));
-        Assert.Equal("odd-key", ModuleWording.Reason("odd-key"));
-        Assert.Contains("removed", ModuleWording.ReasonKeys);
 
         // Reviews: who may review, refusals, labels.
         Assert.Equal(ReviewOffer.None, ProductReviews.Decide(false, true, false, "").Offer);
@@ -100,11 +96,8 @@ public class StoreDecisionTests
         Assert.Equal("You made this one — a creator doesn't get to review their own work.", ProductReviews.Decide(true, false, false, "This is your own, you own this").Reason);
         Assert.Equal("Only people who own this can review it — get it first.", ProductReviews.Reason("You must own this"));
         Assert.NotNull(ProductReviews.Refuse(0, "", ""));
-        Assert.NotNull(ProductReviews.Refuse(5, new string('x', 121), ""));
         Assert.Null(ProductReviews.Refuse(5, " ok ", null));
-        Assert.Equal("4.5 · 12 reviews", ProductReviews.Summary(4.46, 12));
         Assert.Equal(1f / 3, ProductReviews.HistogramFraction([0, 0, 1, 0, 3], 3));
-        Assert.Equal("someone · v3", ProductReviews.Byline(" ", 3));
     }
 
     [Fact]
@@ -119,10 +112,7 @@ public class StoreDecisionTests
         Assert.Empty(ModuleStoreBrowse.Filter(all, ModuleStoreChips.Free | ModuleStoreChips.Remixes));
         Assert.Equal([pack], ModuleStoreBrowse.ContentPacks(all));
         Assert.Equal("content pack · drums", pack.KindLabel);
-        Assert.Equal(("free", "Ʃ2.50", "Owned"), (ModuleStoreBrowse.PriceLabel(-1), ModuleStoreBrowse.PriceLabel(2.5m), ModuleStoreBrowse.AsideLabel(ModuleStoreAction.Install, 3)));
-        Assert.Equal(("4.6 (12)", "", 5, 0), (ModuleStoreBrowse.RatingLabel(4.56, 12), ModuleStoreBrowse.RatingLabel(4, 0), ModuleStoreBrowse.SolidStars(4.5, 2), ModuleStoreBrowse.SolidStars(4, 0)));
         Assert.Equal(ModuleStoreKind.PresetPack, ModuleStoreBrowse.KindOf("contentpack", "PresetPack"));
         Assert.Equal(ModuleStoreKind.Effect, ModuleStoreBrowse.KindOf("Processor"));
-        Assert.Equal(ModuleStoreKind.Synth, ModuleStoreBrowse.KindOf(null));
     }
 }

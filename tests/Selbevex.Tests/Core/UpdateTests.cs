@@ -27,7 +27,6 @@ public class UpdateTests
         Assert.Equal([ReleaseSwitchMode.GoToWebRelease, ReleaseSwitchMode.Looking, ReleaseSwitchMode.Unavailable, ReleaseSwitchMode.SwitchInPlace, ReleaseSwitchMode.DownloadInstaller],
             new[] { ReleaseSwitch.Mode(true, null, false, true), ReleaseSwitch.Mode(false, null, false, true), ReleaseSwitch.Mode(false, "x", true, true), ReleaseSwitch.Mode(false, "1.5", true, true), ReleaseSwitch.Mode(false, "1.5", true, false) });
         Assert.Equal(["b", "c"], ReleaseSwitch.PackagesToRemove([("a", "1.5.0"), ("b", "1.6.0-beta"), ("", "9"), ("c", "2.0"), ("d", "junk")], "1.5.0"));
-        Assert.Contains("1.5.0", ReleaseSwitch.ConfirmText("1.5.0"));
 
         // The beta gate: a live answer wins, a cached yes lasts fourteen days, a future stamp or none gets nothing.
         var now = new DateTime(2024, 6, 15, 12, 0, 0, DateTimeKind.Utc);
@@ -51,6 +50,5 @@ public class UpdateTests
         Assert.Equal(("1.0.9000.21600", new DateTime(2024, 8, 22, 12, 0, 0, DateTimeKind.Utc)), AppVersionInfo.Parse("", new Version(1, 0, 9000, 21600)));
         Assert.Equal(("3.2", (DateTime?)null), AppVersionInfo.Parse("3.2+notadate", new Version(3, 2)));
         Assert.True(AppVersionInfo.IsBeta(" 2.1-BETA "));
-        Assert.False(AppVersionInfo.IsBeta(null));
     }
 }

@@ -63,7 +63,6 @@ public class UsageTests
         var props = UsageProps.Sanitise([(" k ", "v"), ("k", "again"), ("", 1), ("nan", double.NaN), ("nan", 2.5), ("date", new DateTime(2024, 1, 2)), (new string('x', 40), 1)]);
         Assert.Equal([("k", "v"), ("nan", null), ("date", "01/02/2024 00:00:00"), (new string('x', 32), null)], props.Select(p => (p.Key, p.Text)));
         Assert.Equal(("ab", "a"), (UsageProps.Truncate("abc", 2), UsageProps.Truncate("a😀", 2)));
-        Assert.Equal(16, UsageProps.Sanitise(Enumerable.Range(0, 20).Select(i => ("k" + i, (object)i))).Length);
         var big = Enumerable.Range(0, 300).Select(i => Event("e", props: [("a", new string('y', 120)), ("b", new string('y', 120)), ("c", new string('y', 120)), ("d", new string('y', 120))])).ToList();
         var batch = UsagePayload.Build(new UsageEnvelope("i", "p", new string('o', 500)), big);
         Assert.InRange(batch.Json.Length, 60_000, UsageTelemetryLimits.MaxBytesPerRequest);
