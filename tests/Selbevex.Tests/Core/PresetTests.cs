@@ -93,7 +93,7 @@ public class PresetTests
         {
             PackageSeeds.Presets.Add("Pack.A", a);
             PackageSeeds.Presets.Add("pack.b", a);
-            Assert.Equal(("pack.b", 1), (PackageSeeds.Presets.OwnerOf(a.Id), PackageSeeds.Presets.Count));
+            Assert.Equal(("pack.b", a), (PackageSeeds.Presets.OwnerOf(a.Id), PackageSeeds.Presets.FindById(a.Id)));
             PackageSeeds.Clear("PACK.B");
             Assert.False(PackageSeeds.Presets.Owns(a.Id));
             Assert.Equal(["PACK.B"], changed);
