@@ -8,4 +8,5 @@ public enum SongOrigin
     Unknown,
     Legacy,
     Native,
+    Edit = Legacy,
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
+using Selbevex.Core;
 
 namespace Selbevex.Legacy.Model;
 
@@ -89,9 +90,9 @@ public class LegacyChannel
 
     public int RightEchoTicks { get; set; } = 3;
 
-    public FilterDo RedFilter;
+    public FilterKind RedFilter;
 
-    public FilterDo BlueFilter;
+    public FilterKind BlueFilter;
 
     public bool IsMuted;
 

@@ -148,11 +148,14 @@ public static class LegacyTwinBuild
         using var buffer = new MemoryStream();
         LegacyPackWriter.Write(buffer, assets);
         var toc = buffer.ToArray();
-        var twin = new LegacyTwinResult { Toc = toc, FileName = result.FileName };
         // The last four characters are swapped, so "Pack.abc" becomes "Pack.csm". The slice throws
         // if the name is shorter than four.
-        twin.ChecksumFileName = result.FileName[..^4] + ".csm";
-        twin.Checksum = LegacyPackNaming.ChecksumOf(toc);
+        var twin = new LegacyTwinResult
+        {
+            Toc = toc, FileName = result.FileName,
+            ChecksumFileName = result.FileName[..^4] + ".csm",
+            Checksum = LegacyPackNaming.ChecksumOf(toc),
+        };
         twin.Problems.AddRange(result.Problems);
         foreach (var (id, path) in result.Paths) twin.Paths[id] = path;
         return twin;
