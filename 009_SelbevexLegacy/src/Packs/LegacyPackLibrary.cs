@@ -144,9 +144,9 @@ public static class LegacyPackLibrary
                     if (loopName.StartsWith(numberPrefix + "_", StringComparison.Ordinal)) loopName = loopName[(numberPrefix.Length + 1)..];
                     loopName = loopName.Replace("_", " ");
 
-                    // fileName replaces the parsed name only when a loopNames file exists;
-                    // otherwise the .inf text and the cleaned file name are not used for Name.
-                    if (loopNames != null && !string.IsNullOrWhiteSpace(fileName)) loopName = fileName;
+                    // fileName replaces the parsed name when a .inf or a loopNames file exists;
+                    // with neither, the parsed name stands.
+                    if ((loopNames != null || pack.Exists(infFile)) && !string.IsNullOrWhiteSpace(fileName)) loopName = fileName;
 
                     loopPack.Loops.Add(new LegacyLoop
                     {

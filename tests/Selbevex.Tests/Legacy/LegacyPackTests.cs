@@ -25,6 +25,7 @@ public class LegacyPackTests
             [folder + "/loopNames.txt"] = Encoding.UTF8.GetBytes("Wobble One\nKick Two"),
             [folder + "/packImage.png"] = [9, 9],
             ["djv3_sfx/02_Noise~Bob/000_Hiss~Ann.wv"] = loop,
+            ["djv3_sfx/02_Noise~Bob/000_Hiss~Ann.inf"] = Encoding.UTF8.GetBytes("Tape Hiss"),
         };
         using var written = new MemoryStream();
         LegacyPackWriter.Write(written, entries, padTocTo: 2000);
@@ -43,7 +44,8 @@ public class LegacyPackTests
         Assert.Equal(new[] { "Wobble One", "Kick Two" }, group.Loops.Select(l => l.Name));
         Assert.Equal(GuidBuilder.Build(Product, 1, 1), group.Loops[1].Id);
         Assert.Equal(GuidBuilder.BetterIdFromLegacyId(group.Loops[1].Id, 2), group.Loops[1].BetterId);
-        Assert.Equal(("Ann", 5), (channels[1].Packs[0].Loops[0].Author, channels[1].ChannelTypeId));
+        // A loop's ".inf" names it even in a group without a loopNames file.
+        Assert.Equal(("Tape Hiss", "Ann", 5), (channels[1].Packs[0].Loops[0].Name, channels[1].Packs[0].Loops[0].Author, channels[1].ChannelTypeId));
 
         // The listing view of the same table of contents finds the same loops, named from their files.
         var toc = LegacyPackToc.ParseTocRegion(bytes[8..(8 + BitConverter.ToInt32(bytes, 0))]);
