@@ -48,7 +48,7 @@ namespace Selbevex.Audio.WavPack
             do
             {
                 WavpackHeader header = ReadHeader(data, pos);
-                int end = pos + 8 + (int)header.ckSize;
+                long end = pos + 8 + header.ckSize;
                 if (header.ckSize < 24 || end > data.Length) throw new InvalidDataException("WavPack block runs past the end of the data.");
                 if ((header.flags & Unsupported) != 0 || (header.flags & Defines.BYTES_STORED) != 1)
                     throw new NotSupportedException("Only 16-bit integer WavPack without shaping or cross-channel terms is read.");
@@ -57,6 +57,8 @@ namespace Selbevex.Audio.WavPack
                 // The first block fixes the stream's shape; the others must fit in it.
                 if (pos == 0)
                 {
+                    // Callers size a byte buffer of SampleCount * 2 * Channels, so that has to fit an int.
+                    if (header.total_samples > int.MaxValue / 4) throw new InvalidDataException("WavPack stream is too long.");
                     Channels = channels;
                     SampleCount = (int)header.total_samples;
                     int rate = (int)((header.flags & Defines.SRATE_MASK) >> Defines.SRATE_LSB);
@@ -66,8 +68,8 @@ namespace Selbevex.Audio.WavPack
                 if (channels != Channels || header.block_index + header.block_samples > SampleCount)
                     throw new InvalidDataException("WavPack block does not fit the stream.");
 
-                DecodeBlock(data, pos + 32, end, header);
-                pos = end;
+                DecodeBlock(data, pos + 32, (int)end, header);
+                pos = (int)end;
             }
             while (pos < data.Length);
 
@@ -125,6 +127,7 @@ namespace Selbevex.Audio.WavPack
             {
                 // Sizes count 16-bit words; the odd flag marks one pad byte after the data.
                 int id = data[p];
+                if (p + ((id & Defines.ID_LARGE) != 0 ? 4 : 2) > end) throw new InvalidDataException("WavPack metadata runs past its block.");
                 int size = data[p + 1] << 1;
                 p += 2;
                 if ((id & Defines.ID_LARGE) != 0)
@@ -210,6 +213,7 @@ namespace Selbevex.Audio.WavPack
             if (length > passes.Length * ratio) throw new InvalidDataException("WavPack has more weights than terms.");
             for (int i = 0; i < length; i++)
             {
+                // Stored as an eighth; a positive weight gets back about what that rounded away.
                 int weight = (sbyte)data[p + i] << 3;
                 if (weight > 0) weight += (weight + 64) >> 7;
                 if (i % ratio == 0) passes[i / ratio].WeightA = weight;
