@@ -87,7 +87,7 @@ public class StoreDecisionTests
         Assert.Equal("listen only", you.Single(l => l.Key == "use").Note);
         Assert.True(ModuleWording.DescribeForYou(closed, new ModuleAccessDecision(true, true, "author")).All(l => l.Can));
         Assert.Equal("Your licence for Pad could not be checked for 3 days. Sign in to check it again.", ModuleWording.Reason("entitlement-expired", "Pad", days: 3));
-        Assert.Equal("Pad needs a licence to be heard, so it stays silent for listeners on that channel.", ModuleWording.ShareWarning("Pad", ""));
+        Assert.Equal("Listeners on that channel can hear Pad, but it stays locked in their library until they get a licence.", ModuleWording.ShareWarning("Pad", ""));
 
         // Reviews: who may review, refusals, labels.
         Assert.Equal(ReviewOffer.None, ProductReviews.Decide(false, true, false, "").Offer);
