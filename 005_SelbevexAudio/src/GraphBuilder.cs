@@ -14,6 +14,7 @@ internal sealed class GraphBuilder
     private readonly GraphContext _ctx;
     private readonly HashSet<Guid> _stack = new();
     private Dictionary<Guid, ChainDevice> _subDevices = new();
+    private uint _seed = 0x9E3779B9u;
 
     public GraphBuilder(GraphContext ctx) => _ctx = ctx;
 
@@ -21,6 +22,9 @@ internal sealed class GraphBuilder
 
     public GraphNode? Node(ModuleInstance component)
     {
+        // Each node made gets its own seed, in build order, so noise and drift differ between voices
+        // yet come out the same every time the graph is built or restored.
+        _ctx.Seed = _seed = unchecked(_seed * 1664525u + 1013904223u);
         var node = ModuleRegistry.IsUserType(component.ModuleTypeId)
             ? Nested(component)
             : ModuleRegistry.CreateNode(component, _ctx);

@@ -32,6 +32,9 @@ internal sealed class GraphContext
 
     public int Bar;
 
+    /// <summary>The seed for the node being made (random sources start from it).</summary>
+    public uint Seed;
+
     /// <summary>First frame of the slice within the bar.</summary>
     public int Frame;
 

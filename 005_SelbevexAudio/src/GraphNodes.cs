@@ -374,4 +374,88 @@ internal static class GraphNodes
             }
         }
     }
+
+    internal sealed class Saturator(ModuleInstance i, int rate) : Node(i, SaturatorModule.Descriptor)
+    {
+        private readonly SaturatorState _state = new(rate);
+
+        public override void Render(GraphContext ctx, int n) => _state.Render(C(2), C(3), C(4), L, R, n, OL, OR);
+
+        public override void Reset() => _state.Reset();
+    }
+
+    internal sealed class Delay(ModuleInstance i, int rate) : Node(i, DelayModule.Descriptor)
+    {
+        private readonly DelayState _state = new(rate);
+
+        public override void Render(GraphContext ctx, int n) => _state.Render(C(2), C(3), On(4), C(5), C(6), L, R, n, OL, OR);
+
+        public override void Reset() => _state.Reset();
+    }
+
+    internal sealed class Comb(ModuleInstance i, int rate) : Node(i, CombModule.Descriptor)
+    {
+        private readonly CombState _state = new(rate);
+
+        public override void Render(GraphContext ctx, int n) => _state.Render(C(2), C(3), C(4), On(5), C(6), L, R, n, OL, OR);
+
+        public override void Reset() => _state.Reset();
+    }
+
+    internal sealed class Ensemble(ModuleInstance i, int rate) : Node(i, EnsembleModule.Descriptor)
+    {
+        private readonly EnsembleState _state = new(rate);
+
+        public override void Render(GraphContext ctx, int n) => _state.Render(C(2), C(3), C(4), C(5), L, R, n, OL, OR);
+
+        public override void Reset() => _state.Reset();
+    }
+
+    /// <summary><c>fx.crossover</c> (ports inL, inR, freq, lowL, lowR, highL, highR) and <c>fx.allpass</c>.</summary>
+    internal sealed class Crossover(ModuleInstance i, ModuleDescriptor d, int rate) : Node(i, d)
+    {
+        private readonly CrossoverState _state = new(rate);
+
+        public override void Render(GraphContext ctx, int n)
+        {
+            if (OutL >= 0) _state.Allpass(C(2), L, R, n, OL, OR);
+            else _state.Split(C(2), L, R, n, A(3), A(4), A(5), A(6));
+        }
+
+        public override void Reset() => _state.Reset();
+    }
+
+    internal sealed class Lfo(ModuleInstance i, GraphContext ctx) : Node(i, ModulationModules.LfoDescriptor)
+    {
+        private readonly LfoState _state = new(ctx.Seed);
+
+        public override void Render(GraphContext ctx, int n)
+        {
+            var ticks = C(4);
+            var bars = ticks >= 1f ? ticks / ModulationModules.TicksPerBar : C(3);
+            var shape = Instance!.Params.GetValueOrDefault("shapePoints") >= 2f ? LfoShape.Read(Instance) : null;
+            Set(6, _state.Render(C(0), (int)MathF.Round(C(1)), On(2), bars * ctx.BarFrames, (LfoMode)Math.Clamp((int)MathF.Round(C(5)), 0, 3),
+                shape, ctx.SongFrame, ctx.SampleRate, ctx.WorldPhase, n));
+        }
+
+        public override void Reset() => _state.Reset();
+    }
+
+    internal sealed class Follower(ModuleInstance i, int rate) : Node(i, ModulationModules.FollowerDescriptor)
+    {
+        private readonly FollowerState _state = new(rate);
+
+        public override void Render(GraphContext ctx, int n) => Set(4, _state.Render(C(2), C(3), L, R, n));
+
+        public override void Reset() => _state.Reset();
+    }
+
+    internal sealed class Drift(ModuleInstance i, GraphContext ctx) : Node(i, ModulationModules.DriftDescriptor)
+    {
+        private readonly DriftState _state = new(ctx.Seed);
+
+        public override void Render(GraphContext ctx, int n) => Set(1, _state.Render(C(0), n, ctx.SampleRate));
+
+        public override void Reset() => _state.Reset();
+    }
 }

@@ -74,11 +74,11 @@ namespace Selbevex.Audio
 
             var positions = Selbevex.Core.ModuleLayoutMath.ComputeLayout(
                 definition.Components, definition.Wires,
-                worldX: 0f, worldY: 0f, originX: originX, originY: originY,
-                colGap: 260f, rowGap: 130f, headerH: 56f, portRowH: 20f,
-                sizes,
+                canvasWidth: 0f, canvasHeight: 0f, originX: originX, originY: originY,
+                columnGap: 260f, rowGap: 130f,
+                sizes: sizes,
                 method: method,
-                portOffset: delegate (Guid id, string portId, bool isOutput)
+                portOffsetY: delegate (Guid id, string portId, bool isOutput)
                 {
                     // NaN is returned for an unknown module or port instead of a guessed row.
                     if (!descriptors.TryGetValue(id, out var d) || d is null) return float.NaN;

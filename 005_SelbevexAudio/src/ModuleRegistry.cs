@@ -108,6 +108,57 @@ public static class ModuleRegistry
         foreach (var legacy in new[] { LegacyEffectModules.FilterDescriptor, LegacyEffectModules.BitCrushDescriptor,
                      LegacyEffectModules.ClipperDescriptor, LegacyEffectModules.RateCrushDescriptor, LegacyEffectModules.EchoDescriptor })
             types[legacy.TypeId] = (legacy, (i, c) => new GraphNodes.Legacy(i, legacy, c));
+        Add(SaturatorModule.Descriptor, static (i, c) => new GraphNodes.Saturator(i, c.SampleRate));
+        Add(DelayModule.Descriptor, static (i, c) => new GraphNodes.Delay(i, c.SampleRate));
+        Add(CombModule.Descriptor, static (i, c) => new GraphNodes.Comb(i, c.SampleRate));
+        Add(EnsembleModule.Descriptor, static (i, c) => new GraphNodes.Ensemble(i, c.SampleRate));
+        Add(CrossoverModule.Descriptor, static (i, c) => new GraphNodes.Crossover(i, CrossoverModule.Descriptor, c.SampleRate));
+        Add(CrossoverModule.AllpassDescriptor, static (i, c) => new GraphNodes.Crossover(i, CrossoverModule.AllpassDescriptor, c.SampleRate));
+        Pure(RingModModule.Descriptor, static (p, _, n) =>
+        {
+            var carrier = p.Buffer("carrierIn");
+            for (var k = 0; k < n; k++)
+            {
+                p.OutLeft[k] = p.InLeft[k] * carrier[k];
+                p.OutRight[k] = p.InRight[k] * carrier[k];
+            }
+        });
+        Pure(MidSideModule.Descriptor, static (p, _, n) =>
+        {
+            var width = p.Value("width");
+            for (var k = 0; k < n; k++)
+            {
+                float mid = (p.InLeft[k] + p.InRight[k]) * 0.5f, side = (p.InLeft[k] - p.InRight[k]) * 0.5f * width;
+                p.OutLeft[k] = mid + side;
+                p.OutRight[k] = mid - side;
+            }
+        });
+        Pure(SoloBankModule.Descriptor, static (p, _, n) =>
+        {
+            var solo = false;
+            for (var s = 0; s < SoloBankModule.Strips; s++) solo |= p.Value(SoloBankModule.SoloPort(s)) >= 0.5f;
+            for (var s = 0; s < SoloBankModule.Strips; s++)
+            {
+                var pass = solo ? p.Value(SoloBankModule.SoloPort(s)) >= 0.5f : p.Value(SoloBankModule.MutePort(s)) < 0.5f;
+                float[] inL = p.Buffer(SoloBankModule.InLeftPort(s)), inR = p.Buffer(SoloBankModule.InRightPort(s));
+                float[] outL = p.Buffer(SoloBankModule.OutLeftPort(s)), outR = p.Buffer(SoloBankModule.OutRightPort(s));
+                for (var k = 0; k < n; k++)
+                {
+                    outL[k] = pass ? inL[k] : 0f;
+                    outR[k] = pass ? inR[k] : 0f;
+                }
+            }
+        });
+        Add(ModulationModules.LfoDescriptor, static (i, c) => new GraphNodes.Lfo(i, c));
+        Add(ModulationModules.FollowerDescriptor, static (i, c) => new GraphNodes.Follower(i, c.SampleRate));
+        Add(ModulationModules.DriftDescriptor, static (i, c) => new GraphNodes.Drift(i, c));
+        Pure(ModulationModules.AmountDescriptor, static (p, _, _) => p.Write("out", p.Value("source") * p.Value("depth")));
+        Pure(ZoneModule.Descriptor, static (p, _, _) => p.Write("out",
+            ZoneModule.Weight(p.Value("pitch"), p.Value("loKey"), p.Value("hiKey"), p.Value("keyFade"))
+            * ZoneModule.Weight(p.Value("velocity"), p.Value("loVel"), p.Value("hiVel"), p.Value("velFade"))));
+        Pure(ContentItemModule.Descriptor, static (p, ctx, _) => p.Write("out", ContentItemModule.Handle(p.Instance!, ctx.Services?.Content)));
+        Add(SoundFontModule.Descriptor);
+        foreach (var nrt in NrtModules.Descriptors) Add(nrt);
         Add(LegacyEffectModules.ReverbDescriptor);
         Add(LegacyEffectModules.SidechainDescriptor);
         return types;
