@@ -5,6 +5,7 @@ public sealed class GraphServices
 {
     public IWaveBankSampleSource? WaveBank { get; init; }
     public IContentSource? Content { get; init; }
+    public ISoundFontSource? SoundFonts { get; init; }
     public string PitchEngineName { get; init; } = "";
     public int BeatsPerBar { get; init; } = Selbevex.Core.SongTiming.DefaultBeatsPerBar;
     public bool TimeStretch { get; init; }

@@ -39,7 +39,7 @@ public sealed partial class NaiveSongRenderer
             }
             if (groupIn)
             {
-                var (cs, _, gs) = Of(need, lead);
+                var (cs, _, gs) = LpStateFor(need, lead);
                 foreach (var m in _song.Channels)
                 {
                     // The master is never rendered inside a lane, even if it is parented here.
@@ -55,7 +55,7 @@ public sealed partial class NaiveSongRenderer
 
             if (ch.KeySource != null)
             {
-                var (cs, ks, _) = Of(need, lead);
+                var (cs, ks, _) = LpStateFor(need, lead);
                 cs.UnionWith(ClosureOf(ch.KeySource.Channel));
                 ks.Add(ch.KeySource.Channel.Id);
                 edgeKi.Add((c.Id, lead, ch.KeySource.Channel.Id));

@@ -58,7 +58,7 @@ public sealed partial class NaiveSongRenderer
     float[] _leadMixer = Array.Empty<float>();
     float[] _leadScratch = Array.Empty<float>();
     readonly RenderSpans _leadSpans = new(64);
-    readonly List<(long Start, long End, int C0, int C1)> _leadRuns = [];
+    readonly List<(long Ol, long Song, int Frames, int BarFrames)> _leadRuns = [];
 
     public double MixAheadRampSlope { get; set; } = 1.0;
 
