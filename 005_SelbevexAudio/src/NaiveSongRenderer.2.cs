@@ -768,17 +768,18 @@ namespace Selbevex.Audio
 
         private void UpdatePeaks(ChannelState ch, int frontier)
         {
-            int segment = _peaksSegment;
+            long barFrames = _barFrames;
             short[] source = ch.R.Out;
             short[] peaks = ch.Peaks;
-            // Processing restarts from the segment holding the old frontier, so a segment that was
-            // only partly filled last time is recomputed.
-            int first = ch.PeaksFrontier / segment;
-            int last = Math.Min((frontier - 1) / segment, MasterInputRingMask);
+            // A bar holds 4096 segments, on the grid ProcessSideChainSpan reads them by: frame f
+            // lies in segment f * 4096 / barFrames. Processing restarts from the segment holding
+            // the old frontier, so a segment that was only partly filled last time is recomputed.
+            int first = (int)(ch.PeaksFrontier * 4096L / barFrames);
+            int last = Math.Min((int)((frontier - 1) * 4096L / barFrames), MasterInputRingMask);
             for (int s = first; s <= last; s++)
             {
-                int start = s * segment;
-                int end = Math.Min(start + segment, frontier);
+                int start = (int)((s * barFrames + 4095) / 4096);
+                int end = Math.Min((int)(((s + 1) * barFrames + 4095) / 4096), frontier);
                 int peak = 0;
                 for (int i = start; i < end; i++)
                 {

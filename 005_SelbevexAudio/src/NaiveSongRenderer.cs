@@ -15,7 +15,8 @@ public sealed partial class NaiveSongRenderer
     readonly HashSet<(Guid, Guid)> _neededPatternPcm = new();
 
     /// <summary>
-    /// Processing order: each group parent ahead of the channels under it.
+    /// Processing order: every channel after the channels it reads (key and side-chain sources, group
+    /// children, send sources).
     /// </summary>
     int[] _channelRenderOrder = Array.Empty<int>();
     HashSet<Guid> _groupParentIds = [];
@@ -458,29 +459,10 @@ public sealed partial class NaiveSongRenderer
     int[] ComputeChannelRenderOrder()
     {
         var count = _channels.Length;
-        var indexOf = new Dictionary<ChannelState, int>(count);
-        for (var i = 0; i < count; i++) indexOf[_channels[i]] = i;
-        var state = new byte[count];      // 0 untouched, 1 on the stack, 2 emitted
-        var order = new List<int>(count);
-
-        int Parent(int index) =>
-            _channels[index].GroupParent is { } parent && indexOf.TryGetValue(parent, out var p) ? p : -1;
-
-        void Visit(int index)
-        {
-            // A cycle is broken where the walk first meets a node already on the stack. With A
-            // under B and B under A, visiting A emits B then A. Every index is emitted exactly
-            // once.
-            if (state[index] != 0) return;          // done, or a cycle
-            state[index] = 1;
-            var parent = Parent(index);
-            if (parent >= 0) Visit(parent);
-            state[index] = 2;
-            order.Add(index);
-        }
-
-        for (var i = 0; i < count; i++) Visit(i);
-        return order.ToArray();
+        var walk = new TopoWalk { state = new byte[count], indexOf = new Dictionary<ChannelState, int>(count), order = new List<int>(count) };
+        for (var i = 0; i < count; i++) walk.indexOf[_channels[i]] = i;
+        for (var i = 0; i < count; i++) OrderByDependencies(i, ref walk);
+        return walk.order.ToArray();
     }
 
     void RebuildPatternIndex()

@@ -1,0 +1,128 @@
+using Selbevex.Audio;
+using Selbevex.Core;
+
+namespace Selbevex.Tests.Audio;
+
+public class RenderSongTests
+{
+    private const int Rate = Engine.Rate, Bar = Engine.Bar;
+
+    /// <summary>
+    /// Lead (440 Hz on beat 1) and Bass (220 Hz all bar, ducked by Lead) in a group; Lead sends to a return
+    /// that shifts by 300 Hz; a muted channel plays 880 Hz.
+    /// </summary>
+    private static (Song Song, Channel Lead, Channel Bass, Channel Muted) Mix()
+    {
+        var song = new Song { Bpm = 120 };
+        var group = new Channel { Name = "Group" };
+        var shift = Engine.Component("fx.freqshift", ("shift", 300f));
+        var effect = new ChainDevice
+        {
+            Name = "Shift", Kind = ChainDeviceKind.Effect, Components = { shift },
+            Wires = { Engine.Wire(null, "inL", shift, "inL"), Engine.Wire(null, "inR", shift, "inR"), Engine.Wire(shift, "outL", null, "outL"), Engine.Wire(shift, "outR", null, "outR") },
+        };
+        var back = new Channel { Name = "Return", IsReturn = true, Chain = { effect } };
+        back.Wires = ChainMath.DefaultFlowWires(back.Chain);
+        Channel Voice(string name, params (double, double, float)[] notes)
+        {
+            var pattern = Engine.Notes(notes);
+            song.Patterns.Add(pattern);
+            var channel = new Channel { Name = name, Chain = { Engine.Tone(4) }, ParentId = group.Id };
+            channel.Wires = ChainMath.DefaultFlowWires(channel.Chain);
+            channel.Clips.Add(new LoopClip { Bar = 0, LengthBars = 2, PatternId = pattern.Id });
+            song.Channels.Add(channel);
+            return channel;
+        }
+        var lead = Voice("Lead", (0, 1, 69));
+        var bass = Voice("Bass", (0, 4, 57));
+        var muted = Voice("Muted", (0, 4, 81));
+        muted.ParentId = null;
+        muted.IsMuted = true;
+        lead.Sends.Add(new ChannelSend { TargetChannelId = back.Id, Level = 1f });
+        bass.SideChainSourceId = lead.Id;
+        bass.BlueFilter = FilterKind.SideChain;
+        foreach (var segment in bass.Clips[0].Automation[2].Segments) segment.Start = segment.End = 0f;
+        song.Channels.Add(group);
+        song.Channels.Add(back);
+        return (song, lead, bass, muted);
+    }
+
+    private static float[] Left(NaiveSongRenderer renderer, int frames)
+    {
+        var buffer = new float[2 * frames];
+        renderer.Render(buffer, frames);
+        return Enumerable.Range(0, frames).Select(i => buffer[2 * i]).ToArray();
+    }
+
+    private static double At(float[] x, double hz, int from, int to) => Signals.Amplitude(x.AsSpan(from, to - from), hz, Rate);
+
+    [Fact]
+    public void A_song_renders_its_group_send_side_chain_and_mute_at_their_levels()
+    {
+        var (song, _, _, _) = Mix();
+        var renderer = new NaiveSongRenderer(song, Rate, false);
+        renderer.Play(0);
+        var x = Left(renderer, Bar);
+
+        // A tone at full scale reaches the output at 0.5 x 0.927 x 0.975 per strip (child, group or return,
+        // master) and 0.75 from the master fader: 0.138.
+        Assert.InRange(At(x, 440, 2_000, 22_000), 0.12, 0.155);
+        Assert.InRange(At(x, 740, 2_000, 22_000), 0.12, 0.155);
+        Assert.True(At(x, 220, 2_000, 22_000) < 0.01, "the bass is ducked under the lead");
+        Assert.InRange(At(x, 220, 50_000, 90_000), 0.12, 0.155);
+        Assert.True(At(x, 440, 50_000, 90_000) < 0.002 && At(x, 740, 50_000, 90_000) < 0.002, "silent after the lead's note");
+        Assert.True(At(x, 880, 2_000, 90_000) < 0.002, "the muted channel is silent");
+    }
+
+    [Fact]
+    public void A_side_chain_ducks_from_the_frame_its_source_starts_mid_bar()
+    {
+        var (song, lead, _, _) = Mix();
+        song.Patterns.Find(p => p.Id == lead.Clips[0].PatternId)!.Notes[0].StartBeats = 2;
+        var renderer = new NaiveSongRenderer(song, Rate, false);
+        renderer.Play(0);
+        var x = Left(renderer, Bar);
+
+        Assert.InRange(At(x, 220, 40_000, 47_800), 0.12, 0.155);
+        Assert.True(At(x, 220, 48_600, 51_000) < 0.01, "ducked as soon as the lead sounds");
+    }
+
+    [Fact]
+    public void A_soloed_channel_sounds_through_its_group_and_the_rest_is_silent()
+    {
+        var (song, _, bass, _) = Mix();
+        bass.IsSolo = true;
+        bass.SideChainSourceId = null;
+        var renderer = new NaiveSongRenderer(song, Rate, false);
+        renderer.Play(0);
+        var x = Left(renderer, Bar);
+
+        Assert.InRange(At(x, 220, 2_000, 22_000), 0.12, 0.155);
+        Assert.True(At(x, 440, 2_000, 22_000) < 0.002 && At(x, 740, 2_000, 22_000) < 0.002, "lead and return are silent");
+    }
+
+    [Fact]
+    public void Play_starts_at_its_bar_the_song_loops_back_and_without_the_loop_stops()
+    {
+        var first = Engine.Notes((0, 4, 69));
+        var second = Engine.Notes((0, 4, 76));
+        var (song, channel) = Engine.Song(Engine.Tone(4), first);
+        song.Patterns.Add(second);
+        channel.Clips[0].LengthBars = 1;
+        channel.Clips.Add(new LoopClip { Bar = 1, LengthBars = 1, PatternId = second.Id });
+        var renderer = new NaiveSongRenderer(song, Rate, false);
+
+        renderer.Play(1);
+        Assert.Equal(1.0, renderer.PositionBars);
+        var x = Left(renderer, 2 * Bar);
+        Assert.True(At(x, 659.26, 10_000, 80_000) > 0.1 && At(x, 440, 10_000, 80_000) < 0.002, "bar 1 first");
+        Assert.True(At(x, 440, Bar + 10_000, Bar + 80_000) > 0.1, "then back round to bar 0");
+
+        renderer.Loop = TransportLoop.Off;
+        renderer.Play(1);
+        x = Left(renderer, 2 * Bar);
+        Assert.True(At(x, 659.26, 10_000, 80_000) > 0.1);
+        Assert.False(renderer.Playing);
+        Assert.Equal(0f, x.Skip(Bar).Max(Math.Abs));
+    }
+}
