@@ -1,3 +1,4 @@
+using Selbevex.Audio;
 using Selbevex.Core;
 
 namespace Selbevex.Studio;
@@ -36,8 +37,11 @@ public static class Program
                 case ".mid":
                     File.WriteAllBytes(outPath, MidiExport.Song(song));
                     break;
+                case ".flac":
+                    File.WriteAllBytes(outPath, Flac(song));
+                    break;
                 default:
-                    Console.Error.WriteLine($"Cannot write {outPath}: unknown extension (use .ezproj or .mid).");
+                    Console.Error.WriteLine($"Cannot write {outPath}: unknown extension (use .ezproj, .mid or .flac).");
                     return 1;
             }
         }
@@ -47,5 +51,26 @@ public static class Program
             return 1;
         }
         return 0;
+    }
+
+    /// <summary>The whole song, rendered once through at 44.1 kHz, as a 16-bit stereo FLAC file.</summary>
+    private static byte[] Flac(Song song)
+    {
+        const int rate = 44_100;
+        var renderer = new NaiveSongRenderer(song, rate, false) { Loop = TransportLoop.Off, PlayToBars = song.LengthBars };
+        renderer.Play(0);
+        int frames = renderer.PlayExtentBars * renderer.BarFrames;
+        var (left, right, block) = (new short[frames], new short[frames], new float[2 * rate]);
+        for (int done = 0; done < frames; done += rate)
+        {
+            int n = Math.Min(rate, frames - done);
+            renderer.Render(block, n);
+            for (int i = 0; i < n; i++)
+            {
+                left[done + i] = (short)Math.Clamp(Math.Round(block[2 * i] * 32768f), short.MinValue, short.MaxValue);
+                right[done + i] = (short)Math.Clamp(Math.Round(block[2 * i + 1] * 32768f), short.MinValue, short.MaxValue);
+            }
+        }
+        return FlacEncoder.EncodeStereo16(left, right, rate, song.Name, song.Author);
     }
 }

@@ -790,6 +790,8 @@ public sealed partial class NaiveSongRenderer
     /// </summary>
     private void SyncMasterGraph()
     {
+        // The settings are read here, where the master exists; the constructor's earlier read saw none.
+        RefreshLimiterSettings();
         var channel = _master.Channel;
         _master.Graph = channel.Chain.Exists(d => !LegacyLimiterModule.IsLimiter(d)) || channel.Modules.Count > 0
             ? new ChannelModuleGraph(channel, _sampleRate, _barFrames, _song.ModuleDefinitions, _graphServices, beatsPerBar: _beatsPerBar)

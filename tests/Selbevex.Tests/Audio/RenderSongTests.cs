@@ -102,6 +102,21 @@ public class RenderSongTests
     }
 
     [Fact]
+    public void The_master_legacy_limiter_holds_the_mix_under_its_ceiling()
+    {
+        var (song, _) = Engine.Song(Engine.Tone(4), Engine.Notes((0, 4, 69)));
+        var limiter = LegacyLimiterModule.CreateDevice(legacyStaging: true);
+        limiter.Components.Find(c => c.Name == "Ceiling")!.Params["value"] = (0.25f - 0.1f) / 0.9f;
+        song.Channels.Add(new Channel { Name = "Master", IsMaster = true, Chain = { limiter } });
+        var renderer = new NaiveSongRenderer(song, Rate, false);
+        renderer.Play(0);
+
+        var peak = Left(renderer, Bar).Skip(Bar / 2).Max(Math.Abs);
+        Assert.InRange(peak, 0.02, 0.2);
+        Assert.True(renderer.LimiterGain < 0.9f);
+    }
+
+    [Fact]
     public void Play_starts_at_its_bar_the_song_loops_back_and_without_the_loop_stops()
     {
         var first = Engine.Notes((0, 4, 69));
