@@ -610,7 +610,7 @@ public sealed partial class NaiveSongRenderer
                 Cache = SampleClipCache,
             };
             var renderer = new SampleClipBarRenderer(_sampleRate, _barFrames);
-            renderer.BeginBar(ch.SampleClips, bar, context, Array.Empty<short>(), Array.Empty<short>(), true);
+            renderer.BeginBar(ch.SampleClips, bar, context, Array.Empty<short>(), Array.Empty<short>(), anySolo: false);
             renderer.QueueOfflineLaps();
         }
 
