@@ -78,4 +78,28 @@ public class RenderSampleTests
         renderer.Render(buffer, 4_800);
         Assert.True(buffer.Skip(2_000).Max(Math.Abs) > 0.05f, "the prepared lap plays at once");
     }
+
+    [Fact]
+    public void Waveform_views_read_the_renderers_conformed_loop_and_bank_entry()
+    {
+        var (song, loopId) = SampleSong(StretchAlgorithms.DefaultId);
+        var renderer = new NaiveSongRenderer(song, Rate, false);
+        var view = new float[100];
+
+        var loop = new PackLoopWaveformSource(renderer, Guid.NewGuid(), loopId);
+        Assert.True(loop.IsReady);
+        Assert.Equal(2 * Bar, loop.FrameCount);
+        loop.ReadMono(1_000, view, 100);
+        Assert.True(renderer.TryGetLoopPcm(loopId, out var l, out var r));
+        Assert.Equal((l[1_050] + r[1_050]) / 65_536f, view[50], 6);
+
+        var entry = song.WaveBank.Entries[0];
+        var region = new SampleRegionWaveformSource(renderer, new SampleClipSource { EntryId = entry.Id, RegionStart = 1_000, RegionEnd = 3_000, Reverse = true });
+        Assert.Equal(2_000, region.FrameCount);
+        region.ReadMono(0, view, 100);
+        Assert.True(renderer.TryGetBankEntryPcm(entry.Id, out var bl, out var br, out var rate));
+        Assert.Equal(44_100, rate);
+        Assert.Equal((bl[2_999] + br[2_999]) / 65_536f, view[0], 6);
+        Assert.False(new SampleIntroWaveformSource(renderer, new SampleClipSource { EntryId = entry.Id }).IsReady);
+    }
 }
