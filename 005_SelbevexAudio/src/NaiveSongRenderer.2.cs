@@ -514,7 +514,7 @@ namespace Selbevex.Audio
                         if (cut < 0.001f) cut = 0.001f;
                         if (cut > 0.99f) cut = 0.99f;
                         float frequency = (float)(_sampleRate * 0.5) * cut;
-                        if (Math.Abs(sd.Lp.Frequency - frequency) > 5)
+                        if (Math.Abs(sd.Hp.Frequency - (0.75f + frequency / 4f)) > 5)
                         {
                             if (sd.Hp.Q != 2)
                                 sd.Hp.Q = 2;

@@ -117,6 +117,20 @@ public class RenderSongTests
     }
 
     [Fact]
+    public void A_high_pass_lane_sets_its_cutoff_even_where_the_low_pass_sits()
+    {
+        // Blue at 0.59335 gives the high pass 11880 Hz before its quartering (2970.75 Hz), just where the
+        // low pass stands with the red lane at rest (0.99 of 12 kHz).
+        var (song, channel) = Engine.Song(Engine.Tone(4), Engine.Notes((0, 4, 111)));
+        channel.BlueFilter = FilterKind.HighPass;
+        foreach (var segment in channel.Clips[0].Automation[2].Segments) segment.Start = segment.End = 0.59335f;
+        var renderer = new NaiveSongRenderer(song, Rate, false);
+        renderer.Play(0);
+
+        Assert.InRange(At(Left(renderer, Bar), 4_978, 10_000, 90_000), 0.3, 0.6);
+    }
+
+    [Fact]
     public void Play_starts_at_its_bar_the_song_loops_back_and_without_the_loop_stops()
     {
         var first = Engine.Notes((0, 4, 69));
