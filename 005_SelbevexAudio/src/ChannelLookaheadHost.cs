@@ -20,7 +20,9 @@ public sealed partial class NaiveSongRenderer
                 graph.BeginBar(bar, null, null);
         }
 
-        public bool BarHasClips(int bar) => channel.ClipsByBar.ContainsKey(bar) || channel.PatternClipsInBar.ContainsKey(bar);
+        /// <summary>A bus hears its inputs in any bar, so it counts as having something to play.</summary>
+        public bool BarHasClips(int bar) =>
+            channel.HasAudioInputs || channel.ClipsByBar.ContainsKey(bar) || channel.PatternClipsInBar.ContainsKey(bar);
 
         public void Arm(long position, ref bool armed) => armed = renderer.LookaheadArmed(position);
 
@@ -28,12 +30,16 @@ public sealed partial class NaiveSongRenderer
 
         public bool ConsumerArmed => renderer.Playing;
 
+        /// <remarks>The copy's sigma is where its output plays; its input, the lead further on, is where the lane
+        /// holds the song frame it renders.</remarks>
         public void FeedPre(ChannelModuleGraph pre, int from, int to, long sigma, long songFrame) =>
-            renderer.LaneFeedGroup(channel, pre, from, to, sigma, songFrame);
+            renderer.LaneFeedGroup(channel, pre, from, to, sigma + Lead, songFrame);
 
         public bool TryKeyForPre(ChannelModuleGraph pre, int from, int to, long sigma, long songFrame,
             out short[] keyL, out short[] keyR, out float keyFader) =>
-            renderer.LaneKeyFor(channel, pre, from, to, sigma, songFrame, out keyL, out keyR, out keyFader);
+            renderer.LaneKeyFor(channel, pre, from, to, sigma + Lead, songFrame, out keyL, out keyR, out keyFader);
+
+        private long Lead => channel.Graph?.LookaheadLeadFrames ?? 0;
 
         public long ConsumerSigma(int frameInBar) => renderer.SigmaOf(frameInBar);
 

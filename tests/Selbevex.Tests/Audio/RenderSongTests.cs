@@ -131,6 +131,42 @@ public class RenderSongTests
     }
 
     [Fact]
+    public void Devices_that_declare_latency_are_compensated_on_a_channel_and_on_a_group_bus()
+    {
+        ChainDevice Align()
+        {
+            var align = Engine.Component("util.align", ("frames", 1_000f));
+            return new ChainDevice
+            {
+                Name = "Align", Kind = ChainDeviceKind.Effect, Components = { align },
+                Wires = { Engine.Wire(null, "inL", align, "inL"), Engine.Wire(null, "inR", align, "inR"), Engine.Wire(align, "outL", null, "outL"), Engine.Wire(align, "outR", null, "outR") },
+            };
+        }
+        int Onset(Song song)
+        {
+            var renderer = new NaiveSongRenderer(song, Rate, false);
+            renderer.Play(0);
+            var x = new float[2 * Bar];
+            for (int from = 0; from < Bar; from += 4_096)
+            {
+                var block = new float[2 * 4_096];
+                renderer.Render(block, 4_096);
+                Array.Copy(block, 0, x, 2 * from, Math.Min(block.Length, x.Length - 2 * from));
+            }
+            return Array.FindIndex(x, v => Math.Abs(v) > 0.01f) / 2;
+        }
+
+        var (song, _) = Engine.Song(Engine.Tone(4), Engine.Notes((1, 1, 69)), Align());
+        Assert.InRange(Onset(song), 24_000, 24_020);
+        var (bussed, child) = Engine.Song(Engine.Tone(4), Engine.Notes((1, 1, 69)));
+        var bus = new Channel { Name = "Bus", Chain = { Align() } };
+        bus.Wires = ChainMath.DefaultFlowWires(bus.Chain);
+        child.ParentId = bus.Id;
+        bussed.Channels.Add(bus);
+        Assert.InRange(Onset(bussed), 24_000, 24_020);
+    }
+
+    [Fact]
     public void Play_starts_at_its_bar_the_song_loops_back_and_without_the_loop_stops()
     {
         var first = Engine.Notes((0, 4, 69));
