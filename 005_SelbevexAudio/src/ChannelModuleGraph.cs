@@ -329,7 +329,7 @@ public sealed class ChannelModuleGraph
         {
             GraphNode node = noteFed.Contains(device.Id)
                 ? new VoiceNode(device, builder)
-                : new LevelNode(null, builder.Device(device, null));
+                : new LevelNode(null, builder.Device(device, null), device);
             if (node is VoiceNode voiced) rt.Voiced.Add(voiced);
             nodes.Add((device.Id, node));
         }

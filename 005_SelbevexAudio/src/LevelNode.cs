@@ -9,11 +9,15 @@ namespace Selbevex.Audio;
 /// </summary>
 internal sealed class LevelNode : GraphNode
 {
+    private static readonly (string In, string Out)[] Pairs = [("inL", "outL"), ("inR", "outR")];
     private readonly GraphLevel _level;
+    private readonly ChainDevice? _device;
 
-    public LevelNode(ModuleInstance? instance, GraphLevel level) : base(instance, [])
+    /// <param name="device">A chain device whose <see cref="ChainDevice.Mix"/> blends its output with its input.</param>
+    public LevelNode(ModuleInstance? instance, GraphLevel level, ChainDevice? device = null) : base(instance, [])
     {
         _level = level;
+        _device = device;
         foreach (var id in level.Inputs.Keys.ToList()) InputPort(id);
         foreach (var id in level.Outputs.Keys.ToList()) OutputPort(id);
     }
@@ -37,7 +41,19 @@ internal sealed class LevelNode : GraphNode
         return index;
     }
 
-    public override void Render(GraphContext ctx, int n) => _level.Render(ctx, n);
+    public override void Render(GraphContext ctx, int n)
+    {
+        _level.Render(ctx, n);
+        if (_device is not { Mix: < 1f } device) return;
+        var wet = Math.Max(0f, device.Mix);
+        foreach (var (input, output) in Pairs)
+        {
+            if (!_level.Inputs.TryGetValue(input, out var dry) || !_level.Outputs.TryGetValue(output, out var sink)) continue;
+            var buf = sink.Signal.Buf;
+            for (var i = 0; i < n; i++) buf[i] = dry.Buf[i] + (buf[i] - dry.Buf[i]) * wet;
+            sink.Signal.Ctl = buf[n - 1];
+        }
+    }
 
     public override void Reset() => _level.Reset();
 }
