@@ -458,4 +458,14 @@ internal static class GraphNodes
 
         public override void Reset() => _state.Reset();
     }
+
+    internal sealed class Pad(ModuleInstance i, GraphContext ctx) : Node(i, PadModule.Descriptor)
+    {
+        private readonly PadState _state = new(ctx.SampleRate, ctx.Seed);
+
+        public override void Render(GraphContext ctx, int n) =>
+            _state.Render(C(0), C(1), C(2), C(3), C(4), C(5), C(6), C(7), C(8), n, OL, OR);
+
+        public override void Reset() => _state.Reset();
+    }
 }
