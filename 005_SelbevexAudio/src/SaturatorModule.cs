@@ -11,7 +11,7 @@ public static class SaturatorModule
     public const string TypeId = "fx.saturator";
 
     /// <summary>The most the drive multiplies the input by (drive 1).</summary>
-    public const float MaxDriveGain = 16f;
+    public const float MaxDriveGain = 8f;
 
     private static readonly string[] Characters = ["Tube", "Tape", "Diode"];
 
