@@ -163,4 +163,53 @@ public class EngineRuleTests
         twin.RenderSpan(10_000, 12_000, l, r);
         Assert.True(twin.IsActive && Engine.Peak(l, 10_000, 12_000) > 30_000);
     }
+
+    /// <summary>A transport that plays straight on, the stream frame being the song frame.</summary>
+    private sealed class Transport(Song song, Channel channel) : ILookaheadHost
+    {
+        public int Bar;
+        public void BeginBar(ChannelModuleGraph graph, int bar) => graph.BeginBar(bar, song.Patterns[0], channel.Clips[0]);
+        public bool BarHasClips(int bar) => true;
+        public void Arm(long position, ref bool armed) => armed = true;
+        public LookaheadTransportStep Step(ref long position, ref bool armed, int span)
+        {
+            position += span;
+            return LookaheadTransportStep.Continue;
+        }
+        public bool ConsumerArmed => true;
+        public void FeedPre(ChannelModuleGraph pre, int from, int to, long sigma, long songFrame) { }
+        public bool TryKeyForPre(ChannelModuleGraph pre, int from, int to, long sigma, long songFrame, out short[] keyL, out short[] keyR, out float keyFader)
+        {
+            (keyL, keyR, keyFader) = (null, null, 1f);
+            return false;
+        }
+        public long ConsumerSigma(int frameInBar) => (long)Bar * Engine.Bar + frameInBar;
+        public void PreWrapped(ChannelModuleGraph pre) { }
+        public void PreRestarted(ChannelModuleGraph pre) { }
+    }
+
+    [Fact]
+    public void A_compensating_graph_renders_ahead_by_its_lead_so_its_output_lines_up()
+    {
+        var align = Engine.Component(LookaheadModules.AlignTypeId, (LookaheadModules.FramesParam, 4_800f));
+        var device = new ChainDevice
+        {
+            Kind = ChainDeviceKind.Effect, Components = { align },
+            Wires = { Engine.Wire(null, "inL", align, "inL"), Engine.Wire(align, "outL", null, "outL") },
+        };
+        var (song, channel) = Engine.Song(Engine.Tone(2), Engine.Notes((1, 1, 69), (3, 1.5, 72)), device);
+        var latent = Engine.Graph(song, channel);
+        var compensated = new ChannelModuleGraph(channel, Engine.Rate, Engine.Bar, [], lookahead: LookaheadMode.Compensate);
+        var transport = new Transport(song, channel);
+        compensated.LookaheadHost = transport;
+        var (late, lined) = (new short[2 * Engine.Bar], new short[2 * Engine.Bar]);
+        for (var bar = 0; bar < 2; bar++)
+        {
+            Array.Copy(Engine.RenderBar(song, channel, bar, latent).L, 0, late, bar * Engine.Bar, Engine.Bar);
+            transport.Bar = bar;
+            Array.Copy(Engine.RenderBar(song, channel, bar, compensated).L, 0, lined, bar * Engine.Bar, Engine.Bar);
+        }
+        Assert.Equal(late[(4_800 + Engine.Beat)..], lined[Engine.Beat..^4_800]);
+        Assert.True(Engine.Peak(lined, Engine.Beat, Engine.Beat + 2_000) > 30_000);
+    }
 }
