@@ -93,11 +93,4 @@ internal abstract class GraphNode
     protected bool On(int port) => Io[port].Ctl >= 0.5f;
     protected bool Wired(int port) => Inputs[port]?.Sources.Count > 0;
     protected void Set(int port, float value) => Io[port].Ctl = value;
-
-    /// <summary>An audio output holding one value over the slice.</summary>
-    protected void Fill(int port, float value, int n)
-    {
-        Array.Fill(Io[port].Buf, value, 0, n);
-        Io[port].Ctl = value;
-    }
 }

@@ -50,7 +50,6 @@ internal static class GraphNodes
 
         public override void Render(GraphContext ctx, int n) => _render(this, ctx, n);
 
-        public int Port(string id) => P(id);
         public float Value(string id) => C(P(id));
         public float[] Buffer(string id) => A(P(id));
         public void Write(string id, float value) => Set(P(id), value);
