@@ -1,9 +1,11 @@
 using Selbevex.Core;
+using Selbevex.Services;
 
 namespace Selbevex.Studio;
 
 /// <summary>
-/// The program's start: opens a song and writes it out by the output's extension.
+/// The program's start: sets the services going, opens a song (an .ezproj, or another kind through
+/// the importer that recognises it) and writes it out by the output's extension.
 /// <c>Selbevex.Studio &lt;song&gt; &lt;out&gt;</c>
 /// </summary>
 public static class Program
@@ -16,10 +18,23 @@ public static class Program
             return 2;
         }
         var (songPath, outPath) = (args[0], args[1]);
+        StudioServices services;
+        try
+        {
+            services = new StudioServices(StudioServices.DataFolder());
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            Console.Error.WriteLine($"Cannot read the settings in {StudioServices.DataFolder()}: {ex.Message}");
+            return 1;
+        }
+        services.StartAsync(Path.Combine(AppContext.BaseDirectory, ServicePluginLoader.FolderName)).GetAwaiter().GetResult();
         Song song;
         try
         {
-            song = SongSerializer.Deserialize(File.ReadAllBytes(songPath));
+            song = Path.GetExtension(songPath).Equals(".ezproj", StringComparison.OrdinalIgnoreCase)
+                ? SongSerializer.Deserialize(File.ReadAllBytes(songPath))
+                : services.Import(songPath);
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidOperationException or NotSupportedException)
         {
@@ -31,7 +46,7 @@ public static class Program
             switch (Path.GetExtension(outPath).ToLowerInvariant())
             {
                 case ".ezproj":
-                    File.WriteAllText(outPath, SongSerializer.Serialize(song));
+                    AtomicFile.WriteAllBytes(outPath, System.Text.Encoding.UTF8.GetBytes(SongSerializer.Serialize(song)), AtomicFile.IsProjectPath(outPath));
                     break;
                 case ".mid":
                     File.WriteAllBytes(outPath, MidiExport.Song(song));

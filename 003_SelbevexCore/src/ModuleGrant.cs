@@ -10,4 +10,6 @@ public enum ModuleGrant
     Own,
     Listen,
     Author,
+    /// <summary>A bought module is owned.</summary>
+    Purchase = Own,
 }

@@ -10,4 +10,7 @@ public enum ModuleStoreKind
     Effect,
     PresetPack,
     ContentPack,
+    /// <summary>The two module kinds under the store's other names.</summary>
+    Element = Synth,
+    Remix = Effect,
 }

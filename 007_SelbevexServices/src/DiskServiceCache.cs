@@ -24,11 +24,11 @@ namespace Selbevex.Services
         private readonly string listingDir;
         private readonly string blobDir;
         private readonly string pinnedDir;
-        private readonly ServiceEnvironment environment;
+        private readonly IServiceHostEnvironment environment;
 
         public long BudgetBytes { get; set; } = DefaultBudgetBytes;
 
-        public DiskServiceCache(string root, ServiceEnvironment environment)
+        public DiskServiceCache(string root, IServiceHostEnvironment environment)
         {
             this.root = root;
             this.environment = environment;

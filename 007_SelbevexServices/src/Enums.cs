@@ -26,6 +26,12 @@ public enum LicenceTier
     CcBySa = 102,
     CcByNc = 103,
     SamplingPlus = 104,
+    /// <summary>The same Creative Commons tiers under the names some providers use.</summary>
+    PublicDomain = Cc0,
+    Attribution = CcBy,
+    AttributionShareAlike = CcBySa,
+    AttributionNonCommercial = CcByNc,
+    Sampling = SamplingPlus,
     Unknown = 1000,
 }
 
@@ -47,15 +53,9 @@ public enum ServiceCapabilities
     PackStore = 4,
     Publish = 8,
     Import = 16,
-}
-
-public enum ServiceConnectionState
-{
-    SignedOut,
-    SigningIn,
-    Connected,
-    Offline,
-    Invalid,
+    /// <summary>Names some providers give their wave source.</summary>
+    Audio = WaveSource,
+    SiftProvider = WaveSource,
 }
 
 public enum ServiceGroup
@@ -83,6 +83,12 @@ public enum SignInStyle
     SettingsOnly,
     BrowserHandshake,
     OAuthRedirect,
+    /// <summary>No account: signing in reruns the service's own scan of what it finds.</summary>
+    SessionPoll,
+    /// <summary>The user pastes the code or address the provider's sign-in page ends on.</summary>
+    CodeExchange,
+    /// <summary>An OAuth redirect caught by the host's loopback listener.</summary>
+    LoopbackRedirect = OAuthRedirect,
 }
 
 [Flags]
@@ -97,6 +103,8 @@ public enum StorageCapabilities
     CreateFolder = 8,
     NestedFolders = 16,
     Move = 32,
+    /// <summary>Lists folders.</summary>
+    List = 64,
 }
 
 public enum WaveSearchType
@@ -104,6 +112,10 @@ public enum WaveSearchType
     None,
     Native,
     PluginProvided,
+    /// <summary>Searches a provider answers itself, named by what they look for.</summary>
+    Sample = Native,
+    Keyword = Native,
+    AudioFiles = Native,
 }
 
 public enum WaveShape
@@ -111,4 +123,9 @@ public enum WaveShape
     Unknown,
     Loop,
     OneShot,
+    /// <summary>Longer than a one-shot and not looped: a recording or a whole track.</summary>
+    Long,
+    /// <summary>Names providers give audio whose shape they do not know.</summary>
+    Sample = Unknown,
+    Stereo = Unknown,
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Threading.Tasks;
 
 namespace Selbevex.Services;
 
@@ -26,42 +25,29 @@ public interface IServiceCache
     /// </summary>
     void PutListing(string key, string json);
 
-    /// <summary>
-    /// Bytes by URL: artwork. Same semantics as the listing.
-    /// </summary>
-    Task<byte[]?> GetBlobAsync(string url, TimeSpan maxAge, bool orAnyAge);
-
-    /// <summary>
-    /// Keyed by the URL, the same value a later GetBlobAsync is asked with.
-    /// </summary>
-    Task PutBlobAsync(string url, byte[] bytes);
+    /// <summary>How long ago the listing was stored, or null when none is.</summary>
+    TimeSpan? ListingAge(string key);
 
     /// <summary>Synchronous blob access, for callers that are themselves blocking.</summary>
     byte[]? GetBlob(string key);
 
     /// <summary>
-    /// Synchronous counterpart of PutBlobAsync, keyed by the string GetBlob is later asked with.
+    /// Keyed by the string GetBlob is later asked with. A pinned item is kept apart from the
+    /// evictable ones and survives <see cref="ClearUnpinned"/>.
     /// </summary>
-    void PutBlob(string key, byte[] bytes, bool suppressProgress);
+    void PutBlob(string key, byte[] bytes, bool pinned = false);
 
-    /// <summary>A provider's whole catalogue, per URL, and the ETag that validates
-    /// it - returned together because they only make sense as a pair.</summary>
-    bool TryGetRecordings(string url, out string json, out string? etag);
+    bool HasBlob(string key);
 
-    /// <summary>Every record the provider has served, across every URL it has been
-    /// asked for. Never null.</summary>
-    string RecordingsJson();
+    /// <summary>Keep an item already stored, as if it had been put pinned.</summary>
+    void Pin(string key);
 
-    /// <summary>
-    /// Keep the ETag together with the document, so TryGetRecordings can hand back a matching pair
-    /// for a conditional request.
-    /// </summary>
-    void PutRecordings(string url, string json, string? etag);
+    /// <summary>The bytes of every stored blob, pinned ones included.</summary>
+    long BlobBytes { get; }
 
-    /// <summary>What a 304 means: the document was unchanged, so its stored date
-    /// becomes now and nothing is downloaded again.</summary>
-    void TouchRecordings(string url);
+    /// <summary>Remove everything, pinned items too.</summary>
+    void Clear();
 
-    /// <summary>Remove the service's <i>cached</i> files.</summary>
-    void ClearService(string serviceId);
+    /// <summary>Remove listings and blobs, keeping pinned items.</summary>
+    void ClearUnpinned();
 }

@@ -111,7 +111,8 @@ public interface IServiceHostEnvironment
 
     bool OpenBrowser(string url);
 
-    ILoopbackRedirect StartLoopbackRedirect();
+    /// <summary>Null where this host cannot listen locally.</summary>
+    ILoopbackRedirect? StartLoopbackRedirect();
 
     string MachineName { get; }
 

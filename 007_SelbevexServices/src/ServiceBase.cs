@@ -356,7 +356,7 @@ public abstract class ServiceBase : IMuzeService
         {
             using var request = Request(HttpMethod.Get, url);
             var bytes = await SendBytesAsync(request, cancellationToken).ConfigureAwait(false);
-            // false: caching is not asked to suppress its progress.
+            // false: not pinned, so the download stays evictable.
             Cache.PutBlob(cacheKey, bytes, false);
             LastError = null;
             return (bytes, FromCache: false);

@@ -15,4 +15,11 @@ public enum ServiceConnectionState
     Offline,
     /// <summary>Sign-in failed outright; the message is in <see cref="IMuzeService.LastError"/>.</summary>
     Error,
+    /// <summary>The names providers use for the states above.</summary>
+    Disconnected = SignedOut,
+    NeedsSignIn = SignedOut,
+    NeedsLogin = SignedOut,
+    SignedIn = Connected,
+    NetworkError = Offline,
+    Failed = Error,
 }

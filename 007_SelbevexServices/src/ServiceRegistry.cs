@@ -59,7 +59,7 @@ public sealed class ServiceRegistry
         // Initialize runs before the StateChanged handler is attached, so a state change raised
         // during initialisation is not forwarded as Changed. Register never connects; a service
         // loaded as enabled waits for ConnectEnabledAsync.
-        service.Initialize(environment);
+        Initialize(service);
 
         // Forwards state changes from every registered service, enabled or not.
         service.StateChanged += _ => Changed?.Invoke();
@@ -239,9 +239,21 @@ public sealed class ServiceRegistry
         if (service is null) return;
 
         // Runs whether or not the service is enabled.
-        service.Initialize(environment);
+        Initialize(service);
         await SafeConnectAsync(service).ConfigureAwait(false);
         Changed?.Invoke();
+    }
+
+    /// <summary>
+    /// Initialises the service, first handing the settings it declares as secrets to the secret
+    /// store, which is where the service reads them.
+    /// </summary>
+    private void Initialize(IMuzeService service)
+    {
+        foreach (var setting in service.Settings.Where(s => s.Kind == ServiceSettingKind.Secret))
+            if (environment.SettingsFor(service.Id).Get(setting.Key) is { Length: > 0 } secret)
+                environment.Secrets.Set(service.Id, setting.Key, secret);
+        service.Initialize(environment);
     }
 
     private async Task SafeConnectAsync(IMuzeService service)

@@ -88,7 +88,7 @@ public sealed class BuddyLive {
     /// Summed from the list, so zeroing a buddy's Unread is enough to clear it from the total.
     /// </summary>
     public int UnreadTotal { get => Buddies.Sum(b => b.Unread); }
-    public int OnlineCount { get => Buddies.Count(b => b.Where.Online); }
+    public int OnlineCount { get => Buddies.Count(b => b.Presence.Online); }
 
     public Buddy? Find(string userId) =>
         Buddies.FirstOrDefault(b => string.Equals(b.Id, userId, StringComparison.OrdinalIgnoreCase));
@@ -258,7 +258,7 @@ public sealed class BuddyLive {
 
     /// <summary>The buddy list's order: who's here first, with movement above the quiet, then by name.</summary>
     public static List<Buddy> Order(IEnumerable<Buddy> buddies) =>
-        buddies.OrderBy(b => b.Where.Online ? (b.Where.Idle ? 1 : 0) : 2)
+        buddies.OrderBy(b => b.Presence.Online ? (b.Presence.Idle ? 1 : 0) : 2)
                .ThenByDescending(b => b.Unread)
                .ThenBy(b => b.Name, StringComparer.OrdinalIgnoreCase)
                .ToList();

@@ -1,62 +1,7 @@
 using System;
 using System.Net.Http;
-using Selbevex.Core;
-using Selbevex.Legacy;
 
 namespace Selbevex.Services;
-
-/// <summary>
-/// What the host gives a service so it doesn't have to know which platform it is on.
-/// </summary>
-/// <remarks>
-/// This is the line between the part of a service that is the same everywhere
-/// (requests, response shapes, caching policy, UI descriptors) and the part that
-/// cannot be: where files live, where a secret is kept, and whether opening a browser
-/// is allowed.
-///
-/// One implementation per platform. Headless and tests get
-/// <see cref="NullServiceHostEnvironment"/>.
-/// </remarks>
-public interface IServiceHostEnvironment
-{
-    /// <summary>Shared client.</summary>
-    HttpClient Http { get; }
-
-    /// <summary>True when this build is allowed to talk to <i>any</i> service.</summary>
-    bool NetworkAvailable { get; }
-
-    /// <summary>Where a service keeps catalogues and artwork.</summary>
-    string CacheRoot { get; }
-
-    /// <summary>
-    /// Asked once per service id, at Initialize.
-    /// </summary>
-    IServiceSettings SettingsFor(string serviceId);
-    IServiceSecretStore Secrets { get; }
-    /// <summary>
-    /// Each service gets a cache of its own, so ClearService for one id leaves every other
-    /// service's files alone.
-    /// </summary>
-    IServiceCache CacheFor(string serviceId);
-
-    /// <summary>Turn a service-relative path into an absolute URL, or null when there
-    /// is none.</summary>
-    string? ResolveUrl(string serviceId, string pathOrUrl);
-
-    /// <summary>Open a browser for an interactive sign-in. Returns false when there is
-    /// no browser to open.</summary>
-    bool TryOpenBrowser(Uri url);
-
-    /// <summary>
-    /// Capture the loopback redirect from a sign-in this host opened, within the
-    /// timeout.
-    /// </summary>
-    System.Threading.Tasks.Task<LoopbackReceivedRequest> ReceiveCallbackAsync(
-        TimeSpan timeout, System.Threading.CancellationToken cancellationToken);
-
-    /// <summary>Route output to the host's log.</summary>
-    void Log(string message);
-}
 
 /// <summary>For headless use, and for tests: no browser, no callback, no log.</summary>
 public sealed class NullServiceHostEnvironment : IServiceHostEnvironment
@@ -69,6 +14,8 @@ public sealed class NullServiceHostEnvironment : IServiceHostEnvironment
     public bool NetworkAvailable => false;
     public string CacheRoot { get; }
     public IServiceSecretStore Secrets { get; }
+    public string MachineName => System.Environment.MachineName;
+    public string OperatingSystemName => System.Runtime.InteropServices.RuntimeInformation.OSDescription;
 
     public NullServiceHostEnvironment(
         string? cacheRoot = null,
@@ -79,7 +26,7 @@ public sealed class NullServiceHostEnvironment : IServiceHostEnvironment
         // left over from an earlier run.
         CacheRoot = cacheRoot ?? System.IO.Path.Combine(
             System.IO.Path.GetTempPath(), "selbevex-null-host");
-        Secrets = secrets ?? new InMemoryServiceSecretStore();
+        Secrets = secrets ?? new MemorySecretStore();
         // The client is made here only when none is passed in, so a test can supply its own
         // handler.
         Http = http ?? new HttpClient();
@@ -90,7 +37,7 @@ public sealed class NullServiceHostEnvironment : IServiceHostEnvironment
     /// </summary>
     public IServiceSettings SettingsFor(string serviceId) => new MemoryServiceSettings();
     public IServiceCache CacheFor(string serviceId) =>
-        new FileServiceCache(CacheRoot, serviceId);
+        new DiskServiceCache(System.IO.Path.Combine(CacheRoot, ServiceEnvironment.Sanitise(serviceId)), this);
 
     public string? ResolveUrl(string serviceId, string pathOrUrl)
     {
@@ -102,6 +49,11 @@ public sealed class NullServiceHostEnvironment : IServiceHostEnvironment
     }
 
     public bool TryOpenBrowser(Uri url) => false;
+
+    public bool OpenBrowser(string url) => false;
+
+    /// <summary>No listener: a sign-in falls back to a pasted address.</summary>
+    public ILoopbackRedirect? StartLoopbackRedirect() => null;
 
     public System.Threading.Tasks.Task<LoopbackReceivedRequest> ReceiveCallbackAsync(
         TimeSpan timeout, System.Threading.CancellationToken cancellationToken)

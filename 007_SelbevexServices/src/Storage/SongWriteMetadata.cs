@@ -1,0 +1,6 @@
+namespace Selbevex.Services.Storage;
+
+/// <summary>What a storage is told about a song it writes.</summary>
+public sealed class SongWriteMetadata
+{
+}

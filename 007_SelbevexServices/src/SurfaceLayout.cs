@@ -1,0 +1,6 @@
+namespace Selbevex.Services;
+
+/// <summary>Where a wave source's own surface is drawn in the grid.</summary>
+public sealed class SurfaceLayout
+{
+}

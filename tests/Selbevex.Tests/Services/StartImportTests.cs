@@ -1,0 +1,38 @@
+using Newtonsoft.Json;
+using Selbevex.Core;
+using Selbevex.Legacy;
+using Selbevex.Legacy.Model;
+using Selbevex.Studio;
+
+namespace Selbevex.Tests.Services;
+
+public class StartImportTests
+{
+    [Fact]
+    public void The_start_imports_a_legacy_song_into_an_ezproj_and_refuses_a_file_no_importer_claims()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var legacy = new LegacySongData
+        {
+            Name = "Old", Author = "Me", BPM = 128, SongLength = 8,
+            Channels = [new LegacyChannel { IsMaster = true, Name = "Master", ChannelFormat = "master" }, new LegacyChannel { Position = 1, Name = "Bass", ChannelFormat = "x/he_bass" }],
+        };
+        var eez = Path.Combine(dir, "song.eez");
+        File.WriteAllText(eez, Funzip.Zip(JsonConvert.SerializeObject(legacy)));
+
+        var output = Path.Combine(dir, "out.ezproj");
+        Assert.Equal(0, Program.Main([eez, output]));
+        var song = SongSerializer.Deserialize(File.ReadAllBytes(output));
+        Assert.Equal(("Old", 128, "Master,Bass"), (song.Name, song.Bpm, string.Join(",", song.Channels.Select(c => c.Name))));
+        Assert.True(File.Exists(Path.Combine(StudioServices.DataFolder(), StudioServices.SettingsFileName)));
+
+        var other = Path.Combine(dir, "song.xyz");
+        File.WriteAllText(other, "{}");
+        var error = new StringWriter();
+        var was = Console.Error;
+        Console.SetError(error);
+        try { Assert.Equal(1, Program.Main([other, output])); }
+        finally { Console.SetError(was); }
+        Assert.Contains("Cannot open " + other + ": no importer", error.ToString());
+    }
+}
