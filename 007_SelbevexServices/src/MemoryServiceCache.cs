@@ -19,7 +19,11 @@ namespace Selbevex.Services
             return allowStale || DateTime.UtcNow - entry.Written <= ttl ? entry.Json : null;
         }
 
-        public void PutListing(string key, string json) => listings[key] = (json, DateTime.UtcNow);
+        /// <summary>An empty listing removes the entry, as the disk cache deletes its file.</summary>
+        public void PutListing(string key, string json)
+        {
+            if (string.IsNullOrEmpty(json)) listings.Remove(key); else listings[key] = (json, DateTime.UtcNow);
+        }
 
         public TimeSpan? ListingAge(string key)
             => listings.TryGetValue(key, out var entry) ? DateTime.UtcNow - entry.Written : null;

@@ -35,4 +35,25 @@ public class StartImportTests
         finally { Console.SetError(was); }
         Assert.Contains("Cannot open " + other + ": no importer", error.ToString());
     }
+
+    [Fact]
+    public async Task The_starts_settings_file_switches_services_sets_the_proxy_and_takes_their_writes()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        var file = Path.Combine(data, StudioServices.SettingsFileName);
+        File.WriteAllText(file, $$"""{"enabled/legacy-songs": false, "proxyBase": "http://127.0.0.1:9/p/", "local-folder/folders": {{System.Text.Json.JsonSerializer.Serialize(data)}}}""");
+        var services = new StudioServices(data);
+        await services.StartAsync(Path.Combine(data, "services"));
+
+        Assert.Equal("http://127.0.0.1:9/p/x/y", services.Environment.ResolveUrl("x", "y"));
+        Assert.Equal(["local-folder"], services.Registry.All.Where(s => services.Registry.IsEnabled(s.Id)).Select(s => s.Id));
+        Assert.Null(services.Registry.ImporterFor("song.eez", []).Importer);
+        services.Registry.SetEnabled("legacy-songs", true);
+        Assert.NotNull(services.Registry.ImporterFor("song.eez", []).Importer);
+        var saved = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file));
+        Assert.Equal(("true", "true", data), (saved["enabled/legacy-songs"], saved["local-folder/seeded"], saved["local-folder/folders"]));
+
+        File.WriteAllText(file, "{");
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => new StudioServices(data));
+    }
 }
