@@ -42,7 +42,7 @@ public sealed class StudioServices
         settings = new(StringComparer.Ordinal);
         if (File.Exists(settingsPath))
             foreach (var (key, value) in JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllBytes(settingsPath)) ?? [])
-                settings[key] = value.ToString();
+                settings[key] = value.ValueKind == JsonValueKind.String ? value.GetString()! : value.GetRawText();
 
         Environment = new ServiceEnvironment(
             new HttpClient(), new MemorySecretStore(),
