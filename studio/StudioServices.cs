@@ -64,7 +64,11 @@ public sealed class StudioServices
         IMuzeService[] builtIns = [new LocalFolderService(), new LegacySongImportService()];
         foreach (var service in builtIns) builtIn.Add(service.Id);
         foreach (var service in builtIns.Concat(ServicePluginLoader.Discover([pluginFolder], Environment.Log)))
-            Registry.Register(service);
+        {
+            // As with loading, one bad service costs only itself.
+            try { Registry.Register(service); }
+            catch (Exception ex) { Environment.Log($"[services] {service.Id} would not register: {ex.Message}"); }
+        }
         await Registry.ConnectEnabledAsync().ConfigureAwait(false);
     }
 
