@@ -50,7 +50,6 @@ internal static class GraphNodes
 
         public override void Render(GraphContext ctx, int n) => _render(this, ctx, n);
 
-        public int Port(string id) => P(id);
         public float Value(string id) => C(P(id));
         public float[] Buffer(string id) => A(P(id));
         public void Write(string id, float value) => Set(P(id), value);
@@ -455,6 +454,16 @@ internal static class GraphNodes
         private readonly DriftState _state = new(ctx.Seed);
 
         public override void Render(GraphContext ctx, int n) => Set(1, _state.Render(C(0), n, ctx.SampleRate));
+
+        public override void Reset() => _state.Reset();
+    }
+
+    internal sealed class Pad(ModuleInstance i, GraphContext ctx) : Node(i, PadModule.Descriptor)
+    {
+        private readonly PadState _state = new(ctx.SampleRate, ctx.Seed);
+
+        public override void Render(GraphContext ctx, int n) =>
+            _state.Render(C(0), C(1), C(2), C(3), C(4), C(5), C(6), C(7), C(8), n, OL, OR);
 
         public override void Reset() => _state.Reset();
     }
