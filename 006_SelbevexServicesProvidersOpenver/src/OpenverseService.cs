@@ -33,7 +33,7 @@ public sealed class OpenverseService : ServiceBase, IWaveSource
             Key = ClientIdSetting, Label = "Client ID (optional)",
             Hint = "Openverse works without one. Register an application at api.openverse.org if you search enough to hit the anonymous rate limit.",
         },
-        new() { Key = ClientSecretSetting, Label = "Client secret (optional)", Kind = Selbevex.Core.ServiceSettingKind.Secret,
+        new() { Key = ClientSecretSetting, Label = "Client secret (optional)", Kind = ServiceSettingKind.Secret,
                 Hint = "Stored with the same protection as any other service credential."},
     ];
 
@@ -215,7 +215,7 @@ public sealed class OpenverseService : ServiceBase, IWaveSource
         { LastError = "That result has no audio URL."; return null; }
 
         // Audio is cached under the item ID rather than the URL.
-        var (bytes, _, _) = await GetBytesCachedAsync(url, "audio:" + item.Id, cancellationToken).ConfigureAwait(false);
+        var (bytes, _) = await GetBytesCachedAsync(url, "audio:" + item.Id, cancellationToken).ConfigureAwait(false);
         // A null or empty download is treated as a failed fetch before decoding is attempted.
         if (bytes is null or { Length: 0 }) { LastError = "Could not fetch that one."; return null; }
 

@@ -1,7 +1,5 @@
 using System.Text.Json;
 using Selbevex.Legacy.Audio;
-using Selbevex.Services.Contracts;
-using Selbevex.Services.Core;
 
 namespace Selbevex.Services.Providers.InternetArchive;
 
@@ -274,7 +272,7 @@ public sealed class InternetArchiveService : ServiceBase, IWaveSource
             return null;
         }
 
-        var (bytes, _, _) = await GetBytesCachedAsync(url, "audio:" + item.Id, cancellationToken).ConfigureAwait(false);
+        var (bytes, _) = await GetBytesCachedAsync(url, "audio:" + item.Id, cancellationToken).ConfigureAwait(false);
         if (bytes is null || bytes.Length == 0)
         {
             LastError = "Could not fetch that one.";
