@@ -110,9 +110,8 @@ public sealed class OpenverseService : ServiceBase, IWaveSource
         var page = (query.Skip / pageSize) + 1;
         var url = ApiBase + "audio/?q=" + Uri.EscapeDataString(q) + "&page_size=" + pageSize + "&page=" + page;
 
-        // The cache key leaves out the page size, so two queries with the same text and page but
-        // different sizes share one cached body.
-        var (body, fromCache, error) = await GetStringCachedAsync(url, "search:" + q + ":" + page, SearchTtl,
+        // The page size is in the cache key, since a token changes it.
+        var (body, fromCache, error) = await GetStringCachedAsync(url, "search:" + q + ":" + page + ":" + pageSize, SearchTtl,
                                                                   cancellationToken).ConfigureAwait(false);
         if (body is null) return new WaveResults { Error = error ?? "Search failed." };
 
