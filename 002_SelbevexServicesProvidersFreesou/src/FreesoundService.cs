@@ -227,7 +227,7 @@ public sealed class FreesoundService : ServiceBase, IWaveSource {
         if (string.IsNullOrEmpty(query.NodeId)) {
             return new WaveResults {
                 Nodes = StarterTags
-                    .Select(t => new WaveBrowseNode { Id = "tag/" + t.Tag, Name = t.Name, Subtitle = "tag:" + t.Tag, HasChildren = false })
+                    .Select(t => new WaveBrowseNode { Id = "tag/" + t.Tag, Name = t.Name, Subtitle = "tag:" + t.Tag, HasChildren = true })
                     .ToList()
             };
         }
@@ -573,7 +573,7 @@ public sealed class FreesoundService : ServiceBase, IWaveSource {
 
         if (!response.IsSuccessStatusCode) {
             // The server's body is passed on to the user as the error text.
-            throw new ServiceAuthException("Freesound rejected the sign-in: " + body);
+            throw new ServiceAuthException(ServiceAuthException.Prefix + ": Freesound rejected the sign-in: " + body);
         }
 
         StoreTokenResponse(body);

@@ -53,9 +53,10 @@ public sealed class OpenverseService : ServiceBase, IWaveSource
     {
         var token = Token;
         // The Authorization header is left off when no token is stored, so requests go out
-        // anonymously.
-        if (!string.IsNullOrEmpty(token)) request.Headers.Authorization =
-            new AuthenticationHeaderValue("Bearer", token);
+        // anonymously, and on requests to other hosts, such as a result's audio file.
+        if (!string.IsNullOrEmpty(token) && request.RequestUri?.OriginalString.StartsWith(Environment.ResolveUrl(Id, ApiBase), StringComparison.Ordinal) == true)
+            request.Headers.Authorization =
+                new AuthenticationHeaderValue("Bearer", token);
     }
 
     private async Task EnsureTokenAsync(CancellationToken cancellationToken)

@@ -223,7 +223,7 @@ public sealed class GoogleDriveService : ServiceBase, ISongStorage
         var text = await resp.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
         // Every non-success status is raised as ServiceAuthException. For a refresh, that includes
         // a server error, which then clears both tokens.
-        if (!resp.IsSuccessStatusCode) throw new ServiceAuthException("Google rejected the sign-in: " + text);
+        if (!resp.IsSuccessStatusCode) throw new ServiceAuthException(ServiceAuthException.Prefix + ": Google rejected the sign-in: " + text);
         return text;
     }
 
@@ -279,52 +279,63 @@ public sealed class GoogleDriveService : ServiceBase, ISongStorage
 
         var query = $"'{folderId}' in parents and trashed = false";
         var url = DriveApi + "files?q=" + Uri.EscapeDataString(query) +
-                  "&fields=" + Uri.EscapeDataString("files(id,name,mimeType,size,modifiedTime)") +
+                  "&fields=" + Uri.EscapeDataString("nextPageToken,files(id,name,mimeType,size,modifiedTime)") +
                   "&pageSize=200&orderBy=folder,modifiedTime desc";
-        // The listing is served through the shared cache under the "list" key for this path. When
-        // Drive can't be reached, a cached copy may come back with fromCache set and the failure
-        // text kept as its reason.
-        var (json, fromCache, failure) = await GetStringCachedAsync(
-            url, CacheKey("list", path), ListingTtl,
-            cancellationToken, false).ConfigureAwait(false);
-        if (json is null) return new StorageListing { Error = failure ?? "Could not reach Google Drive." };
-
-        try
+        var entries = new List<StorageEntry>();
+        var (anyFromCache, cacheFailure) = (false, (string?)null);
+        string? pageToken = null;
+        // Drive answers a page at a time, and each page names the next until the last; a page
+        // after the first is cached under its token.
+        do
         {
-            using var doc = JsonDocument.Parse(json);
-            var entries = new List<StorageEntry>();
-            if (doc.RootElement.TryGetProperty("files", out var files))
+            // The listing is served through the shared cache under the "list" key for this path. When
+            // Drive can't be reached, a cached copy may come back with fromCache set and the failure
+            // text kept as its reason.
+            var (json, fromCache, failure) = await GetStringCachedAsync(
+                pageToken is null ? url : url + "&pageToken=" + Uri.EscapeDataString(pageToken),
+                pageToken is null ? CacheKey("list", path) : CacheKey("list", path, pageToken), ListingTtl,
+                cancellationToken, false).ConfigureAwait(false);
+            if (json is null) return new StorageListing { Error = failure ?? "Could not reach Google Drive." };
+            if (fromCache) (anyFromCache, cacheFailure) = (true, failure);
+
+            try
             {
-                foreach (var f in files.EnumerateArray())
+                using var doc = JsonDocument.Parse(json);
+                if (doc.RootElement.TryGetProperty("files", out var files))
                 {
-                    var name = f.TryGetProperty("name", out var n) ? (n.GetString() ?? "") : "";
-                    var id = f.TryGetProperty("id", out var i) ? (i.GetString() ?? "") : "";
-                    var isFolder = f.TryGetProperty("mimeType", out var m) && m.GetString() == FolderMime;
-                    // Entries without a name or an id are skipped, because the id becomes the
-                    // Handle that ReadAsync, DeleteAsync and MoveAsync rely on.
-                    if (name.Length == 0 || id.Length == 0) continue;
-
-                    var entryPath = string.IsNullOrEmpty(path) ? name : path + "/" + name;
-                    if (isFolder) folderIdsByPath[entryPath] = id; // remember this walk's work for the next operation
-                    entries.Add(new StorageEntry
+                    foreach (var f in files.EnumerateArray())
                     {
-                        Path = entryPath,
-                        Name = name,
-                        IsFolder = isFolder,
-                        Size = f.TryGetProperty("size", out var sz) && long.TryParse(sz.GetString(), out var size) ? size : -1,
-                        LastModified = f.TryGetProperty("modifiedTime", out var mt) && DateTime.TryParse(mt.GetString(), out var modified) ? modified : null,
-                        Handle = id,
-                    });
+                        var name = f.TryGetProperty("name", out var n) ? (n.GetString() ?? "") : "";
+                        var id = f.TryGetProperty("id", out var i) ? (i.GetString() ?? "") : "";
+                        var isFolder = f.TryGetProperty("mimeType", out var m) && m.GetString() == FolderMime;
+                        // Entries without a name or an id are skipped, because the id becomes the
+                        // Handle that ReadAsync, DeleteAsync and MoveAsync rely on.
+                        if (name.Length == 0 || id.Length == 0) continue;
+
+                        var entryPath = string.IsNullOrEmpty(path) ? name : path + "/" + name;
+                        if (isFolder) folderIdsByPath[entryPath] = id; // remember this walk's work for the next operation
+                        entries.Add(new StorageEntry
+                        {
+                            Path = entryPath,
+                            Name = name,
+                            IsFolder = isFolder,
+                            Size = f.TryGetProperty("size", out var sz) && long.TryParse(sz.GetString(), out var size) ? size : -1,
+                            LastModified = f.TryGetProperty("modifiedTime", out var mt) && DateTime.TryParse(mt.GetString(), out var modified) ? modified : null,
+                            Handle = id,
+                        });
+                    }
                 }
+                pageToken = doc.RootElement.TryGetProperty("nextPageToken", out var next) ? next.GetString() : null;
             }
-            // The failure text is passed on only when cached data was served, so that the UI can
-            // say why the listing may be stale.
-            return new StorageListing { Entries = entries, FromCache = fromCache, CacheReason = fromCache ? failure : null };
+            catch (JsonException ex)
+            {
+                return new StorageListing { Error = "Google Drive returned something unreadable: " + ex.Message };
+            }
         }
-        catch (JsonException ex)
-        {
-            return new StorageListing { Error = "Google Drive returned something unreadable: " + ex.Message };
-        }
+        while (pageToken is not null);
+        // The failure text is passed on only when cached data was served, so that the UI can
+        // say why the listing may be stale.
+        return new StorageListing { Entries = entries, FromCache = anyFromCache, CacheReason = anyFromCache ? cacheFailure : null };
     }
 
     /// <summary>
@@ -418,7 +429,7 @@ public sealed class GoogleDriveService : ServiceBase, ISongStorage
     public async Task WriteAsync(string path, byte[] content, SongWriteMetadata metadata, CancellationToken cancellationToken = default)
     {
         if (!await EnsureAccessTokenAsync(cancellationToken).ConfigureAwait(false))
-            throw new ServiceAuthException("Connect Google Drive before saving there.");
+            throw new ServiceAuthException(ServiceAuthException.Prefix + ": connect Google Drive before saving there.");
 
         var (folder, name) = SplitPath(path);
         var parentId = (await ResolveFolderIdAsync(folder, create: true, cancellationToken).ConfigureAwait(false))
@@ -487,12 +498,14 @@ public sealed class GoogleDriveService : ServiceBase, ISongStorage
         if (id is null) return;
         using var req = Request(HttpMethod.Delete, DriveApi + $"files/{id}");
         await SendStringAsync(req, cancellationToken).ConfigureAwait(false);
+        // The entry leaves its folder's listing.
+        Cache.PutListing(CacheKey("list", SplitPath(entry.Path).Folder), "");
     }
 
     public async Task MoveAsync(StorageEntry entry, string newPath, CancellationToken cancellationToken = default)
     {
         if (!await EnsureAccessTokenAsync(cancellationToken).ConfigureAwait(false))
-            throw new ServiceAuthException("Connect Google Drive before moving songs there.");
+            throw new ServiceAuthException(ServiceAuthException.Prefix + ": connect Google Drive before moving songs there.");
         var id = entry.Handle ?? throw new IOException("This Google Drive entry has no file id.");
 
         // Old and new folders come from paths split the same way, so the case-insensitive
@@ -534,6 +547,8 @@ public sealed class GoogleDriveService : ServiceBase, ISongStorage
         // The resolved id is discarded. A folder that can't be created fails silently here, and
         // RecordFailure inside the resolve is the only trace.
         await ResolveFolderIdAsync(path, create: true, cancellationToken).ConfigureAwait(false);
+        // The new folder shows in its parent's listing.
+        Cache.PutListing(CacheKey("list", SplitPath(path).Folder), "");
     }
 
     public async Task<bool> ExistsAsync(string path, CancellationToken cancellationToken = default)

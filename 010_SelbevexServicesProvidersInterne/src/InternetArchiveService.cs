@@ -79,14 +79,15 @@ public sealed class InternetArchiveService : ServiceBase, IWaveSource
         if (collection.Length > 0) lucene += $" AND collection:({collection})";
 
         // Archive.org pages are 1-based and counted in rows, so the offset becomes a page number;
-        // for example, Skip 40 with Take 20 gives page 3. Math.Max stops a Take of 0 from dividing
-        // by zero.
-        int page = query.Skip / Math.Max(1, query.Take) + 1;
+        // for example, Skip 40 with Take 20 gives page 3. The page is counted in the rows asked
+        // for, which are 1 to 100 whatever the Take.
+        int rows = Math.Clamp(query.Take, 1, 100);
+        int page = query.Skip / rows + 1;
 
         var url = SearchBase
                 + "?q=" + Uri.EscapeDataString(lucene)
                 + "&fl%5B%5D=identifier&fl%5B%5D=title&fl%5B%5D=creator&fl%5B%5D=year"
-                + "&rows=" + Math.Clamp(query.Take, 1, 100)
+                + "&rows=" + rows
                 + "&page=" + page
                 + "&output=json";
 
