@@ -23,7 +23,7 @@ namespace Selbevex.Services.Providers.GoogleDrive;
 /// </remarks>
 public sealed class GoogleDriveService : ServiceBase, ISongStorage
 {
-    /// <summary>The service's stable id — see <see cref="IService.Id"/>.</summary>
+    /// <summary>The service's stable id — see <see cref="IMuzeService.Id"/>.</summary>
     public const string ServiceId = "google-drive";
 
     internal const string AuthEndpoint = "https://accounts.google.com/o/oauth2/v2/auth";
