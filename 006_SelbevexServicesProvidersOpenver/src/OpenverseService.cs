@@ -33,7 +33,7 @@ public sealed class OpenverseService : ServiceBase, IWaveSource
             Key = ClientIdSetting, Label = "Client ID (optional)",
             Hint = "Openverse works without one. Register an application at api.openverse.org if you search enough to hit the anonymous rate limit.",
         },
-        new() { Key = ClientSecretSetting, Label = "Client secret (optional)", Kind = Selbevex.Core.ServiceSettingKind.Secret,
+        new() { Key = ClientSecretSetting, Label = "Client secret (optional)", Kind = ServiceSettingKind.Secret,
                 Hint = "Stored with the same protection as any other service credential."},
     ];
 
@@ -53,9 +53,10 @@ public sealed class OpenverseService : ServiceBase, IWaveSource
     {
         var token = Token;
         // The Authorization header is left off when no token is stored, so requests go out
-        // anonymously.
-        if (!string.IsNullOrEmpty(token)) request.Headers.Authorization =
-            new AuthenticationHeaderValue("Bearer", token);
+        // anonymously, and on requests to other hosts, such as a result's audio file.
+        if (!string.IsNullOrEmpty(token) && request.RequestUri?.OriginalString.StartsWith(Environment.ResolveUrl(Id, ApiBase), StringComparison.Ordinal) == true)
+            request.Headers.Authorization =
+                new AuthenticationHeaderValue("Bearer", token);
     }
 
     private async Task EnsureTokenAsync(CancellationToken cancellationToken)
@@ -110,9 +111,8 @@ public sealed class OpenverseService : ServiceBase, IWaveSource
         var page = (query.Skip / pageSize) + 1;
         var url = ApiBase + "audio/?q=" + Uri.EscapeDataString(q) + "&page_size=" + pageSize + "&page=" + page;
 
-        // The cache key leaves out the page size, so two queries with the same text and page but
-        // different sizes share one cached body.
-        var (body, fromCache, error) = await GetStringCachedAsync(url, "search:" + q + ":" + page, SearchTtl,
+        // The page size is in the cache key, since a token changes it.
+        var (body, fromCache, error) = await GetStringCachedAsync(url, "search:" + q + ":" + page + ":" + pageSize, SearchTtl,
                                                                   cancellationToken).ConfigureAwait(false);
         if (body is null) return new WaveResults { Error = error ?? "Search failed." };
 
@@ -215,7 +215,7 @@ public sealed class OpenverseService : ServiceBase, IWaveSource
         { LastError = "That result has no audio URL."; return null; }
 
         // Audio is cached under the item ID rather than the URL.
-        var (bytes, _, _) = await GetBytesCachedAsync(url, "audio:" + item.Id, cancellationToken).ConfigureAwait(false);
+        var (bytes, _) = await GetBytesCachedAsync(url, "audio:" + item.Id, cancellationToken).ConfigureAwait(false);
         // A null or empty download is treated as a failed fetch before decoding is attempted.
         if (bytes is null or { Length: 0 }) { LastError = "Could not fetch that one."; return null; }
 

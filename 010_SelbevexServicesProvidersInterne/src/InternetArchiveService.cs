@@ -1,7 +1,5 @@
 using System.Text.Json;
 using Selbevex.Legacy.Audio;
-using Selbevex.Services.Contracts;
-using Selbevex.Services.Core;
 
 namespace Selbevex.Services.Providers.InternetArchive;
 
@@ -81,14 +79,15 @@ public sealed class InternetArchiveService : ServiceBase, IWaveSource
         if (collection.Length > 0) lucene += $" AND collection:({collection})";
 
         // Archive.org pages are 1-based and counted in rows, so the offset becomes a page number;
-        // for example, Skip 40 with Take 20 gives page 3. Math.Max stops a Take of 0 from dividing
-        // by zero.
-        int page = query.Skip / Math.Max(1, query.Take) + 1;
+        // for example, Skip 40 with Take 20 gives page 3. The page is counted in the rows asked
+        // for, which are 1 to 100 whatever the Take.
+        int rows = Math.Clamp(query.Take, 1, 100);
+        int page = query.Skip / rows + 1;
 
         var url = SearchBase
                 + "?q=" + Uri.EscapeDataString(lucene)
                 + "&fl%5B%5D=identifier&fl%5B%5D=title&fl%5B%5D=creator&fl%5B%5D=year"
-                + "&rows=" + Math.Clamp(query.Take, 1, 100)
+                + "&rows=" + rows
                 + "&page=" + page
                 + "&output=json";
 
@@ -274,7 +273,7 @@ public sealed class InternetArchiveService : ServiceBase, IWaveSource
             return null;
         }
 
-        var (bytes, _, _) = await GetBytesCachedAsync(url, "audio:" + item.Id, cancellationToken).ConfigureAwait(false);
+        var (bytes, _) = await GetBytesCachedAsync(url, "audio:" + item.Id, cancellationToken).ConfigureAwait(false);
         if (bytes is null || bytes.Length == 0)
         {
             LastError = "Could not fetch that one.";
