@@ -167,6 +167,25 @@ public class RenderSongTests
     }
 
     [Fact]
+    public void A_master_nrt_region_plays_the_mix_it_covers_backwards()
+    {
+        var (song, _) = Engine.Song(Engine.Tone(4), Engine.Notes((1, 1, 69)));
+        var master = new Channel { Name = "Master", IsMaster = true };
+        var reverse = new TfxSlot { ModuleTypeId = "nrt.reverse" };
+        master.TfxLanes.Add(new TfxLane { Placement = TfxPlacement.Nrt, Slots = { reverse }, Regions = { new TfxRegion { StartBeats = 4, LengthBeats = 4, SlotId = reverse.Id } } });
+        song.Channels.Add(master);
+        var renderer = new NaiveSongRenderer(song, Rate, false);
+        renderer.Play(0);
+        var x = Left(renderer, 2 * Bar);
+
+        Assert.True(renderer.MixAheadActive);
+        // Beat 2's note plays forward in bar 0 and, reversed, on beat 3 of bar 1.
+        Assert.InRange(Array.FindIndex(x, v => Math.Abs(v) > 0.01f), 24_000, 24_020);
+        Assert.InRange(Array.FindIndex(x, Bar, v => Math.Abs(v) > 0.01f), Bar + 47_000, Bar + 48_100);
+        Assert.True(At(x, 440, Bar + 50_000, Bar + 70_000) > 0.25, "the note itself");
+    }
+
+    [Fact]
     public void Play_starts_at_its_bar_the_song_loops_back_and_without_the_loop_stops()
     {
         var first = Engine.Notes((0, 4, 69));
