@@ -134,6 +134,9 @@ public sealed partial class NaiveSongRenderer
         _loopArmed = false;
         _limiter = 1f;
         Playing = _positionFrames < _songFrames;
+        // The bars before the jump are no bar for the next one's echo and reverb taps to reach back into.
+        foreach (var ch in _channels) ch.BarActive = false;
+        _master.BarActive = false;
         ClearSpill();
         ResetMixAhead();
         ResetMasterLead();
