@@ -5,6 +5,7 @@ using Selbevex.Core;
 using Selbevex.Services;
 using Selbevex.Services.Providers.LegacySongs;
 using Selbevex.Services.Providers.LocalFolder;
+using Selbevex.Services.Providers.SelbevexCentral;
 
 namespace Selbevex.Studio;
 
@@ -61,7 +62,8 @@ public sealed class StudioServices
     /// </summary>
     public async Task StartAsync(string pluginFolder)
     {
-        IMuzeService[] builtIns = [new LocalFolderService(), new LegacySongImportService()];
+        var central = new SelbevexCentralService();
+        IMuzeService[] builtIns = [new LocalFolderService(), new LegacySongImportService(), central, new SelbevexDiscordService(central)];
         foreach (var service in builtIns) builtIn.Add(service.Id);
         foreach (var service in builtIns.Concat(ServicePluginLoader.Discover([pluginFolder], Environment.Log)))
         {

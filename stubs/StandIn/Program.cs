@@ -7,6 +7,9 @@ for (var i = 0; i + 1 < args.Length; i += 2)
 
 using var server = new StandInServer(port);
 // Each stood-in service adds its routes here.
+var central = new CentralRoutes();
+server.Add("selbevex-central", central.AnswerAsync);
+server.Add("selbevex-discord", central.AnswerAsync);
 server.Start();
 Console.WriteLine($"Stand-in listening: set proxyBase to {server.ProxyBase}");
 await Task.Delay(Timeout.Infinite);

@@ -46,7 +46,7 @@ public class StartImportTests
         await services.StartAsync(Path.Combine(data, "services"));
 
         Assert.Equal("http://127.0.0.1:9/p/x/y", services.Environment.ResolveUrl("x", "y"));
-        Assert.Equal(["local-folder"], services.Registry.All.Where(s => services.Registry.IsEnabled(s.Id)).Select(s => s.Id));
+        Assert.Equal(["local-folder", "selbevex-central", "selbevex-discord"], services.Registry.All.Where(s => services.Registry.IsEnabled(s.Id)).Select(s => s.Id));
         Assert.Null(services.Registry.ImporterFor("song.eez", []).Importer);
         services.Registry.SetEnabled("legacy-songs", true);
         Assert.NotNull(services.Registry.ImporterFor("song.eez", []).Importer);

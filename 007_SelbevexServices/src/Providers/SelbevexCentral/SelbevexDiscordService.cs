@@ -26,10 +26,14 @@ public sealed class SelbevexDiscordService : ServiceBase, IPublishTarget
     public override void Initialize(IServiceHostEnvironment environment)
     {
         base.Initialize(environment);
-        // Each Initialize call adds another handler, so it is meant to run once per instance. The
-        // task is not awaited, and ConnectAsync records its own failures in State and LastError.
-        central.StateChanged += _ => ConnectAsync();
+        // Initialize runs again on every reconnect, so the handler is taken off before it goes on:
+        // one change in central's state is one connect. The task is not awaited, and ConnectAsync
+        // records its own failures in State and LastError.
+        central.StateChanged -= FollowCentral;
+        central.StateChanged += FollowCentral;
     }
+
+    private void FollowCentral(IMuzeService _) => ConnectAsync();
 
     public override string Id => ServiceId;
     public override string Name => "selbevex Discord";
@@ -58,7 +62,7 @@ public sealed class SelbevexDiscordService : ServiceBase, IPublishTarget
         try
         {
             using JsonDocument document = JsonDocument.Parse(await SendStringAsync(
-                Request(HttpMethod.Get, "https://api.selbevex.example/Discord/Discord/Status"),
+                Request(HttpMethod.Get, SelbevexCentralHosting.Api + "Discord/Discord/Status"),
                 cancellationToken).ConfigureAwait(false));
             // Only a literal JSON true counts. A missing property, the string "true" or the number
             // 1 all read as false and switch sharing off.
@@ -146,7 +150,7 @@ public sealed class SelbevexDiscordService : ServiceBase, IPublishTarget
             progress?.Report(30);
 
             string text = await PostJsonAsync(
-                "https://api.selbevex.example/Discord/Discord/ShareSong",
+                SelbevexCentralHosting.Api + "Discord/Discord/ShareSong",
                 model,
                 cancellationToken).ConfigureAwait(false);
 
