@@ -33,7 +33,7 @@ public sealed class SelbevexDiscordService : ServiceBase, IPublishTarget
         central.StateChanged += FollowCentral;
     }
 
-    private void FollowCentral(IMuzeService _) => ConnectAsync();
+    private void FollowCentral(IMuzeService changed) => _ = ConnectAsync();
 
     public override string Id => ServiceId;
     public override string Name => "selbevex Discord";
