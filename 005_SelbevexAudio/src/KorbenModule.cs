@@ -410,7 +410,7 @@ public static class KorbenModule
         }
         PresetMath.ApplyValues(device,
             new Preset { Name = "carried", TargetTypeId = PresetMath.ResolveTargetTypeId(device), Values = carried },
-            clearAbsentPaths: true);
+            applyComponentState: true);
 
         //The switch itself lives on the band's own output amp.
         var gains = BandGains(device);
@@ -545,7 +545,7 @@ public static class KorbenModule
         // Without a resolver, structure is skipped and only values are applied.
         if (preset.Devices.Count > 0 && resolve != null)
             ApplyStructure(device, preset.Devices, resolve, missing);
-        PresetMath.ApplyValues(device, preset, clearAbsentPaths: true);
+        PresetMath.ApplyValues(device, preset, applyComponentState: true);
         // True whenever a device and a preset are given, whether or not anything changed.
         return true;
     }

@@ -297,12 +297,11 @@ public static class LadderOneModule
         // The same VelocityDepthDefault sets this stage's depth, so it also sets the Unison Width
         // default.
         SynthVoiceParts.AppendVelocityStage(def, VelocityDepthDefault, 20f, 1560f,
-            envCutoffAnchor: 1200f, ampGainAnchor: 370f);
-        // Warp is applied to both oscillators. Its dials start at dialY and are spaced by
-        // accentStride.
+            chainX: 1200f, chainY: 370f);
+        // Warp is applied to both oscillators. Its dials start at y and are spaced by stride.
         SynthVoiceParts.AppendWarpControls(def,
             new[] { osc1, osc2 },
-            dialX: 20f, dialY: 1630f, accentStride: 70f);
+            x: 20f, y: 1630f, stride: 70f);
         SynthVoiceParts.AppendClickLayer(def, 20f, 1770f, 70f, 1400f, 520f);
 
         // Filter Slope: a two-step selector driving the filter's POLES port.

@@ -17,7 +17,7 @@ public static class LegacyLimiterModule
     /// The stock "Legacy Limiter" definition's id, recorded as the device's source as
     /// StockEffects.DeviceFrom records it.
     /// </summary>
-    private static readonly Guid DefinitionId = Guid.Parse("5f0c0000-1000-4000-8000-000000000007");
+    internal static readonly Guid DefinitionId = Guid.Parse("5f0c0000-1000-4000-8000-000000000007");
 
     /// <summary>
     /// StockEffects.LegacyLimiterControls: name, core port, range and default. A selector (Choices

@@ -125,7 +125,7 @@ public static class ModysseyUi
         // The shared performance strip, with Glide, Velocity and the key click.
         layout.Elements.AddRange(PerformanceStrip(
             Slot("Glide"), Slot("Velocity"), PanelWidth, ContentHeight, PanelFill, AccentMaster, KnobFace, LegendText,
-            velocityTip: "Glide slews pitch between notes, per voice. Velocity scales level; on FM the brightness half of a hard note comes from the operator envelopes rather than from here.",
+            legend: "Glide slews pitch between notes, per voice. Velocity scales level; on FM the brightness half of a hard note comes from the operator envelopes rather than from here.",
             clickLevelSlot: Slot("Click Level"), clickToneSlot: Slot("Click Tone")));
         return layout;
     }

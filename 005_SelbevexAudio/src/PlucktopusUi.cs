@@ -128,7 +128,7 @@ public static class PlucktopusUi
         layout.Elements.AddRange(SynthVoiceUi.PerformanceStrip(
             Slot("Glide"), Slot("Velocity"), PanelWidth, ContentHeight,
             PanelFill, AccentMaster, KnobFace, LegendText,
-            note: "Glide slews pitch between notes. Velocity scales how hard the string is struck."));
+            legend: "Glide slews pitch between notes. Velocity scales how hard the string is struck."));
         // The performance strip sits after the hand-placed elements, so it comes last in Elements.
         return layout;
     }

@@ -149,14 +149,13 @@ public static class Rat030Ui
 
         // Performance controls come last.
         layout.Elements.AddRange(SynthVoiceUi.PerformanceStrip(
-            rackMode: null, velocity: Slot("Velocity"),
-            panelWidth: PanelWidth, contentH: ContentHeight,
-            accent: SilverStrip, accentText: Ink, knobFace: KnobFace, performanceKnobColor: InkSoft,
-            velocityCaption: "Velocity as LEVEL, over and above the accent — off by default, since the hardware had none and velocity here means accent.",
-            warpMode: Slot("Warp Mode"), warpAmount: Slot("Warp Amount"),
-            clickLevel: Slot("Click Level"), clickTone: Slot("Click Tone"),
-            noiseLevel: Slot("Noise Level"), noiseType: Slot("Noise Type"),
-            includeOversample: false));
+            glideSlot: null, velocitySlot: Slot("Velocity"),
+            panelWidth: PanelWidth, panelHeight: ContentHeight,
+            accent: SilverStrip, textColour: Ink, knobFace: KnobFace, panelFill: InkSoft,
+            legend: "Velocity as LEVEL, over and above the accent — off by default, since the hardware had none and velocity here means accent.",
+            warpModeSlot: Slot("Warp Mode"), warpAmountSlot: Slot("Warp Amount"),
+            clickLevelSlot: Slot("Click Level"), clickToneSlot: Slot("Click Tone"),
+            noiseLevelSlot: Slot("Noise Level"), noiseTypeSlot: Slot("Noise Type")));
         return layout;
     }
 

@@ -182,6 +182,147 @@ internal sealed class WavetableOscState
         return built;
     }
 
+    /// <summary>
+    /// Renders <paramref name="n"/> samples: the unison voices read the table under their pitch,
+    /// warp and morph, panned across <paramref name="spread"/> into <paramref name="outL"/> and
+    /// <paramref name="outR"/>, summed into <paramref name="outM"/>; <paramref name="syncOut"/> is 1
+    /// on each sample the first voice's cycle starts. With <paramref name="hardSync"/> a rising
+    /// <paramref name="syncIn"/> restarts every voice.
+    /// </summary>
+    public void Render(float pitch, float position, int tableIndex, float[]? fmIn, float fmAmount, int voices,
+        float detuneCents, float spread, int warp, float warpAmount, int wtSource, int wtMode, float[]? rmIn,
+        float rmAmount, float[]? syncIn, bool hardSync, int morph, float morphAmount, int n,
+        float[] outM, float[] outL, float[] outR, float[] syncOut)
+    {
+        if (_services is not { DeferHeavyLoads: true } && tableIndex is >= 0 and < WavetableDesign.DesignedSlotBase)
+            WavetableBank.At(tableIndex);
+        var table = ResolveDeferred(tableIndex, wtSource, wtMode);
+        if (table is null)
+        {
+            Array.Clear(outM, 0, n); Array.Clear(outL, 0, n); Array.Clear(outR, 0, n); Array.Clear(syncOut, 0, n);
+            return;
+        }
+        _playing = table;
+        if (pitch != _cachedPitch)
+        {
+            _cachedPitch = pitch;
+            _cachedBaseInc = 440.0 * Math.Pow(2.0, (pitch - 69.0) / 12.0) / _sampleRate;
+        }
+        var count = Math.Clamp(voices, 1, MaxVoices);
+        warpAmount = Math.Clamp(warpAmount, 0f, 1f);
+        var frames = table.Frames;
+        var at = Math.Clamp(position, 0f, 1f) * (frames.Length - 1);
+        var f0 = Math.Min((int)at, frames.Length - 1);
+        var f1 = Math.Min(f0 + 1, frames.Length - 1);
+        var mix = at - f0;
+        float[] pitchOne = [pitch];
+        var morphing = TryMorphFrame(table, position, morph, morphAmount,
+            MorphMaxPitch(pitchOne, 1, detuneCents, warpAmount, hardSync), out var from, out var to, out var fading);
+        // Sync and Formant warps read a faster slave cycle: the mip level follows it.
+        var ratio = warp is 2 or 6 ? 1f + 7f * warpAmount : 1f;
+        var targetGain = 1f / MathF.Sqrt(count);
+        if (!_centrePrimed) { _centreGain = targetGain; _centrePrimed = true; }
+        Span<double> inc = stackalloc double[MaxVoices];
+        Span<float> gainL = stackalloc float[MaxVoices];
+        Span<float> gainR = stackalloc float[MaxVoices];
+        Span<int> level = stackalloc int[MaxVoices];
+        Span<float> fade = stackalloc float[MaxVoices];
+        var levels = table.Mips.Levels;
+        var size = frames[0].Length;
+        for (var v = 0; v < count; v++)
+        {
+            var side = count > 1 ? 2f * v / (count - 1) - 1f : 0f;
+            inc[v] = _cachedBaseInc * Math.Pow(2.0, side * detuneCents * 0.5 / 1200.0);
+            var pan = side * Math.Clamp(spread, 0f, 1f);
+            gainL[v] = MathF.Sqrt(0.5f * (1f - pan));
+            gainR[v] = MathF.Sqrt(0.5f * (1f + pan));
+            var lp = (float)Math.Log2(Math.Max(1e-9, inc[v] * ratio * size));
+            level[v] = table.Mips.LevelFor(inc[v] * ratio);
+            fade[v] = level[v] + 1 < levels.Length ? Math.Clamp(lp - (level[v] - 1), 0f, 1f) : 0f;
+        }
+        var pole = DcPole;
+        var fmScale = fmAmount / (2f * MathF.PI);
+        for (var i = 0; i < n; i++)
+        {
+            // _syncClock holds the last sync input, so only a rising edge restarts the voices.
+            var edge = hardSync && syncIn is not null && syncIn[i] >= 0.5f && _syncClock < 0.5;
+            if (syncIn is not null) _syncClock = syncIn[i];
+            if (edge)
+            {
+                Array.Copy(_phaseInit, _phase, MaxVoices);
+                Array.Clear(_syncPhase);
+            }
+            var fm = fmIn is not null ? fmIn[i] * fmScale : 0f;
+            _centreGain += (targetGain - _centreGain) * 0.002f;
+            float sumL = 0f, sumR = 0f;
+            syncOut[i] = 0f;
+            for (var v = 0; v < count; v++)
+            {
+                var p = _phase[v] + fm;
+                p -= Math.Floor(p);
+                var read = warp is 2 or 6 ? _syncPhase[v] : WarpPhase(warp, warpAmount, p);
+                float sample;
+                if (morphing)
+                    sample = ReadFrame(from!, read) * (fading ? 1f - mix : 1f) + (fading ? ReadFrame(to!, read) * mix : 0f);
+                else
+                {
+                    var lv = levels[level[v]];
+                    sample = ReadFrame(lv[f0], read) + (ReadFrame(lv[f1], read) - ReadFrame(lv[f0], read)) * mix;
+                    if (fade[v] > 0f) sample = FadeToNextMip(sample, levels[level[v] + 1][f0], levels[level[v] + 1][f1], read, mix, fade[v]);
+                }
+                sample = WarpSample(warp, warpAmount, sample, p);
+                sumL += sample * gainL[v];
+                sumR += sample * gainR[v];
+                _phase[v] += inc[v];
+                _syncPhase[v] += inc[v] * ratio;
+                if (_syncPhase[v] >= 1.0) _syncPhase[v] -= Math.Floor(_syncPhase[v]);
+                if (_phase[v] >= 1.0)
+                {
+                    _phase[v] -= Math.Floor(_phase[v]);
+                    _syncPhase[v] = 0.0;
+                    if (v == 0) syncOut[i] = 1f;
+                }
+            }
+            var ring = rmIn is not null ? 1f + (rmIn[i] - 1f) * Math.Clamp(rmAmount, 0f, 1f) : 1f;
+            // Equal-power pan gains sum to sqrt(2) at the centre; the mono output is their mean.
+            var l = sumL * _centreGain * MathF.Sqrt(2f) * ring;
+            var r = sumR * _centreGain * MathF.Sqrt(2f) * ring;
+            var m = (l + r) * 0.5f;
+            outL[i] = _dcOutL = l - _dcInL + pole * _dcOutL; _dcInL = l;
+            outR[i] = _dcOutR = r - _dcInR + pole * _dcOutR; _dcInR = r;
+            outM[i] = _dcOutM = m - _dcInM + pole * _dcOutM; _dcInM = m;
+        }
+    }
+
+    private static float ReadFrame(float[] frame, double phase)
+    {
+        var pos = (float)(phase * frame.Length);
+        var i0 = Math.Min((int)pos, frame.Length - 1);
+        var i1 = i0 + 1 == frame.Length ? 0 : i0 + 1;
+        return frame[i0] + (frame[i1] - frame[i0]) * (pos - i0);
+    }
+
+    /// <summary>Where in the cycle a warp mode reads (Off, Bend, Mirror, Squeeze, Pulse and Asym move the phase).</summary>
+    private static double WarpPhase(int warp, float amount, double p) => warp switch
+    {
+        1 => Math.Pow(p, 1.0 + 3.0 * amount),
+        4 => p + ((p < 0.5 ? 2.0 * p : 2.0 * (1.0 - p)) - p) * amount,
+        5 => Math.Min(p / (1.0 - 0.9 * amount), 0.999999),
+        8 => p < 1.0 - 0.9 * amount ? p * 0.5 / (1.0 - 0.9 * amount) : 0.5 + (p - (1.0 - 0.9 * amount)) * 0.5 / (0.9 * amount),
+        9 => p < 0.5 + 0.45 * amount ? p * 0.5 / (0.5 + 0.45 * amount) : 0.5 + (p - 0.5 - 0.45 * amount) * 0.5 / (0.5 - 0.45 * amount),
+        _ => p,
+    };
+
+    /// <summary>What a warp mode does to the sample read (Fold, Formant, Quantize and Flip).</summary>
+    private static float WarpSample(int warp, float amount, float sample, double p) => warp switch
+    {
+        3 => TriangleFold(sample * (1f + 4f * amount)),
+        6 => sample * (0.5f - 0.5f * MathF.Cos(2f * MathF.PI * (float)p)),
+        7 => MathF.Round(sample * (2f + (1f - amount) * 30f)) / (2f + (1f - amount) * 30f),
+        10 => p >= 0.5 ? sample * (1f - 2f * amount) : sample,
+        _ => sample,
+    };
+
     /// <summary>Folds a signal back on itself instead of clipping it once it
     /// passes unity: a sine becomes a triangle on its way out.</summary>
     internal static float TriangleFold(float x)
