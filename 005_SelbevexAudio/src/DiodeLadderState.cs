@@ -25,8 +25,8 @@ internal sealed class DiodeLadderState
         var g = MathF.Tan(MathF.PI * Math.Clamp(cutoff, 20f, _sampleRate * 0.49f) / _sampleRate);
         var a = g / (1f + g);
         var gain = 1f + 4f * Math.Clamp(drive, 0f, 1f);
-        // The ladder's passband falls by 1 + k; half of it is made up.
-        var makeUp = 1f + 0.5f * k;
+        // The ladder's passband falls by 1 + k; a quarter of that is made up.
+        var makeUp = 1f + 0.25f * k;
         for (var side = 0; side < 2; side++)
         {
             var input = side == 0 ? inL : inR;

@@ -35,6 +35,28 @@ public static class LegacyLimiterModule
 
     /// <summary>True for a device holding the legacy limiter's core, made here or from the stock
     /// catalogue.</summary>
+    /// <summary>
+    /// The core's ports: stereo in and out and one control per setting. The limiting itself is the
+    /// renderer's (it reads the settings through <see cref="ReadFrom"/>), so in a graph the core
+    /// passes its input through.
+    /// </summary>
+    public static readonly ModuleDescriptor Descriptor = new()
+    {
+        TypeId = TypeId,
+        Ports =
+        [
+            new PortDescriptor { Id = "inL", Name = "In L", Direction = PortDirection.Input, Rate = PortRate.Audio, Min = -1f, Max = 1f },
+            new PortDescriptor { Id = "inR", Name = "In R", Direction = PortDirection.Input, Rate = PortRate.Audio, Min = -1f, Max = 1f },
+            .. Controls.Select(c => new PortDescriptor
+            {
+                Id = c.Port, Name = c.Name, Direction = PortDirection.Input, Rate = PortRate.Control, Default = c.Default,
+                Min = c.Min, Max = c.Max, Kind = c.Choices > 0 ? PortKind.Choice : PortKind.Generic,
+            }),
+            new PortDescriptor { Id = "outL", Name = "Out L", Direction = PortDirection.Output, Rate = PortRate.Audio, Min = -1f, Max = 1f },
+            new PortDescriptor { Id = "outR", Name = "Out R", Direction = PortDirection.Output, Rate = PortRate.Audio, Min = -1f, Max = 1f },
+        ],
+    };
+
     public static bool IsLimiter(ChainDevice device)
         => device is not null && device.Components.Exists(c => c.ModuleTypeId == TypeId);
 

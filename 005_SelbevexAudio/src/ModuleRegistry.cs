@@ -162,6 +162,28 @@ public static class ModuleRegistry
         foreach (var nrt in NrtModules.Descriptors) Add(nrt);
         Add(LegacyEffectModules.ReverbDescriptor);
         Add(LegacyEffectModules.SidechainDescriptor);
+
+        #region Instrument and effect module types (issue 7)
+        // The generators and effects the shipped instruments and effects use, run by ModuleNodes.
+        Add(WavetableModules.WavetableDescriptor, static (i, c) => new ModuleNodes.Wavetable(i, c));
+        Add(WavetableModules.NoiseDescriptor, static (i, c) => new ModuleNodes.Noise(i, c));
+        Add(StringModule.Descriptor, static (i, c) => new ModuleNodes.StringVoice(i, c));
+        Add(WaveBankPlayerModule.Descriptor, static (i, c) => new ModuleNodes.WaveBankPlayer(i, c));
+        Add(Eq3Module.Descriptor, static (i, c) => new ModuleNodes.Eq3(i, c.SampleRate));
+        Add(DiodeLadderModule.Descriptor, static (i, c) => new ModuleNodes.DiodeLadder(i, c.SampleRate));
+        Add(PitchShiftModule.Descriptor, static (i, c) => new ModuleNodes.PitchShift(i, c.SampleRate));
+        Add(SynthEffectModules.CompressorDescriptor, static (i, c) => new ModuleNodes.Compressor(i, c.SampleRate));
+        Add(SynthEffectModules.ChorusDescriptor, static (i, c) => new ModuleNodes.Chorus(i, c.SampleRate));
+        Add(SynthEffectModules.FlangerDescriptor, static (i, c) => new ModuleNodes.Flanger(i, c.SampleRate));
+        Add(PlateModule.Descriptor, static (i, c) => new ModuleNodes.Plate(i, c.SampleRate));
+        // The renderer limits with the legacy limiter's settings; in a graph its core passes through.
+        Pure(LegacyLimiterModule.Descriptor, static (p, _, n) =>
+        {
+            Array.Copy(p.InLeft, p.OutLeft, n);
+            Array.Copy(p.InRight, p.OutRight, n);
+        });
+        #endregion
+
         return types;
     }
 

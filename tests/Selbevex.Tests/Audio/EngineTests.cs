@@ -21,13 +21,13 @@ public class EngineTests
     [Fact]
     public void The_synth_kit_plays_the_drum_each_note_picks_at_its_time()
     {
-        // Note 36 is the kick (a low swept sine), 41 the rim (a high square tap).
+        // Note 36 is the kick (a low swept sine), 41 the rim (a high square tap under its noise click).
         var (song, channel) = Engine.Song(SynthDrumKitModule.BuildDevice(), Engine.Notes((0, 0.25, 36), (2, 0.25, 41)));
         var (left, _) = Engine.RenderBar(song, channel, 0);
 
         Assert.InRange(Engine.Hz(left, 200, 4_000), 30, 200);
         Assert.True(Engine.Peak(left, 40_000, 47_900) == 0, "silent before the second hit");
-        Assert.InRange(Engine.Hz(left, 48_100, 48_700), 500, 2_000);
+        Assert.InRange(Engine.Hz(left, 48_100, 48_700), 500, 12_000);
         Assert.True(Engine.Peak(left, 48_000, 49_000) > 2_000);
     }
 
