@@ -30,7 +30,7 @@ public static class BuiltInEffects
             .Where(p => p.Direction == PortDirection.Input && p.Rate == PortRate.Control)
             .Select(p => new EffectControl(p.Name, p.Id, p.Min, p.Max, p.Default, p.Choices))
             .ToArray();
-        return new EffectDeclaration(Guid.Parse($"5f0c0000-2000-4000-8000-{index:x12}"), name, category, kernel.TypeId, display, controls);
+        return new EffectDeclaration(Guid.Parse($"5f0c0000-4000-4000-8000-{index:x12}"), name, category, kernel.TypeId, display, controls);
     }
 
     /// <summary>The plate's <c>decay</c> that gives an RT60 of <paramref name="rt60Seconds"/> (geometric from 0.15 to 20 s).</summary>

@@ -22,6 +22,25 @@ public class ModuleCatalogTests
     }
 
     /// <summary>
+    /// A song whose channel plays the notes on the source and runs it through the effects in turn,
+    /// whatever kind each effect device is (the default flow feeds only <see cref="ChainDeviceKind.Effect"/>s).
+    /// </summary>
+    internal static (Song Song, Channel Channel) Through(ChainDevice source, Pattern notes, params ChainDevice[] effects)
+    {
+        var (song, channel) = Engine.Song(source, notes);
+        channel.Chain.AddRange(effects);
+        channel.Wires.RemoveAll(w => w.FromModuleId == source.Id);
+        var from = source;
+        foreach (var device in effects.Append(null))
+        {
+            foreach (var side in new[] { "L", "R" })
+                channel.Wires.Add(new Wire { FromModuleId = from!.Id, FromPortId = "out" + side, ToModuleId = device?.Id, ToPortId = "in" + side });
+            from = device;
+        }
+        return (song, channel);
+    }
+
+    /// <summary>
     /// The first frames of a device playing one note from the bar's start (left then right); an
     /// effect hears the note from a tone before it.
     /// </summary>
@@ -29,7 +48,7 @@ public class ModuleCatalogTests
     {
         var effect = ModuleRegistry.UsesAudioInputBank(ModuleRegistry.WrapDevice(device));
         var (song, channel) = effect
-            ? Engine.Song(Engine.Tone(1), Engine.Notes((0, 0.5, pitch)), device)
+            ? Through(Engine.Tone(1), Engine.Notes((0, 0.5, pitch)), device)
             : Engine.Song(device, Engine.Notes((0, 0.5, pitch)));
         var graph = new ChannelModuleGraph(channel, Engine.Rate, Engine.Bar, song.ModuleDefinitions, services, beatsPerBar: 4);
         graph.BeginBar(0, song.Patterns[0], channel.Clips[0]);
@@ -84,7 +103,7 @@ public class ModuleCatalogTests
             var device = entry.BuildDevice();
             Assert.Equal(entry.BuildDefinition().Id, device.SourceDefinitionId);
             AssertBinds(entry.Name, entry.BuildUi(), device);
-            var (song, channel) = Engine.Song(Engine.Tone(1), Engine.Notes((0, 0.5, 69)), device);
+            var (song, channel) = Through(Engine.Tone(1), Engine.Notes((0, 0.5, 69)), device);
             var (left, _) = Engine.RenderBar(song, channel, 0);
             Assert.True(Engine.Peak(left, 0, 24_000) > 1_000, entry.Name + " passes the note");
         }
@@ -157,6 +176,7 @@ public class ModuleCatalogTests
         }
         Assert.NotEmpty(StoreModuleSources.Image(BifrostUi.BannerAssetId)!.Value.Png);
         Assert.NotEmpty(StoreModuleSources.Image(FreyjaUi.BannerAssetId)!.Value.Png);
+        Assert.All(EffectPreviewSources.All, clip => Assert.True(clip.Left.Length > 0 && clip.Left.Length == clip.Right.Length, clip.Name));
         var bank = PublishablePresetBanks.Named("grrowl")!;
         Assert.Equal(PresetMath.ResolveTargetTypeId(bank.BuildTarget()), bank.BuildPresets()[0].TargetTypeId);
     }
