@@ -12,24 +12,28 @@ internal static class ModuleNodes
     internal sealed class Wavetable : GraphNodes.Node
     {
         private readonly WavetableOscState _state;
+        private readonly int _pitch, _position, _table, _fmIn, _fmAmount, _voices, _detune, _spread, _warp, _warpAmount, _source,
+            _mode, _rmIn, _rmAmount, _syncIn, _sync, _morph, _morphAmount, _out, _syncOut;
 
         public Wavetable(ModuleInstance i, GraphContext ctx) : base(i, WavetableModules.WavetableDescriptor)
         {
             var bank = ctx.Services?.WaveBank;
             var extraction = bank is null ? null : new WavetableExtractionCache(bank, ctx.Services?.DeferHeavyLoads != true);
             _state = new WavetableOscState(ctx.SampleRate, extraction, ctx.Services, new SpectralMorphCache.Slots());
+            (_pitch, _position, _table, _fmIn, _fmAmount, _voices, _detune, _spread) =
+                (P("pitch"), P("position"), P("table"), P("fmIn"), P("fmAmount"), P("voices"), P("detune"), P("stereoSpread"));
+            (_warp, _warpAmount, _source, _mode, _rmIn, _rmAmount, _syncIn, _sync) =
+                (P("warp"), P("warpAmount"), P("wtSource"), P("wtMode"), P("rmIn"), P("rmAmount"), P("syncIn"), P("sync"));
+            (_morph, _morphAmount, _out, _syncOut) = (P("morph"), P("morphAmount"), P("out"), P("syncOut"));
         }
 
-        private int I(string port) => (int)MathF.Round(C(P(port)));
+        private int I(int port) => (int)MathF.Round(C(port));
 
         public override void Render(GraphContext ctx, int n)
         {
-            int fmIn = P("fmIn"), rmIn = P("rmIn"), syncIn = P("syncIn");
-            _state.Render(C(P("pitch")), C(P("position")), I("table"), Wired(fmIn) ? A(fmIn) : null, C(P("fmAmount")), I("voices"),
-                C(P("detune")), C(P("stereoSpread")), I("warp"), C(P("warpAmount")), I("wtSource"), I("wtMode"),
-                Wired(rmIn) ? A(rmIn) : null, C(P("rmAmount")), Wired(syncIn) ? A(syncIn) : null, On(P("sync")), I("morph"),
-                C(P("morphAmount")), n, A(P("out")), OL, OR, A(P("syncOut")));
-            foreach (var port in new[] { "out", "outL", "outR", "syncOut" }) Io[P(port)].Ctl = A(P(port))[n - 1];
+            _state.Render(C(_pitch), C(_position), I(_table), Wired(_fmIn) ? A(_fmIn) : null, C(_fmAmount), I(_voices), C(_detune),
+                C(_spread), I(_warp), C(_warpAmount), I(_source), I(_mode), Wired(_rmIn) ? A(_rmIn) : null, C(_rmAmount),
+                Wired(_syncIn) ? A(_syncIn) : null, On(_sync), I(_morph), C(_morphAmount), n, A(_out), OL, OR, A(_syncOut));
         }
 
         public override void Reset() => _state.Reset();
@@ -135,11 +139,8 @@ internal static class ModuleNodes
     {
         private readonly StringState _state = new(ctx.SampleRate, ctx.Seed);
 
-        public override void Render(GraphContext ctx, int n)
-        {
+        public override void Render(GraphContext ctx, int n) =>
             _state.Render(C(P("pitch")), C(P("trigger")), C(P("decay")), C(P("damping")), C(P("position")), On(P("excite")), n, A(P("out")));
-            Io[P("out")].Ctl = A(P("out"))[n - 1];
-        }
 
         public override void Reset() => _state.Reset();
     }

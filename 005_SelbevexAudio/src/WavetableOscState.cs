@@ -43,6 +43,7 @@ internal sealed class WavetableOscState
     private readonly SpectralMorphCache.Slots? _morphSlots;
     private readonly SpectralMorphVoice? _morphVoice;
     private const float WarpTierPitchBias = 14f; // semitones added at full warp amount or with hard sync
+    private readonly float[] _pitchOne = new float[1];
 
     public WavetableOscState(int sampleRate, WavetableExtractionCache? extractionCache = null, GraphServices? services = null, SpectralMorphCache.Slots? morphSlots = null)
     {
@@ -215,9 +216,9 @@ internal sealed class WavetableOscState
         var f0 = Math.Min((int)at, frames.Length - 1);
         var f1 = Math.Min(f0 + 1, frames.Length - 1);
         var mix = at - f0;
-        float[] pitchOne = [pitch];
+        _pitchOne[0] = pitch;
         var morphing = TryMorphFrame(table, position, morph, morphAmount,
-            MorphMaxPitch(pitchOne, 1, detuneCents, warpAmount, hardSync), out var from, out var to, out var fading);
+            MorphMaxPitch(_pitchOne, 1, detuneCents, warpAmount, hardSync), out var from, out var to, out var fading);
         // Sync and Formant warps read a faster slave cycle: the mip level follows it.
         var ratio = warp is 2 or 6 ? 1f + 7f * warpAmount : 1f;
         var targetGain = 1f / MathF.Sqrt(count);
