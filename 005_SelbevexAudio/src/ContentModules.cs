@@ -12,6 +12,9 @@ public static class ContentModules
     /// <summary>Loads an installed pack item's bytes (pack id, item id), or null when it is not installed.</summary>
     public static Func<Guid, Guid, byte[]?>? InstalledLoader { get; set; }
 
+    /// <summary>Answers whether a pack item is installed (pack id, item id) without reading it; null when the host gives none.</summary>
+    public static Func<Guid, Guid, bool>? InstalledProbe { get; set; }
+
     public static IContentSource ForSong(Song song) => new SongContent(song);
 
     private sealed class SongContent(Song song) : IContentSource
