@@ -158,7 +158,7 @@ public static class ModuleRegistry
             * ZoneModule.Weight(p.Value("velocity"), p.Value("loVel"), p.Value("hiVel"), p.Value("velFade"))));
         Pure(ContentItemModule.Descriptor, static (p, ctx, _) => p.Write("out", ContentItemModule.Handle(p.Instance!, ctx.Services?.Content)));
         Add(PadModule.Descriptor, static (i, c) => new GraphNodes.Pad(i, c));
-        Add(SoundFontModule.Descriptor);
+        Add(SoundFontModule.Descriptor, static (i, c) => new SoundFontNode(i, c));
         foreach (var nrt in NrtModules.Descriptors) Add(nrt);
         Add(LegacyEffectModules.ReverbDescriptor);
         Add(LegacyEffectModules.SidechainDescriptor);

@@ -1,37 +1,31 @@
-using System.Buffers.Binary;
 using System.Text;
 
 namespace Selbevex.Audio;
 
-/// <summary>A SoundFont 2 file: the RIFF <c>sfbk</c> form, its chunks (INFO, sample data, presets) read by id.</summary>
+/// <summary>
+/// A SoundFont 2 file (the RIFF <c>sfbk</c> form) read into its presets, instruments and samples,
+/// ready for the <c>gen.soundfont</c> player to voice.
+/// </summary>
 public sealed class SoundFontFile
 {
-    private readonly Dictionary<string, byte[]> _chunks;
+    private SoundFontFile(MeltySynth.SoundFont font) => Font = font;
 
-    private SoundFontFile(Dictionary<string, byte[]> chunks) => _chunks = chunks;
+    /// <summary>The parsed font the player's synthesiser plays.</summary>
+    internal MeltySynth.SoundFont Font { get; }
 
-    /// <summary>Reads a SoundFont; anything not a RIFF <c>sfbk</c> form is refused.</summary>
+    /// <summary>Reads a SoundFont; anything not a whole RIFF <c>sfbk</c> form is refused with <see cref="InvalidDataException"/>.</summary>
     public static SoundFontFile Parse(byte[] data)
     {
         ArgumentNullException.ThrowIfNull(data);
         if (data.Length < 12 || Encoding.ASCII.GetString(data, 0, 4) != "RIFF" || Encoding.ASCII.GetString(data, 8, 4) != "sfbk")
             throw new InvalidDataException("Not a SoundFont 2 file.");
-        var chunks = new Dictionary<string, byte[]>(StringComparer.Ordinal);
-        Walk(data, 12, (int)Math.Min(data.Length, 8L + BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(4))), chunks);
-        return new SoundFontFile(chunks);
-    }
-
-    /// <summary>The chunks from <paramref name="at"/> to <paramref name="end"/>, a LIST's contents walked in place.</summary>
-    private static void Walk(byte[] data, int at, int end, Dictionary<string, byte[]> chunks)
-    {
-        while (at + 8 <= end)
+        try
         {
-            var id = Encoding.ASCII.GetString(data, at, 4);
-            long size = BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(at + 4));
-            if (at + 8 + size > end) throw new InvalidDataException("A SoundFont chunk runs past its file.");
-            if (id == "LIST") Walk(data, at + 12, at + 8 + (int)size, chunks);
-            else chunks.TryAdd(id, data.AsSpan(at + 8, (int)size).ToArray());
-            at += 8 + (int)size + (int)(size & 1);
+            return new SoundFontFile(new MeltySynth.SoundFont(new MemoryStream(data, writable: false)));
+        }
+        catch (Exception e) when (e is EndOfStreamException or ArgumentException or IndexOutOfRangeException or OverflowException)
+        {
+            throw new InvalidDataException("A SoundFont chunk runs past its file.", e);
         }
     }
 }
