@@ -253,7 +253,7 @@ public static class CerebrumLiquidDemoSong
             Params = { ["drive"] = 0.12f, ["character"] = 0f, ["mix"] = 0.35f } };
         var device = new ChainDevice
         {
-            Name = "Kick", Kind = ChainDeviceKind.Audio,
+            Name = "Kick", Kind = ChainDeviceKind.Generator,
             Components = { kickEnv, tone, mul, clickEnv, noise, filter, gain, sat },
         };
         // A null module id on either end of a wire stands for the device's own gate, trigger or
@@ -304,7 +304,7 @@ public static class CerebrumLiquidDemoSong
             Params = { ["size"] = 0.25f, ["damping"] = 0.6f, ["mix"] = 0.12f } };
         var device = new ChainDevice
         {
-            Name = "Snare", Kind = ChainDeviceKind.Audio,
+            Name = "Snare", Kind = ChainDeviceKind.Generator,
             Components = { env, noise, filter, mulL, mulR, shell, shellMul, comb, sat, reverb },
         };
         device.Wires.Add(W(null, "gate", env.Id, "gate", null, null));
@@ -352,7 +352,7 @@ public static class CerebrumLiquidDemoSong
             Params = { ["drive"] = 0.06f, ["character"] = 0f, ["mix"] = 0.15f } };
         var device = new ChainDevice
         {
-            Name = "Hat", Kind = ChainDeviceKind.Audio,
+            Name = "Hat", Kind = ChainDeviceKind.Generator,
             Components = { env },
         };
         // The oscillators go in after the envelope, so the envelope stays the first component.

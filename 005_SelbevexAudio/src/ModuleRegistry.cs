@@ -160,8 +160,8 @@ public static class ModuleRegistry
         Add(PadModule.Descriptor, static (i, c) => new GraphNodes.Pad(i, c));
         Add(SoundFontModule.Descriptor, static (i, c) => new SoundFontNode(i, c));
         foreach (var nrt in NrtModules.Descriptors) Add(nrt);
-        Add(LegacyEffectModules.ReverbDescriptor);
-        Add(LegacyEffectModules.SidechainDescriptor);
+        Add(LegacyEffectModules.ReverbDescriptor, static (i, c) => new LegacyReverbNode(i, c));
+        Add(LegacyEffectModules.SidechainDescriptor, static (i, c) => new LegacySidechainNode(i, c));
 
         #region Instrument and effect module types (issue 7)
         // The generators and effects the shipped instruments and effects use, run by ModuleNodes.

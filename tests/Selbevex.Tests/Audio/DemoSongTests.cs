@@ -1,0 +1,56 @@
+using Selbevex.Audio;
+using Selbevex.Core;
+
+namespace Selbevex.Tests.Audio;
+
+[Collection(nameof(InstalledContent))]
+public class DemoSongTests
+{
+    private const int Rate = 22_050;
+
+    public static TheoryData<string> Songs => new() { "AdagioDnb", "Butterfly", "Cerebrum", "CerebrumLiquid", "Synth", "TooManyChords" };
+
+    private static Song Build(string name) => name switch
+    {
+        "AdagioDnb" => AdagioDnbDemoSong.Build(),
+        "Butterfly" => ButterflyDemoSong.Build(),
+        "Cerebrum" => CerebrumDemoSong.Build(),
+        "CerebrumLiquid" => CerebrumLiquidDemoSong.Build(),
+        "Synth" => SynthDemoSong.Build(),
+        _ => TooManyChordsDemoSong.Build(),
+    };
+
+    /// <summary>
+    /// Each channel that holds clips, soloed, is heard through the renderer in the first bar it plays (the
+    /// grand piano from a SoundFont the test installs as its content pack).
+    /// </summary>
+    [Theory]
+    [MemberData(nameof(Songs))]
+    public void A_demo_song_renders_every_channel_it_plays(string name)
+    {
+        ContentModules.InstalledLoader = (pack, _) => pack == BuiltInSoundFonts.YdpGrandPackId ? SoundFontTests.Sf2() : null;
+        try
+        {
+            var song = Build(name);
+            var silent = new List<string>();
+            foreach (var channel in song.Channels.Where(c => c.Clips.Count > 0))
+            {
+                song.Channels.ForEach(c => c.IsSolo = c == channel);
+                var renderer = new NaiveSongRenderer(song, Rate, false);
+                var bar = channel.Clips.Min(c => song.Patterns.Find(p => p.Id == c.PatternId) is { Notes.Count: > 0 } p
+                    ? c.Bar + (int)(p.Notes.Min(note => note.StartBeats) / 4) : c.Bar);
+                renderer.Play(bar);
+                var frames = 2 * renderer.BarFrames;
+                var buffer = new float[2 * frames];
+                renderer.Render(buffer, frames);
+                if (Signals.Rms(buffer) < 1e-3) silent.Add($"{channel.Name} (bar {bar}: {Signals.Rms(buffer):g3})");
+            }
+            Assert.True(silent.Count == 0, string.Join("; ", silent));
+        }
+        finally
+        {
+            ContentModules.InstalledLoader = null;
+            BuiltInSoundFonts.Forget();
+        }
+    }
+}
