@@ -1,0 +1,78 @@
+using System.Buffers.Binary;
+using System.Text.Json;
+using Selbevex.Audio;
+
+namespace Selbevex.Tests.Audio;
+
+public class HostSeamTests
+{
+    [Fact]
+    public void An_imported_wavetable_encodes_and_decodes_to_its_tables()
+    {
+        var raw = new byte[3 * 1024 * 4];
+        for (var f = 0; f < 3; f++)
+            for (var i = 0; i < 1024; i++)
+                BinaryPrimitives.WriteSingleLittleEndian(raw.AsSpan((f * 1024 + i) * 4), (float)Math.Sin(2 * Math.PI * i * (f + 1) / 1024) * (f == 2 ? -0.5f : 1f));
+        var packed = ImportedWavetableCodec.Compress(raw);
+        Assert.True(ImportedWavetableCodec.IsCompressed(packed) && packed.Length < raw.Length);
+        Assert.Equal(raw, ImportedWavetableCodec.Decompress(packed));
+        var table = ImportedWavetable.Read(packed)!;
+        Assert.Equal(3, table.Frames.Length);
+        Assert.Equal(-0.5f * (float)Math.Sin(2 * Math.PI * 3 * 100 / 1024), table.Frames[2][100]);
+        // A container from a later format is refused.
+        packed[4] = 2;
+        Assert.Null(ImportedWavetableCodec.Decompress(packed));
+    }
+
+    [Fact]
+    public void A_tap_written_by_the_render_thread_is_read_back()
+    {
+        var (channel, module) = (Guid.NewGuid(), Guid.NewGuid());
+        var tap = AudioTaps.Request(channel, module, "outL+outR");
+        var render = new Thread(() =>
+        {
+            // The render thread writes each block at its place in the stream; a second block jumps a gap.
+            AudioTaps.EnterStream(1000);
+            float[] left = [0.2f, 0.4f, 0.6f, 0.8f], right = [0f, 0f, 0.2f, 0.2f];
+            foreach (var active in AudioTaps.Active.Where(t => t.Module == module && AudioTaps.ThreadFeeds))
+            {
+                active.Write(AudioTaps.PositionOf(0), left, right);
+                active.Write(AudioTaps.PositionOf(6), left, right);
+            }
+            AudioTaps.Exit();
+        });
+        render.Start();
+        render.Join();
+        var read = new float[8];
+        Assert.Equal(8, AudioTaps.Read(channel, module, "outL+outR", read));
+        Assert.Equal(new[] { 0.4f, 0.5f, 0f, 0f, 0.1f, 0.2f, 0.4f, 0.5f }, read);
+        Assert.Equal(6, tap.CopyAt(read.AsSpan(0, 6), 1006));
+        AudioTaps.Release([tap]);
+        Assert.DoesNotContain(tap, AudioTaps.Active);
+    }
+
+    [Fact]
+    public void A_worker_query_round_trips_and_a_stale_answer_is_ignored()
+    {
+        var table = new WorkerQueryTable();
+        var json = table.Next(["param:cutoff", "tap:scope", "meter:peak"]);
+        Assert.Equal(["param:cutoff", "tap:scope", "meter:peak"], JsonSerializer.Deserialize<string[]>(json));
+        Assert.Equal("", table.Next(["param:cutoff", "tap:scope", "meter:peak"]));
+        var window = Enumerable.Range(0, 2048).Select(i => i / 2048f).ToArray();
+        table.Apply(new WorkerStatusPacket { QueryVersion = table.SentVersion, Values = [1, 0.5f, 0.25f, 1, 0, 0, 0, 0, 0], Taps = window });
+        Assert.True(table.TryGet("param:cutoff", out var a, out var b));
+        Assert.Equal((0.5f, 0.25f), (a, b));
+        Assert.False(table.TryGet("meter:peak", out _, out _));
+        var tail = new float[4];
+        Assert.True(table.TryGetTap("tap:scope", tail));
+        Assert.Equal(window[^4..], tail);
+        Assert.False(table.TryGetTap("param:cutoff", tail));
+
+        // A new set is sent and answered; a late answer to the old set no longer lands.
+        table.Next(["param:cutoff"]);
+        table.Apply(new WorkerStatusPacket { QueryVersion = table.SentVersion, Values = [1, 7, 7] });
+        table.Apply(new WorkerStatusPacket { QueryVersion = table.SentVersion - 1, Values = [1, 9, 9, 1, 0, 0, 0, 0, 0], Taps = window });
+        Assert.True(table.TryGet("param:cutoff", out a, out _) && a == 7);
+        Assert.False(table.TryGet("meter:peak", out _, out _));
+    }
+}
