@@ -8,6 +8,7 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace Selbevex.Audio.Gpu;
 

@@ -53,4 +53,17 @@ public class DemoSongTests
             BuiltInSoundFonts.Forget();
         }
     }
+
+    [Fact]
+    public void The_dark_sample_bank_reads_its_embedded_samples()
+    {
+        var entries = TheDarkSampleBank.BuildEntries();
+        Assert.Equal(["Dark Kick", "Dark Snare", "Dark Drone"], entries.Select(e => e.Name));
+        foreach (var entry in entries)
+        {
+            var decoder = new Selbevex.Audio.WavPack.WavPackDecoder(entry.PcmWv);
+            Assert.True(entry.SampleRate == 22_050 && decoder.SampleCount > 1000);
+        }
+        Assert.NotSame(entries[0], TheDarkSampleBank.BuildEntries()[0]);
+    }
 }
