@@ -123,6 +123,7 @@ public class ModuleCatalogTests
         yield return ("Chip", ChipModule.BuildDevice, ChipPresets.BuildAll(), ChipUi.Build);
         yield return ("Synth kit", SynthDrumKitModule.BuildDevice, SynthDrumKitPresets.BuildAll(), SynthDrumKitModule.BuildUi);
         yield return ("Korben", () => KorbenModule.CreateDevice(), [.. KorbenPresets.All], KorbenUi.Build);
+        yield return ("YDP Grand", GrandPianoModule.BuildDevice, GrandPianoPresets.BuildAll(), GrandPianoUi.Build);
     }
 
     private static ChainDevice Device(ModuleDefinition definition)
@@ -142,6 +143,8 @@ public class ModuleCatalogTests
             AssertBinds(name, ui(), plain);
             Assert.NotEmpty(presets);
             var pitch = name == "Synth kit" ? 36 : 60;
+            // The grand's voice waits for SoundFont decoding: its presets are applied, not heard.
+            var heardAtAll = name != "YDP Grand";
             var before = Play(plain, pitch, 2_400);
             var heard = 0;
             for (var i = 0; i < presets.Count; i++)
@@ -152,12 +155,43 @@ public class ModuleCatalogTests
                 PresetMath.ApplyValues(device, preset);
                 Assert.True(PresetMath.MatchesPreset(device, preset), $"{name}: {preset.Name} applies");
                 // A sample of each bank is played: a preset that moves any value sounds different.
-                if (i == 0 || (i - 1) % Math.Max(1, presets.Count / 4) != 0 || PresetMath.MatchesPreset(build(), preset)) continue;
+                if (!heardAtAll || i == 0 || (i - 1) % Math.Max(1, presets.Count / 4) != 0 || PresetMath.MatchesPreset(build(), preset)) continue;
                 Assert.True(!before.SequenceEqual(Play(device, pitch, 2_400)), $"{name}: {preset.Name} sounds");
                 heard++;
             }
-            Assert.True(heard > 0 || presets.Count < 2, name + ": presets heard");
+            Assert.True(heard > 0 || !heardAtAll || presets.Count < 2, name + ": presets heard");
         }
+    }
+
+    [Fact]
+    public void The_shared_voice_stages_scale_by_velocity_and_glide_between_notes()
+    {
+        // OpStack with its modulators and effects off plays a plain sine on one voice.
+        ChainDevice Sine(float velocityDepth, float glide)
+        {
+            var device = OpStackModule.BuildDevice();
+            device.MaxVoices = 1;
+            foreach (var (name, value) in new[] { ("Op2 Depth", 0f), ("Chorus Mix", 0f), ("Reverb Mix", 0f), ("Velocity", velocityDepth), ("Glide", glide) })
+                device.Components.First(c => c.Name == name).Params["value"] = value;
+            return device;
+        }
+        short[] Render(ChainDevice device, params (double Start, float Pitch, float Velocity)[] notes)
+        {
+            var pattern = Engine.Notes(notes.Select(n => (n.Start, 1.0, n.Pitch)).ToArray());
+            for (var i = 0; i < notes.Length; i++) pattern.Notes[i].Velocity = notes[i].Velocity;
+            var (song, channel) = Engine.Song(device, pattern);
+            return Engine.RenderBar(song, channel, 0).L;
+        }
+
+        // Full depth: a note at half velocity comes out at half the level of one at full.
+        var loud = Engine.Peak(Render(Sine(1f, 0f), (0, 69, 1f)), 6_000, 12_000);
+        Assert.InRange(Engine.Peak(Render(Sine(1f, 0f), (0, 69, 0.5f)), 6_000, 12_000), loud * 0.45, loud * 0.55);
+        Assert.InRange(Engine.Peak(Render(Sine(0f, 0f), (0, 69, 0.5f)), 6_000, 12_000), loud * 0.95, loud * 1.05);
+
+        // A 0.2 s glide from A4 up an octave passes between the two pitches and arrives.
+        var slide = Render(Sine(0f, 0.1f), (0, 69, 1f), (1, 81, 1f));
+        Assert.InRange(Engine.Hz(slide, 24_000 + 2_000, 24_000 + 4_000), 480, 840);
+        Assert.InRange(Engine.Hz(slide, 24_000 + 14_000, 24_000 + 20_000), 870, 890);
     }
 
     [Fact]
