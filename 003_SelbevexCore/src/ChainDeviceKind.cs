@@ -11,8 +11,8 @@ public enum ChainDeviceKind
     Instrument = Generator,
     Midi = Generator,
     Audio = Effect,
-    Synth,
-    Definition,
-    Composite,
-    LineGenerator,
+    Synth = Effect,
+    Definition = Effect,
+    Composite = Effect,
+    LineGenerator = Generator,
 }

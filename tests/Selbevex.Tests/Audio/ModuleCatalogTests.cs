@@ -21,22 +21,12 @@ public class ModuleCatalogTests
         }
     }
 
-    /// <summary>
-    /// A song whose channel plays the notes on the source and runs it through the effects in turn,
-    /// whatever kind each effect device is (the default flow feeds only <see cref="ChainDeviceKind.Effect"/>s).
-    /// </summary>
+    /// <summary>A song whose channel plays the notes on the source and runs it through the effects in turn, wired as a chain is by default.</summary>
     internal static (Song Song, Channel Channel) Through(ChainDevice source, Pattern notes, params ChainDevice[] effects)
     {
         var (song, channel) = Engine.Song(source, notes);
         channel.Chain.AddRange(effects);
-        channel.Wires.RemoveAll(w => w.FromModuleId == source.Id);
-        var from = source;
-        foreach (var device in effects.Append(null))
-        {
-            foreach (var side in new[] { "L", "R" })
-                channel.Wires.Add(new Wire { FromModuleId = from!.Id, FromPortId = "out" + side, ToModuleId = device?.Id, ToPortId = "in" + side });
-            from = device;
-        }
+        channel.Wires = ChainMath.DefaultFlowWires(channel.Chain);
         return (song, channel);
     }
 
