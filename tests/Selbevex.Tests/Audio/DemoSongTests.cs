@@ -66,4 +66,26 @@ public class DemoSongTests
         }
         Assert.NotSame(entries[0], TheDarkSampleBank.BuildEntries()[0]);
     }
+
+    /// <summary>The side chain the Cerebrum basses use: a pad keyed from a note on beat 1 ducks under it and comes back.</summary>
+    [Fact]
+    public void A_sidechain_device_ducks_under_its_key_and_releases()
+    {
+        var key = Engine.Notes((0, 0.5, 69));
+        var (song, pad) = Engine.Song(Engine.Tone(1), Engine.Notes((0, 4, 57)), LegacyEffectModules.CreateSidechainDevice());
+        var kick = new Channel { Name = "Key", Chain = { Engine.Tone(1) }, Clips = { new LoopClip { LengthBars = 4, PatternId = key.Id } } };
+        kick.Wires = ChainMath.DefaultFlowWires(kick.Chain);
+        song.Patterns.Add(key);
+        song.Channels.Add(kick);
+        pad.KeySourceChannelId = kick.Id;
+        var renderer = new NaiveSongRenderer(song, Engine.Rate, false);
+        renderer.Play(0);
+        var buffer = new float[2 * Engine.Bar];
+        renderer.Render(buffer, Engine.Bar);
+        var left = Enumerable.Range(0, Engine.Bar).Select(i => buffer[2 * i]).ToArray();
+        double Pad(int beat) => Signals.Amplitude(left.AsSpan(beat * Engine.Beat + 2000, Engine.Beat / 4), 220, Engine.Rate);
+        // The key is a note at about a third of full scale, so it takes about a third off; by beat 2 it has released.
+        Assert.InRange(Pad(0) / Pad(3), 0.5, 0.75);
+        Assert.InRange(Pad(2) / Pad(3), 0.98, 1.02);
+    }
 }
