@@ -4,8 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Selbevex.Core;
-using Selbevex.Legacy.Audio;
+using Selbevex.Services.Providers.LocalFolder;
 
 namespace Selbevex.Services.Providers.Splice;
 
@@ -26,6 +25,9 @@ public sealed class SpliceService : ServiceBase, IWaveSource
 
     /// <summary>What the last scan found, full paths in name order.</summary>
     private IReadOnlyList<string> samples = [];
+
+    /// <summary>Reads and decodes the samples, files on this computer like any in the local folders.</summary>
+    private readonly LocalFolderService files = new();
 
     public SpliceService() => authenticator = new SpliceAuthenticator(this);
 
@@ -132,37 +134,18 @@ public sealed class SpliceService : ServiceBase, IWaveSource
     public Task<WaveAudio?> GetPreviewAsync(WaveItem item, CancellationToken cancellationToken = default) =>
         GetAudioAsync(item, cancellationToken);
 
-    /// <summary>Decodes a sample the scan found, where it stands. Anything else is refused.</summary>
-    public Task<WaveAudio?> GetAudioAsync(WaveItem item, CancellationToken cancellationToken = default)
+    /// <summary>Decodes a sample the scan found, where it stands, as the local folders do. Anything else is refused.</summary>
+    public async Task<WaveAudio?> GetAudioAsync(WaveItem item, CancellationToken cancellationToken = default)
     {
         string path = item.Handle as string ?? item.Id;
-        if (!samples.Contains(path, StringComparer.OrdinalIgnoreCase) || !File.Exists(path))
+        if (!samples.Contains(path, StringComparer.OrdinalIgnoreCase))
         {
             LastError = "That sample is no longer in your Splice folder.";
-            return Task.FromResult<WaveAudio?>(null);
+            return null;
         }
 
-        try
-        {
-            byte[] bytes = File.ReadAllBytes(path);
-            DecodedAudio? audio = ExternalAudioDecoder.Decode(bytes, Path.GetFileName(path));
-            if (audio is null)
-            {
-                LastError = $"Could not decode {Path.GetFileName(path)}.";
-                return Task.FromResult<WaveAudio?>(null);
-            }
-            return Task.FromResult<WaveAudio?>(new WaveAudio
-            {
-                Left = audio.Left,
-                Right = audio.Right,
-                SampleRate = audio.SampleRate,
-                Acid = SampleTempoTags.FromWavFile(bytes),
-            });
-        }
-        catch (Exception ex)
-        {
-            LastError = Describe(ex);
-            return Task.FromResult<WaveAudio?>(null);
-        }
+        WaveAudio? audio = await files.GetAudioAsync(item, cancellationToken).ConfigureAwait(false);
+        if (audio is null) LastError = files.LastError;
+        return audio;
     }
 }
