@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Selbevex.Legacy.Audio;
 using Selbevex.Services;
 using Selbevex.Services.Storage;
 using Selbevex.Studio;
@@ -54,7 +53,9 @@ public class ProviderJobTests
         Assert.Equal(5, page.TotalCount);
         Assert.Equal(["kick-2.wav", "kick-3.wav"], page.Items.Select(i => i.Name));
         var root = await source.BrowseAsync(new WaveQuery());
-        var pad = await source.BrowseAsync(new WaveQuery { NodeId = root.Nodes.Single(n => n.Name == "Pads").Id, Take = 10 });
+        var pads = root.Nodes.Single(n => n.Name == "Pads");
+        Assert.True(pads.HasChildren);
+        var pad = await source.BrowseAsync(new WaveQuery { NodeId = pads.Id, Take = 10 });
         var item = Assert.Single(pad.Items);
         Assert.Equal(["pad"], item.Tags);
 
@@ -94,7 +95,7 @@ public class ProviderJobTests
     }
 
     [Fact]
-    public async Task Internet_archive_searches_items_lists_an_items_audio_files_and_fetches_one()
+    public async Task Internet_archive_searches_items_lists_an_items_audio_files_and_fetches_them_decoded()
     {
         using var host = new StandInHost();
         host.Sound("nature/field/rain.wav", StandInHost.Wav());
@@ -110,7 +111,11 @@ public class ProviderJobTests
         Assert.Equal(("nature-field", "field", true), (node.Id, node.Name, node.HasChildren));
         var files = await source.BrowseAsync(new WaveQuery { NodeId = node.Id, Take = 10 });
         Assert.Equal(["rain", "wind"], files.Items.Select(i => i.Name));
-        Assert.Equal(48000, (await source.GetAudioAsync(files.Items[1])).SampleRate);
+        // A fetched wav and flac decode to their samples.
+        var audio = new[] { await source.GetAudioAsync(files.Items[0]), await source.GetAudioAsync(files.Items[1]) };
+        Assert.Equal([44100, 48000], audio.Select(a => a.SampleRate));
+        Assert.All(audio, a => Assert.Equal(StandInHost.Left.Select(s => s / 32768f), a.Left));
+        Assert.All(audio, a => Assert.Equal(StandInHost.Right.Select(s => s / 32768f), a.Right));
 
         host.Settings["internet-archive/collection"] = "nature";
         Assert.Equal(["nature-field"], (await source.SearchAsync(new WaveQuery { Take = 10 })).Nodes.Select(n => n.Id));
@@ -141,22 +146,5 @@ public class ProviderJobTests
         await storage.DeleteAsync(moved);
         Assert.False(await storage.ExistsAsync("Archive/renamed.ezproj"));
         Assert.True(Directory.Exists(Path.Combine(host.Drive, "Songs", "Drafts")));
-    }
-
-    [Fact]
-    public async Task A_fetched_wav_and_flac_decode_to_their_samples()
-    {
-        using var host = new StandInHost();
-        host.Sound("tones/a.flac", StandInHost.Flac());
-        host.Sound("tones/b.wav", StandInHost.Wav(22050));
-        host.Register("internet-archive");
-        var source = Assert.Single(host.Registry.WaveSources()).Source;
-        var items = (await source.BrowseAsync(new WaveQuery { NodeId = "tones", Take = 10 })).Items;
-
-        Assert.Equal(["a", "b"], items.Select(i => i.Name));
-        var audio = new[] { await source.GetAudioAsync(items[0]), await source.GetAudioAsync(items[1]) };
-        Assert.Equal([48000, 22050], audio.Select(a => a.SampleRate));
-        Assert.All(audio, a => Assert.Equal(StandInHost.Left.Select(s => s / 32768f), a.Left));
-        Assert.All(audio, a => Assert.Equal(StandInHost.Right.Select(s => s / 32768f), a.Right));
     }
 }

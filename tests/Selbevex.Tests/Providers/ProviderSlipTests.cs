@@ -70,16 +70,4 @@ public class ProviderSlipTests
         await drive.ConnectAsync();
         Assert.True(ServiceAuthException.IsRejection(drive.LastError), drive.LastError);
     }
-
-    [Fact]
-    public async Task Freesound_marks_its_tags_as_places_to_open()
-    {
-        using var host = new StandInHost();
-        host.Sound("kick/kick.wav", StandInHost.Wav());
-        var source = (IWaveSource)host.Register("freesound");
-
-        var kicks = (await source.BrowseAsync(new WaveQuery())).Nodes.Single(n => n.Name == "Kicks");
-        Assert.NotEmpty((await source.BrowseAsync(new WaveQuery { NodeId = kicks.Id, Take = 10 })).Items);
-        Assert.True(kicks.HasChildren);
-    }
 }

@@ -61,9 +61,10 @@ sealed class StandInHost : IDisposable
     public static readonly short[] Left = Enumerable.Range(0, 2000).Select(i => (short)(12000 * Math.Sin(i * 0.05))).ToArray();
     public static readonly short[] Right = Left.Select(s => (short)(-s)).ToArray();
 
-    /// <summary>A 16-bit stereo WAV of the test tone.</summary>
-    public static byte[] Wav(int rate = 44100)
+    /// <summary>A 16-bit stereo WAV of the test tone at 44.1 kHz.</summary>
+    public static byte[] Wav()
     {
+        const int rate = 44100;
         var w = new BinaryWriter(new MemoryStream());
         w.Write("RIFF"u8); w.Write(36 + Left.Length * 4); w.Write("WAVEfmt "u8); w.Write(16);
         w.Write((short)1); w.Write((short)2); w.Write(rate); w.Write(rate * 4); w.Write((short)4); w.Write((short)16);
@@ -72,7 +73,8 @@ sealed class StandInHost : IDisposable
         return ((MemoryStream)w.BaseStream).ToArray();
     }
 
-    public static byte[] Flac(int rate = 48000) => FlacEncoder.EncodeStereo16(Left, Right, rate);
+    /// <summary>The test tone as a 48 kHz FLAC.</summary>
+    public static byte[] Flac() => FlacEncoder.EncodeStereo16(Left, Right, 48000);
 
     /// <summary>Writes a file under the audio folder ('/' between folders).</summary>
     public void Sound(string path, byte[] bytes)
