@@ -1,27 +1,17 @@
 using Selbevex.Services;
 using Selbevex.Services.Providers.Splice;
+using Selbevex.Tests.Services;
 
 namespace Selbevex.Tests.Central;
 
 public class SpliceTests
 {
-    static byte[] Wav(int frames)
-    {
-        using var stream = new MemoryStream();
-        using var w = new BinaryWriter(stream);
-        w.Write("RIFF"u8); w.Write(36 + frames * 2); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
-        w.Write(44100); w.Write(88200); w.Write((short)2); w.Write((short)16); w.Write("data"u8); w.Write(frames * 2);
-        for (var i = 0; i < frames; i++) w.Write((short)(i % 100 * 100));
-        w.Flush();
-        return stream.ToArray();
-    }
-
     [Fact]
     public async Task A_rescan_finds_the_samples_in_the_splice_folder()
     {
         var folder = Directory.CreateTempSubdirectory("splice").FullName;
         Directory.CreateDirectory(Path.Combine(folder, "Drum Pack"));
-        File.WriteAllBytes(Path.Combine(folder, "Drum Pack", "kick_120bpm.wav"), Wav(441));
+        File.WriteAllBytes(Path.Combine(folder, "Drum Pack", "kick_120bpm.wav"), LocalFolderTests.Wav(441));
         File.WriteAllText(Path.Combine(folder, "Drum Pack", "readme.txt"), "not a sample");
         var settings = new Dictionary<(string, string), string>();
         var splice = new SpliceService();

@@ -45,6 +45,5 @@ public class HelperTests
         Assert.Equal(new EntryActions(true, true, true), EntryActions.For(all, isFolder: false));
         Assert.Equal(new EntryActions(true, false, true), EntryActions.For(all, isFolder: true));
         Assert.Equal(new EntryActions(false, false, false), EntryActions.For(StorageCapabilities.Read | StorageCapabilities.List, isFolder: false));
-        Assert.True(EntryActions.For(all, false).CanRenameMoveAndDelete);
     }
 }

@@ -6,7 +6,7 @@ namespace Selbevex.Tests.Services;
 public class LocalFolderTests
 {
     /// <summary>A mono 16-bit WAV of the given frames, with an acid chunk when a tempo is given.</summary>
-    static byte[] Wav(int frames, float? acidBpm = null)
+    internal static byte[] Wav(int frames, float? acidBpm = null)
     {
         var w = new BinaryWriter(new MemoryStream());
         w.Write("RIFF"u8); w.Write(0); w.Write("WAVEfmt "u8); w.Write(16);
