@@ -37,7 +37,9 @@ public static class Program
                 ? SongSerializer.Deserialize(File.ReadAllBytes(songPath))
                 : services.Import(songPath);
         }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidOperationException or NotSupportedException)
+        // A file with null where the song keeps a list fails in the loader's migration with a
+        // NullReferenceException: it is unreadable too.
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidOperationException or NotSupportedException or NullReferenceException)
         {
             Console.Error.WriteLine($"Cannot open {songPath}: {ex.Message}");
             return 1;

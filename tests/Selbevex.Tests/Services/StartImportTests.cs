@@ -6,6 +6,7 @@ using Selbevex.Studio;
 
 namespace Selbevex.Tests.Services;
 
+[Collection(nameof(Program))]
 public class StartImportTests
 {
     [Fact]
