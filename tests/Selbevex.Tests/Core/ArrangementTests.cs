@@ -4,15 +4,6 @@ namespace Selbevex.Tests.Core;
 
 public class ArrangementTests
 {
-    private static void AppliesAndReverts(Song song, IEdit edit, Action<Song> applied)
-    {
-        var before = SongSerializer.Serialize(song);
-        edit.Apply(song);
-        applied(song);
-        edit.Revert(song);
-        Assert.Equal(before, SongSerializer.Serialize(song));
-    }
-
     [Fact]
     public void Arrangement_copy_paste_drag_ripple_and_glue_run_on_a_song()
     {
@@ -44,7 +35,7 @@ public class ArrangementTests
         // Ripple: insert a bar at tick 96 over every row — clips after move, the straddled one splits, markers ride along.
         var edits = new List<IEdit>();
         RippleEdits.Add(edits, song, 0, song.Channels.Count - 1, 96, 192);
-        AppliesAndReverts(song, new CompositeEdit("insert bar", edits), s =>
+        SongFiles.AppliesAndReverts(song, new CompositeEdit("insert bar", edits), s =>
         {
             var starts = s.Channels[1].Clips.Where(c => c.PatternId != null).Select(ClipPlacementMath.EffectiveStartTick).Order();
             Assert.Equal([0, 288, 384], starts);
@@ -58,7 +49,7 @@ public class ArrangementTests
         Assert.Equal((0, 384), ClipGlue.Span(clips));
         Assert.Equal([0.0, 2, 4, 6], glued.Notes.Select(n => n.StartBeats));
         Assert.Equal("Lead (glued)", glued.Name);
-        AppliesAndReverts(song, new CompositeEdit("glue", ClipGlue.PatternGlueEdits(lead, clips, glued, gluedClip)), s =>
+        SongFiles.AppliesAndReverts(song, new CompositeEdit("glue", ClipGlue.PatternGlueEdits(lead, clips, glued, gluedClip)), s =>
             Assert.Equal(glued.Id, s.Channels[1].Clips.Single(c => c.PatternId != null).PatternId));
     }
 

@@ -15,7 +15,6 @@ public class AutomationTests
         var osc = Guid.NewGuid();
         var cutoff = new AutomationLane { ModuleInstanceId = osc, ParamId = "cutoff", Points = [P(0, 0.1f, AutomationShape.Hold), P(4, 0.5f, AutomationShape.Curve, 0.75f), P(12, 0.9f, AutomationShape.SCurve), P(16, 0.2f)] };
         lead.AutomationLanes.Add(cutoff);
-        var before = SongSerializer.Serialize(song);
 
         var pass = new AutomationPass();
         var target = new AutomationTarget(lead.Id, osc, "cutoff");
@@ -33,15 +32,15 @@ public class AutomationTests
 
         var edit = pass.BuildEdit(song, _ => 0.01f);
         Assert.Equal(("record automation", 2), (edit.Description, edit.Edits.Count));
-        edit.Apply(song);
-        var recorded = lead.AutomationLanes.Single(l => l.ParamId == "cutoff").Points;
-        Assert.Equal([(0.0, 0.1f, AutomationShape.Hold), (4, 0.5f, AutomationShape.Curve), (6, 0.6f, AutomationShape.Curve), (6, 0.3f, AutomationShape.Curve),
-                (7, 0.3f, AutomationShape.Curve), (8, 0.6f, AutomationShape.Curve), (10, 0.6f, AutomationShape.Curve), (10, 0.8f, AutomationShape.Curve), (12, 0.9f, AutomationShape.SCurve), (16, 0.2f, AutomationShape.Curve)],
-            recorded.Select(p => (p.Beats, MathF.Round(p.Value, 3), p.Shape)));
-        Assert.Equal(0.75f, recorded[1].Curve);
-        Assert.Equal([(6.0, 0f), (6, 0.4f), (8, 0.4f)], lead.AutomationLanes.Single(l => l.ParamId == "resonance").Points.Select(p => (p.Beats, p.Value)));
-        edit.Revert(song);
-        Assert.Equal(before, SongSerializer.Serialize(song));
+        SongFiles.AppliesAndReverts(song, edit, _ =>
+        {
+            var recorded = lead.AutomationLanes.Single(l => l.ParamId == "cutoff").Points;
+            Assert.Equal([(0.0, 0.1f, AutomationShape.Hold), (4, 0.5f, AutomationShape.Curve), (6, 0.6f, AutomationShape.Curve), (6, 0.3f, AutomationShape.Curve),
+                    (7, 0.3f, AutomationShape.Curve), (8, 0.6f, AutomationShape.Curve), (10, 0.6f, AutomationShape.Curve), (10, 0.8f, AutomationShape.Curve), (12, 0.9f, AutomationShape.SCurve), (16, 0.2f, AutomationShape.Curve)],
+                recorded.Select(p => (p.Beats, MathF.Round(p.Value, 3), p.Shape)));
+            Assert.Equal(0.75f, recorded[1].Curve);
+            Assert.Equal([(6.0, 0f), (6, 0.4f), (8, 0.4f)], lead.AutomationLanes.Single(l => l.ParamId == "resonance").Points.Select(p => (p.Beats, p.Value)));
+        });
         Assert.Null(new AutomationPass().BuildEdit(song, _ => 0));
     }
 

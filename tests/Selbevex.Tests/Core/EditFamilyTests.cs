@@ -5,15 +5,6 @@ namespace Selbevex.Tests.Core;
 
 public class EditFamilyTests
 {
-    private static void AppliesAndReverts(Song song, IEdit edit, Action<Song> applied)
-    {
-        var before = SongSerializer.Serialize(song);
-        edit.Apply(song);
-        applied(song);
-        edit.Revert(song);
-        Assert.Equal(before, SongSerializer.Serialize(song));
-    }
-
     [Fact]
     public void One_edit_of_each_family_applies_as_described_and_reverts()
     {
@@ -22,27 +13,27 @@ public class EditFamilyTests
         var lead = song.Channels[1];
         var pattern = song.Patterns[0];
 
-        AppliesAndReverts(song, new SetChannelVolumeEdit(lead.Id, lead.MixerVolume, 0.1f), s => Assert.Equal(0.1f, s.Channels[1].MixerVolume));
+        SongFiles.AppliesAndReverts(song, new SetChannelVolumeEdit(lead.Id, lead.MixerVolume, 0.1f), s => Assert.Equal(0.1f, s.Channels[1].MixerVolume));
         var bus = new Channel { Name = "Bus" };
-        AppliesAndReverts(song, new AddChannelEdit(bus), s => Assert.Equal(master.Id, s.Channels.Single(c => c.Name == "Bus").ParentId));
+        SongFiles.AppliesAndReverts(song, new AddChannelEdit(bus), s => Assert.Equal(master.Id, s.Channels.Single(c => c.Name == "Bus").ParentId));
         song.Channels.Add(new Channel { Name = "Group", ParentId = master.Id });
         var group = song.Channels[2];
-        AppliesAndReverts(song, new ReparentChannelEdit(lead.Id, group.Id, 0), s => Assert.Equal(group.Id, s.Channels.Single(c => c.Name == "Lead").ParentId));
-        AppliesAndReverts(song, new AddChainDeviceEdit(lead.Id, new ChainDevice { Name = "Gain", Kind = ChainDeviceKind.Effect }),
+        SongFiles.AppliesAndReverts(song, new ReparentChannelEdit(lead.Id, group.Id, 0), s => Assert.Equal(group.Id, s.Channels.Single(c => c.Name == "Lead").ParentId));
+        SongFiles.AppliesAndReverts(song, new AddChainDeviceEdit(lead.Id, new ChainDevice { Name = "Gain", Kind = ChainDeviceKind.Effect }),
             s => Assert.Equal("Gain", s.Channels[1].Chain.Last().Name));
-        AppliesAndReverts(song, new AddNoteEdit(pattern.Id, new Note { Pitch = 67, StartBeats = 3, LengthBeats = 0.5 }),
+        SongFiles.AppliesAndReverts(song, new AddNoteEdit(pattern.Id, new Note { Pitch = 67, StartBeats = 3, LengthBeats = 0.5 }),
             s => Assert.Contains(s.Patterns[0].Notes, n => n.Pitch == 67));
-        AppliesAndReverts(song, new RenamePatternEdit(pattern.Id, pattern.Name, "Hook"), s => Assert.Equal("Hook", s.Patterns[0].Name));
+        SongFiles.AppliesAndReverts(song, new RenamePatternEdit(pattern.Id, pattern.Name, "Hook"), s => Assert.Equal("Hook", s.Patterns[0].Name));
         var clip = lead.Clips[0];
-        AppliesAndReverts(song, new MoveClipEdit(clip.Id, lead.Id, 0, lead.Id, 3),
+        SongFiles.AppliesAndReverts(song, new MoveClipEdit(clip.Id, lead.Id, 0, lead.Id, 3),
             s => Assert.Equal(3, s.Channels[1].Clips[0].Bar));
-        AppliesAndReverts(song, new AddAutomationLaneEdit(lead.Id, new AutomationLane { ParamId = "pan" }),
+        SongFiles.AppliesAndReverts(song, new AddAutomationLaneEdit(lead.Id, new AutomationLane { ParamId = "pan" }),
             s => Assert.Contains(s.Channels[1].AutomationLanes, l => l.ParamId == "pan"));
-        AppliesAndReverts(song, new AddSendEdit(lead.Id, new ChannelSend { TargetChannelId = group.Id }),
+        SongFiles.AppliesAndReverts(song, new AddSendEdit(lead.Id, new ChannelSend { TargetChannelId = group.Id }),
             s => Assert.Equal(group.Id, s.Channels[1].Sends.Single().TargetChannelId));
-        AppliesAndReverts(song, new AddWaveBankEntryEdit(new WaveBankEntry { Name = "snare" }),
+        SongFiles.AppliesAndReverts(song, new AddWaveBankEntryEdit(new WaveBankEntry { Name = "snare" }),
             s => Assert.Contains(s.WaveBank.Entries, e => e.Name == "snare"));
-        AppliesAndReverts(song, new AddContentRefEdit(new ContentRef { PackId = Guid.NewGuid(), ItemId = Guid.NewGuid(), Name = "kit" }),
+        SongFiles.AppliesAndReverts(song, new AddContentRefEdit(new ContentRef { PackId = Guid.NewGuid(), ItemId = Guid.NewGuid(), Name = "kit" }),
             s => Assert.Contains(s.Content, c => c.Name == "kit"));
     }
 }

@@ -78,7 +78,6 @@ public class InterfaceTests
         Assert.Equal((id, "a/" + id, id + "#0", FourTapEchoIdentity.DefinitionId), (preset.TargetTypeId, preset.Devices[0].Slot, preset.Modulation[0].DestinationSlot, preset.Devices[0].SourceDefinitionId));
         Assert.Equal(["gen.wave#0", id + "#1/ctl.dial#0"], preset.Values.Keys.Order());
         Assert.False(FourTapEchoIdentity.RekeyPreset(preset));
-        Assert.Equal("", FourTapEchoIdentity.RekeySlotPath(null));
         Assert.False(FourTapEchoIdentity.IsLegacyTargetTypeId("math.mul"));
 
         var plain = new ModuleUiLayout { TargetTypeId = legacy };

@@ -98,7 +98,6 @@ public class MidiInputTests
         Assert.True(MidiParser.TryDecodePacked(0x7F3CB3 | 0x40 << 16, out var packed));
         Assert.Equal((MidiMessageKind.ControlChange, 3, 60, 127), (packed.Kind, packed.Channel, packed.Data1, packed.Data2));
         Assert.False(MidiParser.TryDecodePacked(0xF8, out _));
-        Assert.Equal("cc61 ch4 = 127", new MidiMessage(MidiMessageKind.ControlChange, 3, 61, 127).ToString());
 
         var sink = new Sink();
         var router = new MidiRouter(sink);

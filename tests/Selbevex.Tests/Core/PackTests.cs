@@ -54,12 +54,11 @@ public class PackTests
         Assert.Equal((1, 2, true), (update.FromVersion, update.ToVersion, update.BaselineKnown));
         Assert.Equal([(PackChangeKind.NewLoop, "Wobble", false), (PackChangeKind.Pattern, "Sub", false)], update.Changes.Select(c => (c.Kind, c.Name, c.Touched)));
         var apply = LoopPackUpdate.ApplyEdit(song, update, v2);
-        var imported = SongSerializer.Serialize(song);
-        apply.Apply(song);
-        Assert.Equal((38f, 2), (song.Patterns.Single(p => p.Id == pattern.Id).Notes[0].Pitch, folder.Pack.PackVersion));
-        Assert.Null(LoopPackUpdate.Plan(song, v2, v1));
-        apply.Revert(song);
-        Assert.Equal(imported, SongSerializer.Serialize(song));
+        SongFiles.AppliesAndReverts(song, apply, s =>
+        {
+            Assert.Equal((38f, 2), (s.Patterns.Single(p => p.Id == pattern.Id).Notes[0].Pitch, folder.Pack.PackVersion));
+            Assert.Null(LoopPackUpdate.Plan(s, v2, v1));
+        });
         LoopPackUpdate.DismissEdit(song, update).Apply(song);
         Assert.True(LoopPackUpdate.Plan(song, v2, v1).Dismissed);
         song.Patterns.Single(p => p.Id == pattern.Id).Notes[0].Velocity = 0.1f;

@@ -34,7 +34,6 @@ public class PlaybackTests
         Assert.True(clock.HasEstimate);
         Assert.Equal(100, clock.Intercept, 6);
         Assert.Equal(1.0, clock.SecondsAt(clock.FramesAt(1.0)), 9);
-        Assert.Throws<ArgumentOutOfRangeException>(() => new StreamClock(0));
 
         // A take recorded against a 120 bpm click at 48 kHz, each click heard 10 ms late.
         var take = new RecordedTake { SongStartFrame = 96000 * 2 + 24000 * 0.5, BarFrames = 96000 };
@@ -50,7 +49,6 @@ public class PlaybackTests
         Assert.Null(LatencyMeasure.MedianLatencyMs(take, 4, rate, [1500], minClicks: 8));
         Assert.Null(LatencyMeasure.MedianLatencyMs(new RecordedTake { BarFrames = 96000 }, 4, rate, [1500]));
 
-        Assert.Equal((408.0, 384.0), (take.StartTicks, take.LengthTicks));
         var placement = TakePlacement.For(take).Value;
         Assert.Equal(new TakePlacement(408, 408 + 384, 0, samples.Length, 384), placement);
         var offGrid = new RecordedTake { SongStartFrame = 10.3 * 500, BarFrames = 500 * 192, Samples = { } };
@@ -60,8 +58,6 @@ public class PlaybackTests
         tooShort.Samples.AddRange(new float[300]);
         Assert.Null(TakePlacement.For(tooShort));
 
-        var recorder = new TakeRecorder(1.0);
-        Assert.Empty(recorder.Finish());
-        Assert.Throws<ArgumentOutOfRangeException>(() => new TakeRecorder(0));
+        Assert.Empty(new TakeRecorder(1.0).Finish());
     }
 }

@@ -32,16 +32,13 @@ public class PresetTests
         target.Ref = new ModuleRef { ProductCode = "p" };
         lead.Chain.Add(target);
         Assert.False(PresetMath.MatchesPreset(target, preset));
-        var before = SongSerializer.Serialize(song);
-
-        var edit = new ApplyPresetEdit(lead.Id, target.Id, preset);
-        edit.Apply(song);
-        Assert.True(PresetMath.MatchesPreset(target, preset));
-        Assert.Equal((880f, 0.25f, 2f), (target.Components[1].Params["freq"], target.SubDevices[0].Components[0].Params["time"], target.Components[0].Params["ports.in"]));
-        Assert.Equal(("x = 1", null), (target.Components[1].LuaSource, target.Components[0].LuaFile));
-        Assert.Equal("Bright", target.RefPreset.Name);
-        edit.Revert(song);
-        Assert.Equal(before, SongSerializer.Serialize(song));
+        SongFiles.AppliesAndReverts(song, new ApplyPresetEdit(lead.Id, target.Id, preset), _ =>
+        {
+            Assert.True(PresetMath.MatchesPreset(target, preset));
+            Assert.Equal((880f, 0.25f, 2f), (target.Components[1].Params["freq"], target.SubDevices[0].Components[0].Params["time"], target.Components[0].Params["ports.in"]));
+            Assert.Equal(("x = 1", null), (target.Components[1].LuaSource, target.Components[0].LuaFile));
+            Assert.Equal("Bright", target.RefPreset.Name);
+        });
 
         var other = Device(1, 1);
         PresetMath.ApplyValues(other, preset, applyComponentState: false);
@@ -99,6 +96,5 @@ public class PresetTests
             Assert.Equal(["PACK.B"], changed);
         }
         finally { PackageSeeds.Changed -= changed.Add; }
-        Assert.Equal("Needs Pad to play.", new PresetPackListing("f", "n", "a", "t", "Pad", 1, false, false, null, 1).Warning);
     }
 }

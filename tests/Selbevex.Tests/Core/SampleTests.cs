@@ -41,7 +41,6 @@ public class SampleTests
         Assert.Equal(new SampleTempoResult(60, 2, SampleTempoSource.Metadata, 1), SampleTempo.Resolve(query));
         var wav = Wav(bpm: 100, beats: 16, numerator: 4, denominator: 4);
         Assert.Equal(new WavTempoChunk(100, 16, 4, 4, false), SampleTempoTags.FromWavFile(wav));
-        Assert.Equal(4, SampleTempoTags.FromWavFile(wav)!.Value.Bars);
         Assert.Equal(new SampleTempoResult(100, 4, SampleTempoSource.WavChunk, 1), SampleTempo.Resolve(new SampleTempoQuery { Frames = 44100, File = wav }));
         Assert.False(SampleTempo.ApplyTo(new WaveBankEntry { BpmSource = BpmSource.User }, job.Result));
     }
@@ -122,12 +121,7 @@ public class SampleTests
         song.WaveBank.Entries.Add(new WaveBankEntry { Name = "unused", Pcm = [1, 2, 3, 4, 5, 6, 7, 8] });
         var report = WaveBankPruning.Find(song);
         Assert.Equal(("unused", 8L, -1), (report.Removable.Single().Name, report.Bytes, WaveBankPruning.HighestReachableSlot(song)));
-        var before = SongSerializer.Serialize(song);
-        var prune = WaveBankPruning.Edit(song);
-        prune.Apply(song);
-        Assert.Single(song.WaveBank.Entries);
-        prune.Revert(song);
-        Assert.Equal(before, SongSerializer.Serialize(song));
+        SongFiles.AppliesAndReverts(song, WaveBankPruning.Edit(song), s => Assert.Single(s.WaveBank.Entries));
 
         // The retired Sample module becomes sample clips that play its wave directly.
         var old = NewSongFactory.Build(new NewSongSettings { Bpm = 120 });

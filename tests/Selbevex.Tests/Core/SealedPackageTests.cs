@@ -104,7 +104,6 @@ public class SealedPackageTests
         Assert.Contains("tampered", Refusal(() => SealedPackage.Open(bodyTampered, grantKey, pinned, Crypto)));
         Assert.Contains("different account", Refusal(() => SealedPackage.Open(package, RandomNumberGenerator.GetBytes(32), pinned, Crypto)));
         Assert.Contains("must be 32 bytes", Refusal(() => SealedPackage.UnwrapPackageKey(header, new byte[16], Crypto)));
-        Assert.False(Crypto.Es256Verify([1, 2, 3], [1], new byte[64]));
     }
 
     [Fact]

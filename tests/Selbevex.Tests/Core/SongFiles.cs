@@ -35,4 +35,14 @@ internal static class SongFiles
         song.Channels.Add(lead);
         return song;
     }
+
+    /// <summary>Applies the edit, runs the checks on the changed song, reverts, and asserts the song is as it was.</summary>
+    public static void AppliesAndReverts(Song song, IEdit edit, Action<Song> applied)
+    {
+        var before = SongSerializer.Serialize(song);
+        edit.Apply(song);
+        applied(song);
+        edit.Revert(song);
+        Assert.Equal(before, SongSerializer.Serialize(song));
+    }
 }

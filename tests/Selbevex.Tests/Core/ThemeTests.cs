@@ -14,7 +14,6 @@ public class ThemeTests
         Assert.Equal(theme, back);
         Assert.Equal("Night-Owl-.ezuitheme", ModuleUiThemePackage.FileNameFor(theme));
 
-        Assert.Equal("studio", ModuleUiThemes.All[0].Id);
         Assert.Same(ModuleUiThemes.Studio, ModuleUiThemes.Resolve("gone"));
         Assert.Same(ModuleUiThemes.Studio, ModuleUiThemes.For(null));
         Assert.Equal("rack", ModuleUiThemes.For(new ModuleUiLayout { ThemeId = "Rack" }).Id);

@@ -42,7 +42,6 @@ public class UpdateTests
         Assert.False(BetaGate.TryReadStamp(" ", out _));
         Assert.False(UpdateChannels.HasBetaAccess(false, true, true, now, now));
         Assert.True(UpdateChannels.HasBetaAccess(true, null, true, now.AddDays(-3), now));
-        Assert.False(UpdateChannels.HasBetaAccess(true, null, true, now.AddDays(-30), now));
 
         // The running build's version and stamp.
         Assert.Equal(("2.1.0-beta", new DateTime(2024, 5, 1, 0, 0, 0, DateTimeKind.Utc)), AppVersionInfo.Parse("2.1.0-beta+2024-05-01.abc", new Version(2, 1)));

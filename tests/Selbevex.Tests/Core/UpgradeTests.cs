@@ -43,14 +43,13 @@ public class UpgradeTests
         Assert.Equal(2, ModuleUpgrade.RemovalWarnings(old, next, songsAffected: 0).Count);
         Assert.True(ModuleUpgrade.Plan(old, old, device, null).Compatible);
 
-        var before = SongSerializer.Serialize(song);
         var materialized = Materialize(next, device.Ref with { Version = 2 });
         var edit = new UpgradeModuleVersionEdit(lead.Id, device.Id, materialized, materialized.Ref, device);
-        edit.Apply(song);
-        Assert.Equal(("upgrade to v2", 2, "Drive"), (edit.Description, device.Ref.Version, device.Components[2].Name));
-        Assert.Empty(device.CustomPorts);
-        edit.Revert(song);
-        Assert.Equal(before, SongSerializer.Serialize(song));
+        SongFiles.AppliesAndReverts(song, edit, _ =>
+        {
+            Assert.Equal(("upgrade to v2", 2, "Drive"), (edit.Description, device.Ref.Version, device.Components[2].Name));
+            Assert.Empty(device.CustomPorts);
+        });
         Assert.Throws<InvalidOperationException>(() => new UpgradeModuleVersionEdit(lead.Id, device.Id, materialized, materialized.Ref, new ChainDevice()));
     }
 }

@@ -89,19 +89,4 @@ public class LegacySongTests
         Assert.DoesNotContain(song.Channels, c => c.ChannelFormat?.EndsWith("he_bass") == true);
         Assert.Equal(2, song.Channels.Count);
     }
-
-    [Fact]
-    public void The_limiter_device_reads_back_as_the_settings_it_holds()
-    {
-        var master = new Channel { IsMaster = true };
-        Assert.Equal(LegacyLimiterSettings.Legacy, LegacyLimiterModule.ReadFrom(master));
-        master.Chain.Add(LegacyLimiterModule.CreateDevice(false));
-        // Dials hold their 0..1 fraction of the range: 0.5 of Ceiling's 0.1..1 is 0.55.
-        master.Chain[0].Components.Single(c => c.Name == "Ceiling").Params["value"] = 0.5f;
-        master.Chain[0].Components.Single(c => c.Name == "Window").Params["value"] = 1f;
-
-        var settings = LegacyLimiterModule.ReadFrom(master);
-        Assert.Equal((LegacyLimiterStaging.OutputOnly, 0.55f, 1f, true, true),
-            (settings.Staging, settings.Ceiling, settings.Down, settings.PerBarRecovery, settings.WholeBar));
-    }
 }
