@@ -26,7 +26,7 @@ public static class EmbeddedLicences
     };
 
     /// <summary>The licence tier a licence's name names: the Creative Commons names, else unknown.</summary>
-    public static int TierOf(string? licence)
+    private static int TierOf(string? licence)
     {
         var key = new string((licence ?? "").Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
         if (key.StartsWith("cc0") || key.StartsWith("publicdomain")) return 100;

@@ -19,22 +19,13 @@ public sealed class SetAutomationLanePointsEdit : IEdit
     public Guid ChannelId { get; }
     public Guid LaneId { get; }
     public List<AutomationPoint> FromPoints { get; }
-    public List<AutomationPoint> ToPoints { get; private set; }
+    public List<AutomationPoint> ToPoints { get; }
 
     public string Description => "edit automation";
 
     public void Apply(Song song) => Target(song).Points = AutomationCurve.Copy(ToPoints);
 
     public void Revert(Song song) => Target(song).Points = AutomationCurve.Copy(FromPoints);
-
-    public bool TryCoalesceWith(IEdit next)
-    {
-        // A run of changes on one lane becomes one undo step that keeps the first FromPoints.
-        if (next is not SetAutomationLanePointsEdit other || other.ChannelId != ChannelId || other.LaneId != LaneId)
-            return false;
-        ToPoints = AutomationCurve.Copy(other.ToPoints);
-        return true;
-    }
 
     private AutomationLane Target(Song song) =>
         AddAutomationLaneEdit.RequireLane(EditTargets.RequireChannel(song, ChannelId), LaneId);

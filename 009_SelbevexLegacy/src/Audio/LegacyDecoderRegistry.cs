@@ -8,7 +8,7 @@ namespace Selbevex.Legacy.Audio;
 /// </summary>
 public static class LegacyDecoderRegistry
 {
-    public static IReadOnlyList<ILegacyAudioDecoder> Decoders { get; } = [new WavePackDecoder()];
+    private static IReadOnlyList<ILegacyAudioDecoder> Decoders { get; } = [new WavePackDecoder()];
 
     /// <summary>True when a registered decoder reads the file's extension, e.g. "a/00_Foo.wv".</summary>
     public static bool IsSupportedExtension(string path)
