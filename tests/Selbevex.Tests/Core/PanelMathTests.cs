@@ -84,6 +84,28 @@ public class PanelMathTests
     }
 
     [Fact]
+    public void A_port_count_change_renames_drops_and_rewires_a_module_as_one_undo_step()
+    {
+        var song = SongFiles.Rich();
+        var lead = song.Channels[1];
+        var mixer = new ModuleInstance { ModuleTypeId = "util.mix", Params = { [PortUnits.CountParam(true)] = 3, ["gain2"] = 0.5f, ["gain3"] = 0.7f }, InPanelPorts = ["gain3", "gain2"] };
+        lead.Modules.Add(mixer);
+        lead.Wires.Add(new Wire { FromModuleId = Guid.NewGuid(), ToModuleId = mixer.Id, ToPortId = "in3" });
+        lead.Wires.Add(new Wire { FromModuleId = Guid.NewGuid(), ToModuleId = mixer.Id, ToPortId = "in2" });
+        lead.AutomationLanes.Add(new AutomationLane { ModuleInstanceId = mixer.Id, ParamId = "gain3", Points = [new AutomationPoint { Value = 0.7f }] });
+
+        // The second input goes; the third moves down into its place.
+        var change = new PortUnitChange { CountParam = PortUnits.CountParam(true), ToCount = 2, Removed = ["gain2", "in2"], Renames = new Dictionary<string, string> { ["gain3"] = "gain2", ["in3"] = "in2" } };
+        SongFiles.AppliesAndReverts(song, new ChangePortUnitsEdit(lead.Id, null, mixer.Id, change), _ =>
+        {
+            Assert.Equal(new Dictionary<string, float> { ["ports.in"] = 2, ["gain2"] = 0.7f }, mixer.Params);
+            Assert.Equal(["gain2"], mixer.InPanelPorts);
+            Assert.Equal("in2", lead.Wires.Single(w => w.ToModuleId == mixer.Id).ToPortId);
+            Assert.Equal("gain2", lead.AutomationLanes.Single(l => l.ModuleInstanceId == mixer.Id).ParamId);
+        });
+    }
+
+    [Fact]
     public void Categories_units_and_transfer_curves_follow_their_rules()
     {
         Assert.Equal("Tape Delay", ModuleCategories.Normalise("  Tape \t Delay "));

@@ -76,6 +76,14 @@ public class LegacySongTests
         Assert.True(LegacyLimiterModule.IsLimiter(back.Channels[0].Chain.Single()));
         Assert.Equal(7, back.Channels[1].Clips[0].QuarterTriggerFx[2].Single().EffectId);
         Assert.Equal(song.WaveBank.Entries[1].LoopId, back.WaveBank.Entries[1].LoopId);
+
+        // The renderer plays the loaded song and asks for the loops its clips name.
+        var renderer = new NaiveSongRenderer(back, 44_100, false);
+        renderer.Play(0);
+        var block = new float[2 * 1024];
+        renderer.Render(block, 1024);
+        Assert.Contains(clip.BetterLoopId!.Value, renderer.NeededLoops);
+        Assert.All(block, s => Assert.True(float.IsFinite(s)));
     }
 
     [Fact]
