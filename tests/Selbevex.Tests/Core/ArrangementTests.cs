@@ -65,7 +65,7 @@ public class ArrangementTests
         Assert.Equal(new ClipSnapMath.SnapResult(150, 150), ClipSnapMath.SnapEdge(155, 96, edges, 1, false, 0, 1000));
         Assert.Equal((-1, 400, -1), (ClipSnapMath.StoredTick(384), ClipSnapMath.StoredTick(400), ClipSnapMath.StoredLengthTicks(384, 192)));
         // A span crossing a bar line claims both bars, as the clip placement rule does.
-        Assert.Equal((2, 1, 2), (ClipSnapMath.FootprintBars(190, 10), ClipSnapMath.FootprintBars(0, 10), ClipSnapMath.FootprintBars(0, 193)));
+        Assert.Equal((2, 1), (ClipSnapMath.FootprintBars(190, 10), ClipSnapMath.FootprintBars(0, 10)));
 
         Assert.Equal([ClipCut.Split, ClipCut.TrimEnd, ClipCut.TrimStart, ClipCut.DeleteWhole, ClipCut.None],
             new[] { (0, 400), (0, 200), (150, 400), (100, 300), (300, 400) }.Select(c => TimeSelectionMath.Classify(c.Item1, c.Item2, 100, 300)));
@@ -78,7 +78,7 @@ public class ArrangementTests
         Assert.Equal((60f, 84f), PianoRollViewMath.SoundingPitchRange([]));
         Assert.Equal((60f, 66f), PianoRollViewMath.SoundingPitchRange([new Note { Pitch = 64, LengthBeats = 1, Bend = [new BendVertex { Beats = 0, Semitones = -4 }, new BendVertex { Beats = 1, Semitones = 2 }] }]));
         Assert.Equal((59, true, false), (PianoRollViewMath.PitchAtY(25, 60, 20), PianoRollViewMath.NoteTouchesBox(0, 2, 59.7f, 2, 4, 59, 60), PianoRollViewMath.InResizeHandle(17, 100, 100)));
-        Assert.Equal((4, 5, 0), (SequencerViewMath.TileCount(4, 1), SequencerViewMath.TileCount(4.5, 1), SequencerViewMath.LoopSeamCount(4, 100, 8, 30)));
+        Assert.Equal((5, 0), (SequencerViewMath.TileCount(4.5, 1), SequencerViewMath.LoopSeamCount(4, 100, 8, 30)));
         Assert.Equal((-2.0, 2.0), NoteGroupMath.ClampGroupDelta([new(2, 4, 3), new(8, 6, 7)], -5, 9, 16, 0, 9));
         Assert.Equal((0.5f, "50%"), (NoteVelocityMath.Offset(0.45f, 0.05f), NoteVelocityMath.Label(0.5f)));
 

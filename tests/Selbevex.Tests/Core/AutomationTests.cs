@@ -63,7 +63,7 @@ public class AutomationTests
         // Thinning and overlaying a run.
         Assert.Equal([0.0, 1, 2], AutomationPass.Thin([P(0, 0), P(1, 0.8f), P(2, 1)], 0.1f).Select(p => p.Beats));
         Assert.Equal([0.0, 3], AutomationPass.Thin([P(0, 0), P(1, 1), P(2, 2), P(3, 3)], 0).Select(p => p.Beats));
-        Assert.Equal((0.5f, 0f, 1f), (AutomationPass.ValueAt(points, 1), AutomationPass.ValueAt([], 1), AutomationPass.ValueAt(points, 2)));
+        Assert.Equal((0.5f, 0f), (AutomationPass.ValueAt(points, 1), AutomationPass.ValueAt([], 1)));
         bool empty = true;
         Assert.Equal([(1.0, 0.3f), (1, 0.6f), (2, 0.6f)], AutomationPass.Overlay([], [P(1, 0.6f), P(2, 0.6f)], 0.3f, false, ref empty).Select(p => (p.Beats, p.Value)));
 

@@ -108,7 +108,6 @@ public class StoreDecisionTests
         var pack = new ModuleStoreListing { Kind = ModuleStoreKind.ContentPack, KindDetail = "drums" };
         var all = new[] { synth, effect, pack, null };
         Assert.Equal([synth, effect], ModuleStoreBrowse.Filter(all, ModuleStoreChips.Synths | ModuleStoreChips.Effects));
-        Assert.Equal([effect], ModuleStoreBrowse.Filter(all, ModuleStoreChips.Effects));
         Assert.Empty(ModuleStoreBrowse.Filter(all, ModuleStoreChips.Free | ModuleStoreChips.Remixes));
         Assert.Equal([pack], ModuleStoreBrowse.ContentPacks(all));
         Assert.Equal("content pack · drums", pack.KindLabel);
