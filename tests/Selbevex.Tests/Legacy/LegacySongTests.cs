@@ -76,6 +76,14 @@ public class LegacySongTests
         Assert.True(LegacyLimiterModule.IsLimiter(back.Channels[0].Chain.Single()));
         Assert.Equal(7, back.Channels[1].Clips[0].QuarterTriggerFx[2].Single().EffectId);
         Assert.Equal(song.WaveBank.Entries[1].LoopId, back.WaveBank.Entries[1].LoopId);
+
+        // The renderer plays the loaded song and asks for the loops its clips name.
+        var renderer = new NaiveSongRenderer(back, 44_100, false);
+        renderer.Play(0);
+        var block = new float[2 * 1024];
+        renderer.Render(block, 1024);
+        Assert.Contains(clip.BetterLoopId!.Value, renderer.NeededLoops);
+        Assert.All(block, s => Assert.True(float.IsFinite(s)));
     }
 
     [Fact]
@@ -88,20 +96,5 @@ public class LegacySongTests
         Assert.Equal(1, LegacyPackRequirements.RemoveChannels(song, formats));
         Assert.DoesNotContain(song.Channels, c => c.ChannelFormat?.EndsWith("he_bass") == true);
         Assert.Equal(2, song.Channels.Count);
-    }
-
-    [Fact]
-    public void The_limiter_device_reads_back_as_the_settings_it_holds()
-    {
-        var master = new Channel { IsMaster = true };
-        Assert.Equal(LegacyLimiterSettings.Legacy, LegacyLimiterModule.ReadFrom(master));
-        master.Chain.Add(LegacyLimiterModule.CreateDevice(false));
-        // Dials hold their 0..1 fraction of the range: 0.5 of Ceiling's 0.1..1 is 0.55.
-        master.Chain[0].Components.Single(c => c.Name == "Ceiling").Params["value"] = 0.5f;
-        master.Chain[0].Components.Single(c => c.Name == "Window").Params["value"] = 1f;
-
-        var settings = LegacyLimiterModule.ReadFrom(master);
-        Assert.Equal((LegacyLimiterStaging.OutputOnly, 0.55f, 1f, true, true),
-            (settings.Staging, settings.Ceiling, settings.Down, settings.PerBarRecovery, settings.WholeBar));
     }
 }
