@@ -73,8 +73,19 @@ public sealed class PadState
             var centre = h * FundamentalBin;
             var band = Math.Max(0.5, spread * FundamentalBin * Math.Pow(h, scale));
             var reach = (int)Math.Ceiling(3 * band);
-            for (var bin = Math.Max(1, centre - reach); bin <= Math.Min(Length / 2 - 1, centre + reach); bin++)
-                re[bin] += (float)(amplitude * Math.Exp(-Math.Pow((bin - centre) / band, 2)) / band);
+            // The Gaussian by recurrence: from bin x to x + 1 it scales by e^-((2x + 1) / band²),
+            // and that factor by e^(-2 / band²).
+            var from = Math.Max(1, centre - reach);
+            double x = from - centre, b2 = band * band;
+            var level = amplitude * Math.Exp(-x * x / b2) / band;
+            var ratio = Math.Exp(-(2 * x + 1) / b2);
+            var step = Math.Exp(-2 / b2);
+            for (var bin = from; bin <= Math.Min(Length / 2 - 1, centre + reach); bin++)
+            {
+                re[bin] += (float)level;
+                level *= ratio;
+                ratio *= step;
+            }
         }
         var random = (uint)(key.Seed * 2654435761u) | 1u;
         for (var bin = 0; bin < Length / 2; bin++)

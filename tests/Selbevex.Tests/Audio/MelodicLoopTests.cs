@@ -4,22 +4,21 @@ namespace Selbevex.Tests.Audio;
 
 public class MelodicLoopTests
 {
-    private const int Rate = 44100;
+    private const int Rate = 22050, Beat = Rate / 4;
 
-    /// <summary>One plucked five-harmonic tone per beat at 120 BPM.</summary>
+    /// <summary>One plucked five-harmonic tone per beat at 240 BPM.</summary>
     private static short[] Melody(int[] notes)
     {
-        int beat = Rate / 2;
-        var x = new short[beat * notes.Length];
+        var x = new short[Beat * notes.Length];
         for (int n = 0; n < notes.Length; n++)
         {
             double hz = MelodicPitch.MidiToHz(notes[n]);
-            for (int i = 0; i < beat; i++)
+            for (int i = 0; i < Beat; i++)
             {
-                double envelope = Math.Min(1, i / 200.0) * Math.Exp(-2.0 * i / beat) * Math.Min(1, (beat - i) / 400.0);
+                double envelope = Math.Min(1, i / 200.0) * Math.Exp(-2.0 * i / Beat) * Math.Min(1, (Beat - i) / 400.0);
                 double v = 0;
                 for (int h = 1; h <= 5; h++) v += Math.Sin(2 * Math.PI * hz * h * i / Rate) / h;
-                x[n * beat + i] = (short)(9000 * envelope * v);
+                x[n * Beat + i] = (short)(9000 * envelope * v);
             }
         }
         return x;
@@ -30,7 +29,7 @@ public class MelodicLoopTests
     {
         int[] notes = [60, 64, 67, 72, 65, 62];
         var audio = Melody(notes);
-        var result = MelodicLoopDecomposer.Decompose(audio, audio, Rate, 120);
+        var result = MelodicLoopDecomposer.Decompose(audio, audio, Rate, 240);
         Assert.Equal(notes, result.Notes.Select(n => n.Midi));
         for (int i = 0; i < notes.Length; i++) Assert.InRange(result.Notes[i].Beats, i - 0.05, i + 0.05);
         Assert.Equal(MelodicLoopDecomposer.Trust.Ok, result.Verdict);
@@ -38,7 +37,7 @@ public class MelodicLoopTests
         Assert.InRange(result.TuningCents, -5, 5);
 
         // The fourth note, C5, read on its own by both pitch trackers.
-        var segment = audio.AsSpan(Rate / 2 * 3 + 2000, 4096).ToArray().Select(v => v / 32768f).ToArray();
+        var segment = audio.AsSpan(Beat * 3 + 1000, 4096).ToArray().Select(v => v / 32768f).ToArray();
         Assert.InRange(MelodicPitch.Yin(segment, Rate).Hz, 522, 524.5);
         var peaks = MelodicPitch.PeakPick(MelodicPitch.Spectrum(segment, 8192), 8192, Rate);
         var f0 = MelodicPitch.Refine(peaks, MelodicPitch.Estimate(peaks, 50, 2000));
