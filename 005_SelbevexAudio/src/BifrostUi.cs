@@ -29,8 +29,7 @@ public static class BifrostUi
     {
         var device = BifrostModule.BuildDevice();
         var slots = PresetMath.ComponentSlots(device.Components);
-        ModuleInstance Component(string name) => device.Components.First(c => c.Name == name);
-        string Slot(string name) => slots[Component(name).Id];
+        string Slot(string name) => slots[device.Components.First(c => c.Name == name).Id];
         var layout = new ModuleUiLayout
         {
             Id = LayoutId, Name = BifrostModule.Name, TargetTypeId = PresetMath.ResolveTargetTypeId(device),
@@ -38,7 +37,7 @@ public static class BifrostUi
         };
         layout.Elements.Add(new UiElementSpec { Kind = UiElementKind.Image, X = 12, Y = 10, Width = PanelWidth - 24, Height = 100, ImageAssetId = BannerAssetId });
         layout.Elements.Add(new UiElementSpec { Kind = UiElementKind.Label, X = 28, Y = 40, Width = 400, Height = 30, Label = "BIFROST", AccentColor = TitleText, TextSize = 24 });
-        // Cards: title, accent, position and size, then its controls in grid order (4 across).
+        // Cards: title, accent, position and size, then its controls in grid order.
         (string Title, string Accent, float X, float Y, float W, float H, string[] Controls)[] cards =
         [
             ("OSC A", "#8ab4ff", 14, 120, 280, 400, ["Osc A Table", "Osc A Warp", "Osc A Position", "Osc A Warp Amount", "Osc A Coarse", "Osc A Fine", "Osc A Unison", "Osc A Detune", "Osc A Level", "Osc A Pan"]),
@@ -50,25 +49,7 @@ public static class BifrostUi
             ("MACROS", "#ffd86a", 444, 530, 280, 220, ["Macro 1", "Macro 2", "Macro 3", "Macro 4"]),
             ("EFFECTS", "#ff9bb8", 734, 530, 730, 220, ["Drive", "Drive Mix", "EQ Low", "EQ Mid", "EQ Mid Freq", "EQ High", "Phaser Rate", "Phaser Depth", "Phaser Feedback", "Flanger Mix", "Chorus Mix", "Delay Time", "Delay Feedback", "Delay Mix", "Reverb Size", "Reverb Mix", "Comp Amount", "Comp Makeup", "Output Level"]),
         ];
-        foreach (var (title, accent, x, y, w, h, controls) in cards)
-        {
-            layout.Elements.Add(new UiElementSpec { Kind = UiElementKind.Panel, X = x, Y = y, Width = w, Height = h, FillColor = PanelFill, AccentColor = accent, Label = title });
-            for (var i = 0; i < controls.Length; i++)
-            {
-                var kind = Component(controls[i]).ModuleTypeId switch
-                {
-                    GraphPrimitives.SelectorTypeId => UiElementKind.SelectorRow,
-                    GraphPrimitives.ToggleTypeId => UiElementKind.Toggle,
-                    _ => UiElementKind.Knob,
-                };
-                layout.Elements.Add(new UiElementSpec
-                {
-                    Kind = kind, X = x + 10 + i % (int)((w - 20) / 66) * 66, Y = y + 34 + i / (int)((w - 20) / 66) * 84, Width = kind == UiElementKind.SelectorRow ? 62 : 54,
-                    Height = kind == UiElementKind.Knob ? 54 : 34, Label = controls[i], ComponentSlot = Slot(controls[i]), ParamId = "value",
-                    AccentColor = accent, FillColor = KnobFace, ShowValue = kind == UiElementKind.Knob,
-                });
-            }
-        }
+        layout.Elements.AddRange(SynthVoiceUi.ControlCards(device, cards, PanelFill, KnobFace));
         layout.Elements.AddRange(SynthVoiceUi.PerformanceStrip(
             Slot("Glide"), Slot("Velocity"), PanelWidth, ContentHeight, PanelFill, "#8ab4ff", KnobFace, LegendText,
             "Glide slews pitch between notes. Velocity sets how much note velocity scales level.",

@@ -16,15 +16,14 @@ public static class CloudformUi
     {
         var device = CloudformModule.BuildDevice();
         var slots = PresetMath.ComponentSlots(device.Components);
-        ModuleInstance Component(string name) => device.Components.First(c => c.Name == name);
-        string Slot(string name) => slots[Component(name).Id];
+        string Slot(string name) => slots[device.Components.First(c => c.Name == name).Id];
         var layout = new ModuleUiLayout
         {
             Id = LayoutId, Name = CloudformModule.Name, TargetTypeId = PresetMath.ResolveTargetTypeId(device),
             Width = PanelWidth, Height = ContentHeight + (int)SynthVoiceUi.StripHeight, BackgroundColor = Backdrop,
         };
         layout.Elements.Add(new UiElementSpec { Kind = UiElementKind.Label, X = 20, Y = 14, Width = 400, Height = 30, Label = "CLOUDFORM", AccentColor = TitleText, TextSize = 24 });
-        // Cards: title, accent, position and size, then its controls in grid order (4 across).
+        // Cards: title, accent, position and size, then its controls in grid order.
         (string Title, string Accent, float X, float Y, float W, float H, string[] Controls)[] cards =
         [
             ("OSC A", "#8ab4ff", 14, 56, 280, 450, ["Osc A Level", "Osc A Pan", "Osc A Coarse", "Osc A Fine", "Osc A Bandwidth", "Osc A BW Scale", "Osc A Tilt", "Osc A Odd Even", "Osc A Formant", "Osc A Formant Width", "Osc A Seed", "Osc A Width"]),
@@ -33,25 +32,7 @@ public static class CloudformUi
             ("ENVELOPES", "#f0c27a", 594, 266, 280, 240, ["Amp Attack", "Amp Decay", "Amp Sustain", "Amp Release", "Mod Attack", "Mod Decay", "Mod Sustain", "Mod Release"]),
             ("EFFECTS", "#ff9bb8", 884, 56, 280, 280, ["Chorus Mix", "Delay Time", "Delay Feedback", "Delay Mix", "Reverb Size", "Reverb Mix", "Output Level"]),
         ];
-        foreach (var (title, accent, x, y, w, h, controls) in cards)
-        {
-            layout.Elements.Add(new UiElementSpec { Kind = UiElementKind.Panel, X = x, Y = y, Width = w, Height = h, FillColor = PanelFill, AccentColor = accent, Label = title });
-            for (var i = 0; i < controls.Length; i++)
-            {
-                var kind = Component(controls[i]).ModuleTypeId switch
-                {
-                    GraphPrimitives.SelectorTypeId => UiElementKind.SelectorRow,
-                    GraphPrimitives.ToggleTypeId => UiElementKind.Toggle,
-                    _ => UiElementKind.Knob,
-                };
-                layout.Elements.Add(new UiElementSpec
-                {
-                    Kind = kind, X = x + 10 + i % 4 * 66, Y = y + 34 + i / 4 * 84, Width = kind == UiElementKind.SelectorRow ? 62 : 54,
-                    Height = kind == UiElementKind.Knob ? 54 : 34, Label = controls[i], ComponentSlot = Slot(controls[i]), ParamId = "value",
-                    AccentColor = accent, FillColor = KnobFace, ShowValue = kind == UiElementKind.Knob,
-                });
-            }
-        }
+        layout.Elements.AddRange(SynthVoiceUi.ControlCards(device, cards, PanelFill, KnobFace));
         layout.Elements.AddRange(SynthVoiceUi.PerformanceStrip(
             Slot("Glide"), Slot("Velocity"), PanelWidth, ContentHeight, PanelFill, "#8ab4ff", KnobFace, LegendText,
             "Glide slews pitch between notes. Velocity sets how much note velocity scales level.",

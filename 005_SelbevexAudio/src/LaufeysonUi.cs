@@ -16,15 +16,14 @@ public static class LaufeysonUi
     {
         var device = LaufeysonModule.BuildDevice();
         var slots = PresetMath.ComponentSlots(device.Components);
-        ModuleInstance Component(string name) => device.Components.First(c => c.Name == name);
-        string Slot(string name) => slots[Component(name).Id];
+        string Slot(string name) => slots[device.Components.First(c => c.Name == name).Id];
         var layout = new ModuleUiLayout
         {
             Id = LayoutId, Name = LaufeysonModule.Name, TargetTypeId = PresetMath.ResolveTargetTypeId(device),
             Width = PanelWidth, Height = ContentHeight + (int)SynthVoiceUi.StripHeight, BackgroundColor = Backdrop,
         };
         layout.Elements.Add(new UiElementSpec { Kind = UiElementKind.Label, X = 20, Y = 14, Width = 400, Height = 30, Label = "LAUFEYSON", AccentColor = TitleText, TextSize = 24 });
-        // Cards: title, accent, position and size, then its controls in grid order (4 across).
+        // Cards: title, accent, position and size, then its controls in grid order.
         (string Title, string Accent, float X, float Y, float W, float H, string[] Controls)[] cards =
         [
             ("OSCILLATORS", "#7fe08a", 14, 56, 280, 400, ["Osc 1 Wave", "Sync", "Osc 2 Wave", "Osc 2 Semi", "Osc 2 Fine", "Osc FM", "Osc 1 Level", "Osc 2 Level", "Ring Level"]),
@@ -33,25 +32,7 @@ public static class LaufeysonUi
             ("LFO", "#7fc4e0", 594, 256, 280, 200, ["LFO Rate", "LFO to Pitch", "LFO to Wave", "LFO to Filter", "LFO to Amp"]),
             ("VOICE", "#c47fe0", 884, 56, 280, 200, ["Unison Voices", "Unison Detune", "Unison Width", "Output Level"]),
         ];
-        foreach (var (title, accent, x, y, w, h, controls) in cards)
-        {
-            layout.Elements.Add(new UiElementSpec { Kind = UiElementKind.Panel, X = x, Y = y, Width = w, Height = h, FillColor = PanelFill, AccentColor = accent, Label = title });
-            for (var i = 0; i < controls.Length; i++)
-            {
-                var kind = Component(controls[i]).ModuleTypeId switch
-                {
-                    GraphPrimitives.SelectorTypeId => UiElementKind.SelectorRow,
-                    GraphPrimitives.ToggleTypeId => UiElementKind.Toggle,
-                    _ => UiElementKind.Knob,
-                };
-                layout.Elements.Add(new UiElementSpec
-                {
-                    Kind = kind, X = x + 10 + i % 4 * 66, Y = y + 34 + i / 4 * 84, Width = kind == UiElementKind.SelectorRow ? 62 : 54,
-                    Height = kind == UiElementKind.Knob ? 54 : 34, Label = controls[i], ComponentSlot = Slot(controls[i]), ParamId = "value",
-                    AccentColor = accent, FillColor = KnobFace, ShowValue = kind == UiElementKind.Knob,
-                });
-            }
-        }
+        layout.Elements.AddRange(SynthVoiceUi.ControlCards(device, cards, PanelFill, KnobFace));
         layout.Elements.AddRange(SynthVoiceUi.PerformanceStrip(
             Slot("Glide"), Slot("Velocity"), PanelWidth, ContentHeight, PanelFill, "#7fe08a", KnobFace, LegendText,
             "Glide slews pitch between notes. Velocity sets how much note velocity scales level.",

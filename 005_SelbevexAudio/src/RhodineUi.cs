@@ -16,15 +16,14 @@ public static class RhodineUi
     {
         var device = RhodineModule.BuildDevice();
         var slots = PresetMath.ComponentSlots(device.Components);
-        ModuleInstance Component(string name) => device.Components.First(c => c.Name == name);
-        string Slot(string name) => slots[Component(name).Id];
+        string Slot(string name) => slots[device.Components.First(c => c.Name == name).Id];
         var layout = new ModuleUiLayout
         {
             Id = LayoutId, Name = RhodineModule.Name, TargetTypeId = PresetMath.ResolveTargetTypeId(device),
             Width = PanelWidth, Height = ContentHeight + (int)SynthVoiceUi.StripHeight, BackgroundColor = Backdrop,
         };
         layout.Elements.Add(new UiElementSpec { Kind = UiElementKind.Label, X = 20, Y = 14, Width = 400, Height = 30, Label = "RHODINE", AccentColor = TitleText, TextSize = 24 });
-        // Cards: title, accent, position and size, then its controls in grid order (4 across).
+        // Cards: title, accent, position and size, then its controls in grid order.
         (string Title, string Accent, float X, float Y, float W, float H, string[] Controls)[] cards =
         [
             ("TINE & BELL", "#e8a85a", 14, 56, 280, 400, ["Tine", "Tine Ratio", "Tine Decay", "Tine Velocity", "Bell", "Bell Ratio", "Bell Decay", "Key Scale"]),
@@ -32,25 +31,7 @@ public static class RhodineUi
             ("TONE", "#c97b4a", 304, 256, 280, 200, ["Bass", "Bark", "Air", "Tone"]),
             ("EFFECTS", "#8fc0d8", 594, 56, 392, 400, ["Tremolo Rate", "Tremolo", "Tremolo Stereo", "Phaser Rate", "Phaser", "Chorus", "Drive", "Volume"]),
         ];
-        foreach (var (title, accent, x, y, w, h, controls) in cards)
-        {
-            layout.Elements.Add(new UiElementSpec { Kind = UiElementKind.Panel, X = x, Y = y, Width = w, Height = h, FillColor = PanelFill, AccentColor = accent, Label = title });
-            for (var i = 0; i < controls.Length; i++)
-            {
-                var kind = Component(controls[i]).ModuleTypeId switch
-                {
-                    GraphPrimitives.SelectorTypeId => UiElementKind.SelectorRow,
-                    GraphPrimitives.ToggleTypeId => UiElementKind.Toggle,
-                    _ => UiElementKind.Knob,
-                };
-                layout.Elements.Add(new UiElementSpec
-                {
-                    Kind = kind, X = x + 10 + i % 4 * 66, Y = y + 34 + i / 4 * 84, Width = kind == UiElementKind.SelectorRow ? 62 : 54,
-                    Height = kind == UiElementKind.Knob ? 54 : 34, Label = controls[i], ComponentSlot = Slot(controls[i]), ParamId = "value",
-                    AccentColor = accent, FillColor = KnobFace, ShowValue = kind == UiElementKind.Knob,
-                });
-            }
-        }
+        layout.Elements.AddRange(SynthVoiceUi.ControlCards(device, cards, PanelFill, KnobFace));
         layout.Elements.AddRange(SynthVoiceUi.PerformanceStrip(
             Slot("Glide"), Slot("Velocity"), PanelWidth, ContentHeight, PanelFill, "#e8a85a", KnobFace, LegendText,
             "Glide slews pitch between notes. Velocity sets how much note velocity scales level; the tines answer velocity on their own too.",

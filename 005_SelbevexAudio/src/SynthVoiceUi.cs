@@ -6,7 +6,7 @@ namespace Selbevex.Audio;
 /// The panel strip every synth voice shares, below its own content: cards for Play (glide,
 /// velocity and a legend), LFO (wave, sync, division), Warp (mode, amount), Click (level, tone)
 /// and Noise (level, type), bound to the controls <see cref="SynthVoiceParts"/> adds. A card
-/// whose slots are all null is left out.
+/// whose slots are all null is left out. It also lays out the cards of a panel's own content.
 /// </summary>
 public static class SynthVoiceUi
 {
@@ -83,5 +83,39 @@ public static class SynthVoiceUi
             x += width + Gap;
         }
         return elements;
+    }
+
+    /// <summary>
+    /// A panel's cards: each a panel at its place holding its controls in a grid, as many across
+    /// as fit (selectors as rows of choices, switches as toggles, the rest as knobs), each bound to
+    /// the device's component of that name.
+    /// </summary>
+    public static IEnumerable<UiElementSpec> ControlCards(ChainDevice device,
+        IEnumerable<(string Title, string Accent, float X, float Y, float W, float H, string[] Controls)> cards,
+        string panelFill, string knobFace)
+    {
+        var slots = PresetMath.ComponentSlots(device.Components);
+        foreach (var (title, accent, x, y, w, h, controls) in cards)
+        {
+            yield return new UiElementSpec { Kind = UiElementKind.Panel, X = x, Y = y, Width = w, Height = h, FillColor = panelFill, AccentColor = accent, Label = title };
+            // Cells 66 apart from a 10 margin; the last needs 62 of its 66.
+            var across = (int)((w - 6) / 66);
+            for (var i = 0; i < controls.Length; i++)
+            {
+                var component = device.Components.First(c => c.Name == controls[i]);
+                var kind = component.ModuleTypeId switch
+                {
+                    GraphPrimitives.SelectorTypeId => UiElementKind.SelectorRow,
+                    GraphPrimitives.ToggleTypeId => UiElementKind.Toggle,
+                    _ => UiElementKind.Knob,
+                };
+                yield return new UiElementSpec
+                {
+                    Kind = kind, X = x + 10 + i % across * 66, Y = y + 34 + i / across * 84, Width = kind == UiElementKind.SelectorRow ? 62 : 54,
+                    Height = kind == UiElementKind.Knob ? 54 : 34, Label = controls[i], ComponentSlot = slots[component.Id], ParamId = "value",
+                    AccentColor = accent, FillColor = knobFace, ShowValue = kind == UiElementKind.Knob,
+                };
+            }
+        }
     }
 }
