@@ -11,8 +11,6 @@ public sealed partial class NaiveSongRenderer
     /// </summary>
     private sealed class BankSource(NaiveSongRenderer renderer) : IWaveBankSampleSource
     {
-        public int Count => renderer._song.WaveBank.Entries.Count;
-
         public bool TryGetSample(int slot, out short[] left, out short[] right, out int sampleRate)
         {
             if (TryGetBuffer(slot, out var audio, out sampleRate))

@@ -5,8 +5,6 @@ namespace Selbevex.Audio;
 /// </summary>
 public interface IWaveBankSampleSource
 {
-    int Count { get; }
-
     /// <summary>On false the slot holds no sample and the outputs are not to be used.</summary>
     bool TryGetSample(int slot, out short[] left, out short[] right, out int sampleRate);
 

@@ -94,7 +94,7 @@ public sealed partial class NaiveSongRenderer
         SampleClipCacheSynchronous = !deferHeavyLoads;
     }
 
-    /// <summary>What the transport does at the end of the song (or of the loop selection).</summary>
+    /// <summary>What the transport does at the end of the song.</summary>
     public TransportLoop Loop
     {
         get => _loop;
@@ -105,15 +105,6 @@ public sealed partial class NaiveSongRenderer
             _loopArmed = false;
             ApplyPlayExtent();
         }
-    }
-
-    /// <summary>The bars a <see cref="TransportLoop.Selection"/> loop plays, from the first up to the second.</summary>
-    public void SetLoopSelection(int startBar, int endBar)
-    {
-        using var gate = EnterGate();
-        _loopStartFrames = Math.Max(0, startBar) * (long)_barFrames;
-        _loopEndFrames = Math.Max(startBar + 1, endBar) * (long)_barFrames;
-        _loopArmed = false;
     }
 
     /// <summary>Channels render without the pattern-body cache (this renderer has none to skip).</summary>
@@ -235,11 +226,8 @@ public sealed partial class NaiveSongRenderer
     private void ApplyPlayExtent()
     {
         _songFrames = (long)PlayExtentBars * _barFrames;
-        if (_loop != TransportLoop.Selection || _loopEndFrames <= _loopStartFrames)
-        {
-            _loopStartFrames = 0;
-            _loopEndFrames = _songFrames;
-        }
+        _loopStartFrames = 0;
+        _loopEndFrames = _songFrames;
     }
 
     private bool LookaheadArmed(long position) => position < _songFrames || _loop != TransportLoop.Off;

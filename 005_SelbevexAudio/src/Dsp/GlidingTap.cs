@@ -21,9 +21,6 @@ public struct GlidingTap
         _coefficient = samples > 0 ? 1.0 - Math.Exp(-1.0 / samples) : 1.0;
     }
 
-    /// <summary>The depth in frames the next read uses.</summary>
-    public readonly double Depth => _depth;
-
     /// <summary>Jumps straight to a depth in frames, with no glide.</summary>
     public void Snap(double frames)
     {

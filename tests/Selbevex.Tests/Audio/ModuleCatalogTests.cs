@@ -12,8 +12,6 @@ public class ModuleCatalogTests
         private readonly short[] _tone = Enumerable.Range(0, 12_000)
             .Select(i => (short)(20_000 * Math.Exp(-i / 4_000.0) * Math.Sin(2 * Math.PI * 440 * i / Engine.Rate))).ToArray();
 
-        public int Count => 128;
-
         public bool TryGetSample(int slot, out short[] left, out short[] right, out int sampleRate)
         {
             (left, right, sampleRate) = (_tone, _tone, Engine.Rate);
