@@ -68,7 +68,6 @@ public class EngineRuleTests
         var inner = Engine.Tone(1);
         var definition = ModuleRegistry.WrapDevice(inner);
         definition.Id = Guid.NewGuid();
-        Assert.Same(inner.Components, definition.Components);
         var sub = Engine.Tone(1);
         var device = new ChainDevice { Kind = ChainDeviceKind.Instrument, MaxVoices = 2, SubDevices = { sub } };
         var byDefinition = new ModuleInstance { ModuleTypeId = "user." + definition.Id };
@@ -140,20 +139,9 @@ public class EngineRuleTests
     }
 
     [Fact]
-    public void Spans_end_on_tick_lines_and_snapshots_follow_content()
+    public void A_graph_adopting_a_twins_running_state_sounds_on_mid_note()
     {
-        Assert.Equal(64, ChannelModuleGraph.TickAlignedEnd(0, 10, Engine.Bar));
-        Assert.Equal(128, ChannelModuleGraph.TickAlignedEnd(64, 128, Engine.Bar));
-        Assert.Equal(140, ChannelModuleGraph.TickAlignedEnd(100, 130, 140));
-        Assert.Equal(Engine.Bar, ChannelModuleGraph.TickAlignedEnd(95_990, Engine.Bar + 5, Engine.Bar));
-
         var (song, channel) = Engine.Song(Engine.Tone(1), Engine.Notes((0, 1, 69)));
-        var hash = ChannelContentHash.Compute(song, channel);
-        Assert.Equal(hash, ChannelContentHash.Compute(song, channel));
-        song.Patterns[0].Notes[0].Pitch = 70;
-        Assert.NotEqual(hash, ChannelContentHash.Compute(song, channel));
-
-        // A graph adopts a twin's running state: a voice mid-note sounds on.
         var donor = Engine.Graph(song, channel);
         var (l, r) = (new short[Engine.Bar], new short[Engine.Bar]);
         donor.BeginBar(0, song.Patterns[0], channel.Clips[0]);

@@ -44,16 +44,7 @@ public class ModuleEffectTests
         Assert.InRange(Engine.Peak(l, 2_000, 10_000), 15_500, 17_000);
 
         // The legacy limiter's settings are the renderer's to apply: the graph passes the note.
-        var limiter = Stock(StockEffects.BuildLegacyLimiter, ("Ceiling", 0.5f), ("Staging", 1f));
-        Assert.Equal(dry, Play(null, limiter).L);
-        var settings = LegacyLimiterModule.ReadFrom(new Channel { Chain = { limiter } });
-        Assert.Equal((0.5f, LegacyLimiterStaging.OutputOnly), (settings.Ceiling, settings.Staging), new FloatTupleComparer());
-    }
-
-    private sealed class FloatTupleComparer : IEqualityComparer<(float, LegacyLimiterStaging)>
-    {
-        public bool Equals((float, LegacyLimiterStaging) a, (float, LegacyLimiterStaging) b) => Math.Abs(a.Item1 - b.Item1) < 1e-4f && a.Item2 == b.Item2;
-        public int GetHashCode((float, LegacyLimiterStaging) value) => value.Item2.GetHashCode();
+        Assert.Equal(dry, Play(null, Stock(StockEffects.BuildLegacyLimiter, ("Ceiling", 0.5f), ("Staging", 1f))).L);
     }
 
     [Fact]

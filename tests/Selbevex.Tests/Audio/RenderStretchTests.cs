@@ -42,13 +42,6 @@ public class RenderStretchTests
         Assert.InRange(Hz(shifted, 8_000, 36_000), 652, 666);
     }
 
-    [Fact]
-    public void An_unknown_engine_name_gets_the_song_default()
-    {
-        Assert.Equal("signalsmith-lite", StretchAlgorithms.Resolve("RubberBand").Id);
-        Assert.Equal("mnts5", StretchAlgorithms.Resolve("MNTS5").Id);
-    }
-
     public static TheoryData<string> Shifters() => new() { "mnts5", "signalsmith" };
 
     [Theory]

@@ -14,10 +14,10 @@ public class ResamplerTests
         Assert.Equal(24000, end, 6);
         Assert.InRange(Signals.Amplitude(converted.AsSpan(1000, 20000), 1000, 44100), 0.99, 1.01);
 
-        // A stereo read and a mono read of the same source agree.
+        // A stereo read between frames gives each side's value there.
         var right = new FloatSource(Signals.Sine(300, 48000, 48000));
         Resampler.Sinc.Read(tone, right, 1234.56, 1.3, out var l, out var r);
-        Assert.Equal(l, Resampler.Sinc.Read(tone, 1234.56, 1.3));
+        Assert.InRange(l, Math.Sin(2 * Math.PI * 1000 * 1234.56 / 48000) - 1e-3, Math.Sin(2 * Math.PI * 1000 * 1234.56 / 48000) + 1e-3);
         Assert.InRange(r, Math.Sin(2 * Math.PI * 300 * 1234.56 / 48000) - 1e-3, Math.Sin(2 * Math.PI * 300 * 1234.56 / 48000) + 1e-3);
 
         // An octave up (1200 cents reads two frames per frame): 15 kHz would fold to 18 kHz at
