@@ -80,7 +80,7 @@ internal static class Engine
     }
 
     /// <summary>The frequency the rising zero crossings in the window give.</summary>
-    public static double Hz(short[] samples, int from, int to)
+    public static double Hz(short[] samples, int from, int to, int rate = Rate)
     {
         int first = -1, last = -1, count = 0;
         for (var i = from + 1; i < to; i++)
@@ -89,6 +89,6 @@ internal static class Engine
             if (first < 0) first = i; else count++;
             last = i;
         }
-        return count == 0 ? 0 : count * (double)Rate / (last - first);
+        return count == 0 ? 0 : count * (double)rate / (last - first);
     }
 }

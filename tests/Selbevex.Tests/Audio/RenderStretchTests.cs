@@ -10,17 +10,7 @@ public class RenderStretchTests
     private static short[] Tone(double hz, int frames) =>
         Signals.Sine(hz, Rate, frames, 0.5).Select(v => (short)(v * 32767)).ToArray();
 
-    private static double Hz(short[] x, int from, int to)
-    {
-        int first = -1, last = -1, count = 0;
-        for (var i = from + 1; i < to; i++)
-        {
-            if (x[i - 1] >= 0 || x[i] < 0) continue;
-            if (first < 0) first = i; else count++;
-            last = i;
-        }
-        return count == 0 ? 0 : count * (double)Rate / (last - first);
-    }
+    private static double Hz(short[] x, int from, int to) => Engine.Hz(x, from, to, Rate);
 
     public static TheoryData<string> Engines() => new(StretchAlgorithms.All.Select(a => a.Id));
 
