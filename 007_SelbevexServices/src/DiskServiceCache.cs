@@ -245,13 +245,14 @@ namespace Selbevex.Services
                 foreach (var file in files.OrderBy(f => f.LastAccessTimeUtc))
                 {
                     if (total <= BudgetBytes) break;
-                    total -= file.Length;
+                    var length = file.Length;
+                    total -= length;
                     // Deleting a file another reader has open only succeeds because OpenBlob
                     // shares Delete; otherwise the exception ends the whole trim for this call.
                     file.Delete();
                     // The size is shown in whole megabytes rounded down, so a file under 1 MB logs
                     // as 0 MB.
-                    environment.Log($"[services] cache evicted {file.Name} ({file.Length / 1024 / 1024} MB)");
+                    environment.Log($"[services] cache evicted {file.Name} ({length / 1024 / 1024} MB)");
                 }
             }
             catch (Exception ex) { environment.Log("[services] cache trim failed: " + ex.Message); }

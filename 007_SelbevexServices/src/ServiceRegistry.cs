@@ -91,7 +91,7 @@ public sealed class ServiceRegistry
 
         // Persisted only on an actual change. Disabling makes no disconnect call; the service just
         // drops out of WithCapability.
-        saveEnabled(id, value);
+        saveEnabled(service.Id, value);
 
         // Not awaited, so Changed below usually fires before the connect finishes.
         // SafeConnectAsync catches everything, so the discarded task never faults.

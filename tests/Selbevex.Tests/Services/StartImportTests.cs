@@ -51,10 +51,20 @@ public class StartImportTests
         Assert.Null(services.Registry.ImporterFor("song.eez", []).Importer);
         services.Registry.SetEnabled("legacy-songs", true);
         Assert.NotNull(services.Registry.ImporterFor("song.eez", []).Importer);
+        services.Registry.SetEnabled("LOCAL-FOLDER", false);
         var saved = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file));
-        Assert.Equal(("true", "true", data), (saved["enabled/legacy-songs"], saved["local-folder/seeded"], saved["local-folder/folders"]));
+        Assert.Equal(("true", "false", "true", data), (saved["enabled/legacy-songs"], saved["enabled/local-folder"], saved["local-folder/seeded"], saved["local-folder/folders"]));
 
         File.WriteAllText(file, "{");
         Assert.ThrowsAny<System.Text.Json.JsonException>(() => new StudioServices(data));
+    }
+
+    [Fact]
+    public void The_starts_disk_cache_evicts_as_many_blobs_as_it_takes_to_meet_its_budget()
+    {
+        var cache = (Selbevex.Services.DiskServiceCache)new StudioServices(Directory.CreateTempSubdirectory().FullName).Environment.CacheFor("x");
+        cache.BudgetBytes = 10000;
+        foreach (var (key, size) in new[] { ("a", 3000), ("b", 3000), ("c", 3000), ("d", 9000) }) { cache.PutBlob(key, new byte[size]); Thread.Sleep(20); }
+        Assert.Equal((true, 9000L), (cache.HasBlob("d"), cache.BlobBytes));
     }
 }
