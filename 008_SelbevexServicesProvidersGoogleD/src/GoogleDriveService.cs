@@ -375,6 +375,8 @@ public sealed class GoogleDriveService : ServiceBase, ISongStorage
                 if (!create) return null;
                 childId = await CreateFolderInternalAsync(parentId, segment, cancellationToken).ConfigureAwait(false);
                 if (childId is null) return null;
+                // The new folder shows in its parent's listing.
+                Cache.PutListing(CacheKey("list", SplitPath(walked).Folder), "");
             }
             // The id is cached only after it has been found or created. A failed step leaves
             // nothing behind, and the next call retries that segment.
@@ -500,6 +502,8 @@ public sealed class GoogleDriveService : ServiceBase, ISongStorage
         await SendStringAsync(req, cancellationToken).ConfigureAwait(false);
         // The entry leaves its folder's listing.
         Cache.PutListing(CacheKey("list", SplitPath(entry.Path).Folder), "");
+        // A deleted folder's id, and those of the folders in it, are forgotten.
+        foreach (var gone in folderIdsByPath.Keys.Where(k => (k + "/").StartsWith(entry.Path + "/", StringComparison.OrdinalIgnoreCase)).ToList()) folderIdsByPath.Remove(gone);
     }
 
     public async Task MoveAsync(StorageEntry entry, string newPath, CancellationToken cancellationToken = default)
@@ -539,6 +543,8 @@ public sealed class GoogleDriveService : ServiceBase, ISongStorage
         // other. In a rename they are the same key.
         Cache.PutListing(CacheKey("list", oldFolder), "");
         Cache.PutListing(CacheKey("list", newFolder), "");
+        // A moved folder's id, and those of the folders in it, no longer answer for its old path.
+        foreach (var gone in folderIdsByPath.Keys.Where(k => (k + "/").StartsWith(entry.Path + "/", StringComparison.OrdinalIgnoreCase)).ToList()) folderIdsByPath.Remove(gone);
     }
 
     public async Task CreateFolderAsync(string path, CancellationToken cancellationToken = default)

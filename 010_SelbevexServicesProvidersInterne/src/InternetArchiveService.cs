@@ -93,7 +93,7 @@ public sealed class InternetArchiveService : ServiceBase, IWaveSource
 
         // The cache key carries the whole query including the collection, so changing the setting
         // never serves the old collection's results.
-        var (json, fromCache, error) = await GetStringCachedAsync(url, $"search:{lucene}:{page}", SearchTtl, cancellationToken).ConfigureAwait(false);
+        var (json, fromCache, error) = await GetStringCachedAsync(url, $"search:{lucene}:{page}:{rows}", SearchTtl, cancellationToken).ConfigureAwait(false);
         if (json is null) return new WaveResults { Error = error ?? "Search failed." };
 
         // { "response": { "numFound": 4821, "docs": [ { "identifier": "...", "title": "...", "creator": "..." } ] } }

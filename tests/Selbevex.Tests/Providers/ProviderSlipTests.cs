@@ -26,6 +26,26 @@ public class ProviderSlipTests
     }
 
     [Fact]
+    public async Task Google_drive_forgets_folders_moved_or_deleted_and_lists_every_folder_a_walk_created()
+    {
+        using var host = new StandInHost();
+        var drive = host.Register("google-drive");
+        var storage = (ISongStorage)drive;
+        await host.SignInDriveAsync(drive);
+        Assert.Empty((await storage.ListAsync("")).Entries);
+        await storage.CreateFolderAsync("Projects/Live");
+        Assert.Equal(["Projects"], (await storage.ListAsync("")).Entries.Select(e => e.Name));
+
+        await storage.CreateFolderAsync("Archive");
+        var root = (await storage.ListAsync("")).Entries;
+        await storage.MoveAsync(root.Single(e => e.Name == "Projects"), "Gigs");
+        await storage.DeleteAsync(root.Single(e => e.Name == "Archive"));
+        await storage.WriteAsync("Projects/setlist.ezproj", [1], new SongWriteMetadata());
+        await storage.WriteAsync("Archive/again.ezproj", [1], new SongWriteMetadata());
+        Assert.Equal((true, true), (File.Exists(Path.Combine(host.Drive, "Projects", "setlist.ezproj")), File.Exists(Path.Combine(host.Drive, "Archive", "again.ezproj"))));
+    }
+
+    [Fact]
     public async Task Openverse_sends_its_token_to_its_own_api_only()
     {
         using var host = new StandInHost();
@@ -42,7 +62,7 @@ public class ProviderSlipTests
     }
 
     [Fact]
-    public async Task Internet_archive_pages_by_the_rows_it_asks_for_when_take_is_over_a_hundred()
+    public async Task Internet_archive_pages_and_caches_by_the_rows_it_asks_for()
     {
         using var host = new StandInHost();
         for (var i = 0; i <= 100; i++) host.Sound($"item-{i:000}/a.wav", [0]);
@@ -50,6 +70,7 @@ public class ProviderSlipTests
 
         var second = await source.SearchAsync(new WaveQuery { Skip = 100, Take = 101 });
         Assert.Equal("item-100", second.Nodes[0].Id);
+        Assert.Equal("item-002", (await source.SearchAsync(new WaveQuery { Skip = 2, Take = 2 })).Nodes[0].Id);
     }
 
     [Fact]
