@@ -32,6 +32,33 @@ public sealed class TakeRecorder(double engineFramesPerSample)
     public double? PunchEndFrame { get; set; }
     public IReadOnlyList<RecordedTake> Takes => takes;
     public RecordedTake? Current => current;
+
+    /// <summary>
+    /// Records a block of input whose first sample was heard at <paramref name="streamFrame"/> while
+    /// the song was at <paramref name="songFrame"/>; each sample moves both on by Step. Samples before
+    /// MinStreamFrame or outside the punch window are not kept, and a song position that does not
+    /// follow on from the last (a loop jump or a seek) ends the take, so the next kept sample begins another.
+    /// </summary>
+    public void Record(ReadOnlySpan<float> samples, double streamFrame, double songFrame, int barFrames)
+    {
+        for (int i = 0; i < samples.Length; i++)
+        {
+            double song = songFrame + i * Step;
+            // expectedSong is NaN while no take runs, and NaN never compares. Within half a step still
+            // follows on, so rounding in a fractional Step does not split a take.
+            if (Math.Abs(song - expectedSong) >= Step / 2)
+            {
+                EndTake();
+            }
+            if (streamFrame + i * Step < MinStreamFrame || song < PunchStartFrame || song >= PunchEndFrame)
+            {
+                continue;
+            }
+            current ??= new RecordedTake { SongStartFrame = song, BarFrames = barFrames, EngineFramesPerSample = Step };
+            current.Samples.Add(samples[i]);
+            expectedSong = song + Step;
+        }
+    }
     public IReadOnlyList<RecordedTake> Finish()
     {
         EndTake();

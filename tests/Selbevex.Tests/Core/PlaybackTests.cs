@@ -60,4 +60,22 @@ public class PlaybackTests
 
         Assert.Empty(new TakeRecorder(1.0).Finish());
     }
+
+    [Fact]
+    public void A_recorder_fed_a_stream_with_jumps_and_a_punch_window_makes_takes_that_are_placed()
+    {
+        // 512-sample blocks, each sample its stream frame; a bar of 1920 frames is 10 frames a tick.
+        var recorder = new TakeRecorder(1.0) { MinStreamFrame = 512, PunchStartFrame = 1000, PunchEndFrame = 5000, MinTakeSamples = 100 };
+        void Feed(int stream, int song) => recorder.Record(Enumerable.Range(stream, 512).Select(i => (float)i).ToArray(), stream, song, 1920);
+        Feed(0, 0);         // before MinStreamFrame
+        Feed(512, 512);     // punched in at song 1000
+        Feed(1024, 1024);
+        Feed(1536, 4800);   // a seek: the punch window ends it at song 5000
+        Feed(2048, 960);    // a loop back: punched in again at song 1000
+        var takes = recorder.Finish();
+        Assert.Equal([(1000.0, 1920, 536, 1000f), (4800.0, 1920, 200, 1536f), (1000.0, 1920, 472, 2088f)],
+            takes.Select(t => (t.SongStartFrame, t.BarFrames, t.Samples.Count, t.Samples[0])));
+        Assert.Equal([(100, 153, 0L, 536L), (480, 500, 0L, 200L), (100, 147, 0L, 472L)],
+            takes.Select(t => TakePlacement.For(t)!.Value).Select(p => (p.StartTick, p.EndTick, p.RegionStart, p.RegionEnd)));
+    }
 }
