@@ -20,8 +20,12 @@ namespace Selbevex.Audio.WavPack
             32000, 44100, 48000, 64000, 88200, 96000, 192000
         };
 
-        /// <summary>Features of the format the encoder never writes, so this decoder does not read them.</summary>
-        private const long Unsupported = Defines.CROSS_DECORR | Defines.HYBRID_SHAPE | Defines.FLOAT_DATA
+        /// <summary>
+        /// Features of the format the encoder never writes, so this decoder does not read them. The
+        /// cross-channel flag is not one: the standard encoder sets it on every stereo block, and the
+        /// negative terms it allows are refused in <see cref="ReadTerms"/>.
+        /// </summary>
+        private const long Unsupported = Defines.HYBRID_SHAPE | Defines.FLOAT_DATA
                                        | Defines.INT32_DATA | Defines.SHIFT_MASK;
 
         /// <summary>The whole stream, interleaved like the encoder's input (A, B, A, B for stereo).</summary>
@@ -51,7 +55,7 @@ namespace Selbevex.Audio.WavPack
                 long end = pos + 8 + header.ckSize;
                 if (header.ckSize < 24 || end > data.Length) throw new InvalidDataException("WavPack block runs past the end of the data.");
                 if ((header.flags & Unsupported) != 0 || (header.flags & Defines.BYTES_STORED) != 1)
-                    throw new NotSupportedException("Only 16-bit integer WavPack without shaping or cross-channel terms is read.");
+                    throw new NotSupportedException("Only 16-bit integer WavPack without shaping is read.");
 
                 int channels = (header.flags & Defines.MONO_FLAG) != 0 ? 1 : 2;
                 // The first block fixes the stream's shape; the others must fit in it.

@@ -54,6 +54,21 @@ public class ExternalAudioDecoderTests
     }
 
     [Fact]
+    public void A_stereo_wv_flagged_for_cross_channel_terms_decodes_and_a_negative_term_is_still_refused()
+    {
+        // The standard encoder sets the cross-channel flag (0x20) on every stereo block, even when its terms are all positive.
+        byte[] wv = WavPackEncoder.Encode(Left, Right, 44100);
+        wv[24] |= 0x20;
+        var audio = ExternalAudioDecoder.Decode(wv, "a.wv");
+        Same(Left, audio!.Left);
+        Same(Right, audio.Right);
+
+        // The terms follow the header at byte 32 (id, size, then one byte each): the third, 2, becomes -2.
+        wv[36] = (byte)((wv[36] & 0xE0) | 3);
+        Assert.Equal("WavPack decorrelation term -2 is not read.", Assert.Throws<NotSupportedException>(() => new WavPackDecoder(wv)).Message);
+    }
+
+    [Fact]
     public void Aiff_float_and_8_bit_layouts_are_read()
     {
         // AIFF: big-endian 16-bit mono at 22050 Hz (80-bit rate: exponent 16383 + 14, mantissa 22050 << 49).
