@@ -8,7 +8,7 @@ namespace Selbevex.Audio;
 /// </summary>
 internal static class ModuleNodes
 {
-    /// <summary><c>gen.wavetable</c>, reading the song's wave bank for <c>wtSource</c>.</summary>
+    /// <summary><c>gen.wavetable</c>, reading the song's wave bank for <c>wtSource</c>, or its imported table.</summary>
     internal sealed class Wavetable : GraphNodes.Node
     {
         private readonly WavetableOscState _state;
@@ -31,6 +31,8 @@ internal static class ModuleNodes
 
         public override void Render(GraphContext ctx, int n)
         {
+            // The component's imported table plays unless a designed recipe bypasses it.
+            _state.ImportedTable = Instance!.Params.GetValueOrDefault("importedBypass") >= 0.5f ? null : ImportedWavetable.Read(Instance.ImportedWavetable);
             _state.Render(C(_pitch), C(_position), I(_table), Wired(_fmIn) ? A(_fmIn) : null, C(_fmAmount), I(_voices), C(_detune),
                 C(_spread), I(_warp), C(_warpAmount), I(_source), I(_mode), Wired(_rmIn) ? A(_rmIn) : null, C(_rmAmount),
                 Wired(_syncIn) ? A(_syncIn) : null, On(_sync), I(_morph), C(_morphAmount), n, A(_out), OL, OR, A(_syncOut));
