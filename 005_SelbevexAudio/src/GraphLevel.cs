@@ -128,6 +128,24 @@ internal sealed class GraphLevel
             node.Render(ctx, n);
         }
         foreach (var (input, signal) in Outputs.Values) input.Fill(signal, n, ctx, true);
+        if (AudioTaps.ThreadFeeds) Tap(ctx, n);
+    }
+
+    /// <summary>Hands each active tap on a node of this level that node's block of its port(s), at the block's stream frame.</summary>
+    private void Tap(GraphContext ctx, int n)
+    {
+        foreach (var tap in AudioTaps.Active)
+        {
+            if (!Nodes.TryGetValue(tap.Module, out var node)) continue;
+            int Port(string id) => node.Find(id, PortDirection.Output) is var i and >= 0 ? i : node.FindInput(id);
+            int a = Port(tap.PortA), b = tap.PortB is null ? -1 : Port(tap.PortB);
+            if (a < 0 || (b < 0 && tap.PortB is not null)) continue;
+            var first = node.Io[a].Buf.AsSpan(0, n);
+            var second = b < 0 ? default : node.Io[b].Buf.AsSpan(0, n);
+            var position = AudioTaps.PositionOf(ctx.Frame);
+            if (position < 0) tap.Write(first, second);
+            else tap.Write(position, first, second);
+        }
     }
 
     public void Reset()

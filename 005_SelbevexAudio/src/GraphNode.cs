@@ -63,7 +63,7 @@ internal abstract class GraphNode
         return Ports.Count - 1;
     }
 
-    protected int Find(string id, PortDirection direction)
+    protected internal int Find(string id, PortDirection direction)
     {
         for (var i = 0; i < Ports.Count; i++)
             if (Ports[i].Direction == direction && Ports[i].Id == id) return i;
