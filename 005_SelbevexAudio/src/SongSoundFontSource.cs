@@ -13,7 +13,15 @@ public sealed class SongSoundFontSource(Song song) : ISoundFontSource
         {
             if (_loaded.TryGetValue(id, out var font)) return font;
             if (song.SoundFonts.Find(f => f.Id == id)?.Data is not { Length: > 0 } data) return null!;
-            return _loaded[id] = SoundFontFile.Parse(data);
+            // A damaged font reads as absent, and is remembered so, not parsed again on the next note.
+            try
+            {
+                return _loaded[id] = SoundFontFile.Parse(data);
+            }
+            catch (InvalidDataException)
+            {
+                return _loaded[id] = null!;
+            }
         }
     }
 
