@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Text.Json;
 using Selbevex.Audio;
+using Selbevex.Core;
 
 namespace Selbevex.Tests.Audio;
 
@@ -49,6 +50,52 @@ public class HostSeamTests
         Assert.Equal(6, tap.CopyAt(read.AsSpan(0, 6), 1006));
         AudioTaps.Release([tap]);
         Assert.DoesNotContain(tap, AudioTaps.Active);
+    }
+
+    /// <summary>A one-voice <c>gen.wavetable</c> played by the notes, straight to the device's outputs.</summary>
+    private static (ChainDevice Device, ModuleInstance Osc) Wavetable()
+    {
+        var osc = Engine.Component("gen.wavetable", ("voices", 1f));
+        var device = new ChainDevice
+        {
+            Name = "Wt", Kind = ChainDeviceKind.Instrument, MaxVoices = 1, Components = { osc },
+            Wires = { Engine.Wire(null, "pitch", osc, "pitch"), Engine.Wire(osc, "out", null, "outL"), Engine.Wire(osc, "out", null, "outR") },
+        };
+        return (device, osc);
+    }
+
+    [Fact]
+    public void A_gen_wavetable_sounds_its_imported_table_unless_bypassed()
+    {
+        var square = new byte[1024 * 4];
+        for (var i = 0; i < 1024; i++) BinaryPrimitives.WriteSingleLittleEndian(square.AsSpan(i * 4), i < 512 ? 0.5f : -0.5f);
+        var (device, osc) = Wavetable();
+        var (song, channel) = Engine.Song(device, Engine.Notes((0, 4, 69)));
+        float[] Play() => Engine.RenderBar(song, channel, 0).L.Select(s => s / 32768f).ToArray();
+        osc.ImportedWavetable = square;
+        var imported = Play().AsSpan(Engine.Beat, Engine.Beat);
+        // A square's third harmonic is a third of its fundamental.
+        Assert.InRange(Signals.Amplitude(imported, 1320, Engine.Rate) / Signals.Amplitude(imported, 440, Engine.Rate), 0.3, 0.37);
+        osc.Params["importedBypass"] = 1f;
+        var bypassed = Play();
+        osc.ImportedWavetable = null;
+        Assert.Equal(Play(), bypassed);
+    }
+
+    [Fact]
+    public void A_tap_on_a_component_reads_what_the_song_played()
+    {
+        var (device, osc) = Wavetable();
+        var (song, channel) = Engine.Song(device, Engine.Notes((0, 4, 69)));
+        var address = TapAddresses.ComponentOutput(osc)!.Value;
+        var tap = AudioTaps.Request(channel.Id, address.Module, address.Ports);
+        var renderer = new NaiveSongRenderer(song, Engine.Rate, false) { FeedsTaps = true };
+        renderer.Play(0);
+        renderer.Render(new float[2 * Engine.Bar], Engine.Bar);
+        var read = new float[Engine.Beat];
+        Assert.Equal(read.Length, AudioTaps.Read(channel.Id, address.Module, address.Ports, read, Engine.Bar));
+        Assert.True(Signals.Amplitude(read, 440, Engine.Rate) > 0.1);
+        AudioTaps.Release([tap]);
     }
 
     [Fact]

@@ -59,6 +59,30 @@ public class SoundFontTests
     }
 
     [Fact]
+    public void A_damaged_song_font_leaves_its_voice_silent_and_the_song_playing()
+    {
+        var font = new SoundFontEntry { Id = Guid.NewGuid(), Name = "Damaged", Data = Sf2()[..200] };
+        var player = SoundFontPlayerModule.BuildDevice();
+        player.Components.Find(c => c.ModuleTypeId == SoundFontModule.TypeId)!.SoundFontId = font.Id;
+        var (song, _) = Engine.Song(Engine.Tone(1), Engine.Notes((0, 4, 57)));
+        var (other, piano) = Engine.Song(player, Engine.Notes((0, 4, 69)));
+        song.Channels.Add(piano);
+        song.Patterns.Add(other.Patterns[0]);
+        song.SoundFonts.Add(font);
+        var renderer = new NaiveSongRenderer(song, Engine.Rate, false);
+        renderer.Play(0);
+        var buffer = new float[2 * Engine.Bar];
+        renderer.Render(buffer, Engine.Bar);
+        var l = Enumerable.Range(0, Engine.Bar).Select(i => buffer[2 * i]).ToArray();
+        Assert.True(Signals.Amplitude(l, 220, Engine.Rate) > 0.01);
+        Assert.True(Signals.Amplitude(l, 441, Engine.Rate) < 0.001);
+        // The font was read once: whole bytes put in later are not parsed on the next note.
+        font.Data = Sf2();
+        renderer.Render(buffer, Engine.Bar);
+        Assert.True(Signals.Amplitude(Enumerable.Range(0, Engine.Bar).Select(i => buffer[2 * i]).ToArray(), 441, Engine.Rate) < 0.001);
+    }
+
+    [Fact]
     public void The_built_in_piano_is_installed_only_while_its_pack_serves_it()
     {
         try
