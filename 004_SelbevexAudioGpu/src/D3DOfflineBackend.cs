@@ -4,11 +4,13 @@ using System.Threading.Tasks;
 
 namespace Selbevex.Audio.Gpu;
 
-public sealed class D3DOfflineBackend : IOfflineStftBackend, IDisposable
+public sealed class D3DOfflineBackend : IGpuDspContext, IOfflineStftBackend
 {
     private readonly object gate = new();
     private D3DOfflineStft? context;
     private float[]? window;
+
+    public string DeviceName => "Direct3D 11";
 
     public bool CanRunSynchronously => true;
 
