@@ -17,7 +17,37 @@ public sealed class MNTS5 : IPitchEngine
         // silent array.
         if (sample.Length == desiredLength || sample.Length == 0 || desiredLength <= 0)
             return sample.Length == desiredLength ? sample : new short[Math.Max(0, desiredLength)];
-        return Run(sample, desiredLength, (double)sample.Length / desiredLength, 1.0);
+        return GpuStretch(sample, desiredLength) ?? Run(sample, desiredLength, (double)sample.Length / desiredLength, 1.0);
+    }
+
+    /// <summary>
+    /// The stretch as one offline STFT batch (the 2048-point window and 128-sample synthesis hop the Direct3D
+    /// backend runs) on the context <see cref="GpuDsp"/> gives, when it is an <see cref="IOfflineStftBackend"/>;
+    /// null, for the CPU path, without one or on any failure.
+    /// </summary>
+    private static short[]? GpuStretch(short[] sample, int desiredLength)
+    {
+        if (!GpuDsp.TryGetContext(out var context)) return null;
+        using (context)
+        {
+            if (context is not IOfflineStftBackend backend) return null;
+            try
+            {
+                var batch = new OfflineStftBatch
+                {
+                    Window = Mnts5Stft.SqrtHann(2048), Source = sample.Select(v => v / 32768f).ToArray(), Streams = 1,
+                    Frames = desiredLength / 128 + 1, SourceStride = sample.Length,
+                    AnalysisHop = 128f * sample.Length / desiredLength, OutputLength = desiredLength,
+                };
+                return backend.RenderAsync(batch, CancellationToken.None).GetAwaiter().GetResult()
+                    .Select(v => (short)Math.Clamp((int)MathF.Round(v * 32768f), short.MinValue, short.MaxValue)).ToArray();
+            }
+            catch (Exception ex)
+            {
+                GpuDsp.Log?.Invoke($"GPU DSP: offline STFT failed ({ex.GetType().Name}: {ex.Message}); using the CPU path.");
+                return null;
+            }
+        }
     }
 
     public short[] PitchShift(short[] input, float pitchratio)
