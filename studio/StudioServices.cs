@@ -1,6 +1,8 @@
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using Selbevex.Audio;
+using Selbevex.Audio.Gpu;
 using Selbevex.Core;
 using Selbevex.Services;
 using Selbevex.Services.Providers.LegacySongs;
@@ -12,7 +14,8 @@ namespace Selbevex.Studio;
 /// <summary>
 /// The start's services host. Everything it keeps is in the data folder: <c>settings.json</c>, a
 /// flat JSON object of text values (<c>"&lt;service id&gt;/&lt;key&gt;"</c> for a service's
-/// settings, <c>"enabled/&lt;service id&gt;"</c> for its switch, <c>"proxyBase"</c>), and the
+/// settings, <c>"enabled/&lt;service id&gt;"</c> for its switch, <c>"proxyBase"</c>, <c>"gpuDsp"</c> for the GPU
+/// DSP switch), and the
 /// services' disk cache under <c>cache/</c>. The built-in services are on unless switched off;
 /// a plug-in from <c>services/</c> beside the executable is off until switched on.
 /// </summary>
@@ -54,6 +57,10 @@ public sealed class StudioServices
             Environment,
             id => Read("enabled/" + id) is { Length: > 0 } on ? bool.TryParse(on, out var value) && value : builtIn.Contains(id),
             (id, on) => Write("enabled/" + id, on ? "true" : "false"));
+        // The optional GPU DSP path: the Direct3D 11 provider, logged to stderr, used only when "gpuDsp" is "true".
+        GpuDsp.Log = Console.Error.WriteLine;
+        GpuDsp.Register(new D3DGpuDspProvider());
+        GpuDsp.PreferenceEnabled = bool.TryParse(Read("gpuDsp"), out var gpu) && gpu;
     }
 
     /// <summary>
