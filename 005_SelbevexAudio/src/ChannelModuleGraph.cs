@@ -454,10 +454,11 @@ public sealed class ChannelModuleGraph
         var sigma = host.ConsumerSigma(from);
         if (!_prePrimed || sigma != _consumed)
         {
-            _prePos = (long)_rt.Bar * _barFrames + from + LookaheadLeadFrames;
+            // The copy starts at the play position and its first lead frames, already played, are left behind.
+            _prePos = (long)_rt.Bar * _barFrames + from;
             _preArmed = false;
             host.Arm(_prePos, ref _preArmed);
-            _preSigma = sigma;
+            _preSigma = sigma - LookaheadLeadFrames;
             _preBar = -1;
             _prePrimed = true;
             host.PreRestarted(_pre);

@@ -130,18 +130,19 @@ public class RenderSongTests
         Assert.InRange(At(Left(renderer, Bar), 4_978, 10_000, 90_000), 0.3, 0.6);
     }
 
+    private static ChainDevice Align()
+    {
+        var align = Engine.Component("util.align", ("frames", 1_000f));
+        return new ChainDevice
+        {
+            Name = "Align", Kind = ChainDeviceKind.Effect, Components = { align },
+            Wires = { Engine.Wire(null, "inL", align, "inL"), Engine.Wire(null, "inR", align, "inR"), Engine.Wire(align, "outL", null, "outL"), Engine.Wire(align, "outR", null, "outR") },
+        };
+    }
+
     [Fact]
     public void Devices_that_declare_latency_are_compensated_on_a_channel_and_on_a_group_bus()
     {
-        ChainDevice Align()
-        {
-            var align = Engine.Component("util.align", ("frames", 1_000f));
-            return new ChainDevice
-            {
-                Name = "Align", Kind = ChainDeviceKind.Effect, Components = { align },
-                Wires = { Engine.Wire(null, "inL", align, "inL"), Engine.Wire(null, "inR", align, "inR"), Engine.Wire(align, "outL", null, "outL"), Engine.Wire(align, "outR", null, "outR") },
-            };
-        }
         int Onset(Song song)
         {
             var renderer = new NaiveSongRenderer(song, Rate, false);
@@ -164,6 +165,21 @@ public class RenderSongTests
         child.ParentId = bus.Id;
         bussed.Channels.Add(bus);
         Assert.InRange(Onset(bussed), 24_000, 24_020);
+    }
+
+    [Fact]
+    public void A_note_on_beat_0_sounds_behind_a_device_that_declares_latency_as_without_it()
+    {
+        float[] FirstBeat(params ChainDevice[] effects)
+        {
+            var renderer = new NaiveSongRenderer(Engine.Song(Engine.Tone(4), Engine.Notes((0, 1, 69)), effects).Song, Rate, false);
+            renderer.Play(0);
+            return Left(renderer, Engine.Beat);
+        }
+
+        var plain = FirstBeat();
+        Assert.True(Signals.Rms(plain) > 0.05);
+        Assert.Equal(plain, FirstBeat(Align()));
     }
 
     [Fact]
