@@ -182,6 +182,19 @@ internal static class GraphNodes
         public override void Reset() => _state.Reset();
     }
 
+    internal sealed class Formant(ModuleInstance i, int rate) : Node(i, SynthEffectModules.FormantDescriptor)
+    {
+        private readonly FormantFilterState _state = new(rate);
+
+        public override void Render(GraphContext ctx, int n)
+        {
+            _state.Render(C(P("vowel")), C(P("resonance")), C(P("shift")), C(P("lows")), C(P("highs")), L, R, n, OL, OR);
+            Mix(P("mix"), n);
+        }
+
+        public override void Reset() => _state.Reset();
+    }
+
     internal sealed class Gate(ModuleInstance i, int rate) : Node(i, GateModule.Descriptor)
     {
         private readonly GateState _state = new(rate);

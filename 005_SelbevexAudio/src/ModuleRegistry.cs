@@ -79,7 +79,7 @@ public static class ModuleRegistry
         Add(SynthEffectModules.CompressorDescriptor);
         Add(SynthEffectModules.ChorusDescriptor);
         Add(SynthEffectModules.FlangerDescriptor);
-        Add(SynthEffectModules.FormantDescriptor);
+        Add(SynthEffectModules.FormantDescriptor, static (i, c) => new GraphNodes.Formant(i, c.SampleRate));
         Add(GateModule.Descriptor, static (i, c) => new GraphNodes.Gate(i, c.SampleRate));
         Add(Gate2Module.Descriptor, static (i, c) => new GraphNodes.Gate2(i, c.SampleRate));
         Add(LimiterModule.Descriptor, static (i, c) => new GraphNodes.Limiter(i, c.SampleRate));

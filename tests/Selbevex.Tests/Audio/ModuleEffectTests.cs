@@ -104,6 +104,25 @@ public class ModuleEffectTests
         }
     }
 
+    [Fact]
+    public void The_formant_filter_moves_a_saws_energy_to_its_vowels_formants()
+    {
+        // A 150 Hz saw: its 4th harmonic sits on the vowel A's first formant (600 Hz), its 11th between the second and third.
+        var saw = Engine.Tone(1);
+        saw.Components[0].Params["wave"] = 1f;
+        var formant = Engine.Component(SynthEffectModules.FormantTypeId, ("vowel", 0f), ("mix", 1f));
+        var device = new ChainDevice
+        {
+            Name = "Formant", Kind = ChainDeviceKind.Effect, Components = { formant },
+            Wires = { Engine.Wire(null, "inL", formant, "inL"), Engine.Wire(formant, "outL", null, "outL") },
+        };
+        var pitch = 69 + 12 * MathF.Log2(150f / 440f);
+        // 9600 frames: a whole number of the saw's periods.
+        double At(short[] x, double hz) => Signals.Amplitude(x[2_000..11_600].Select(v => v / 32768f).ToArray(), hz, Engine.Rate);
+        double Ratio(short[] x) => At(x, 600) / At(x, 1_650);
+        Assert.True(Ratio(Play(pitch, saw, device).L) > 10 * Ratio(Play(pitch, saw).L));
+    }
+
     private static int Difference(short[] a, short[] b) => a.Zip(b, (x, y) => Math.Abs(x - y)).Max();
 
     [Fact]
