@@ -327,10 +327,15 @@ public sealed class ChannelModuleGraph
         foreach (var module in _channel.Modules) nodes.Add((module.Id, builder.Node(module)));
         foreach (var device in _channel.Chain.Where(Keep))
         {
+            builder.Unavailable = null;
             GraphNode node = noteFed.Contains(device.Id)
                 ? new VoiceNode(device, builder)
                 : new LevelNode(null, builder.Device(device, null), device);
-            if (node is VoiceNode voiced) rt.Voiced.Add(voiced);
+            // A device with a component that cannot run here is bypassed: its input passes through.
+            if ((device.BypassReason = builder.Unavailable) is not null)
+                node = new LevelNode(null, GraphLevel.Compose([], [new Wire { FromPortId = ChainMath.BusInLeftPort, ToPortId = Left },
+                    new Wire { FromPortId = ChainMath.BusInRightPort, ToPortId = Right }], null));
+            else if (node is VoiceNode voiced) rt.Voiced.Add(voiced);
             nodes.Add((device.Id, node));
         }
 

@@ -20,14 +20,19 @@ internal sealed class GraphBuilder
 
     public Dictionary<Guid, List<GraphNode>> ByInstance { get; } = new();
 
+    /// <summary>Why a component built since this was last cleared cannot run: no one knows its type, or its host cannot make it.</summary>
+    public string? Unavailable { get; set; }
+
     public GraphNode? Node(ModuleInstance component)
     {
         // Each node made gets its own seed, in build order, so noise and drift differ between voices
         // yet come out the same every time the graph is built or restored.
         _ctx.Seed = _seed = unchecked(_seed * 1664525u + 1013904223u);
+        string? reason = null;
         var node = ModuleRegistry.IsUserType(component.ModuleTypeId)
             ? Nested(component)
-            : ModuleRegistry.CreateNode(component, _ctx);
+            : ModuleRegistry.CreateNode(component, _ctx, out reason);
+        Unavailable ??= reason;
         if (node is null) return null;
         if (!ByInstance.TryGetValue(component.Id, out var list)) ByInstance[component.Id] = list = new();
         list.Add(node);

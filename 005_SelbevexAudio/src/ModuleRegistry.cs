@@ -163,7 +163,7 @@ public static class ModuleRegistry
         Add(LegacyEffectModules.ReverbDescriptor, static (i, c) => new LegacyReverbNode(i, c));
         Add(LegacyEffectModules.SidechainDescriptor, static (i, c) => new LegacySidechainNode(i, c));
 
-        #region Instrument and effect module types (issue 7)
+        #region Instrument and effect module types
         // The generators and effects the shipped instruments and effects use, run by ModuleNodes.
         Add(WavetableModules.WavetableDescriptor, static (i, c) => new ModuleNodes.Wavetable(i, c));
         Add(WavetableModules.NoiseDescriptor, static (i, c) => new ModuleNodes.Noise(i, c));
@@ -187,8 +187,9 @@ public static class ModuleRegistry
         return types;
     }
 
-    /// <summary>The descriptor of a stock type, or null.</summary>
-    public static ModuleDescriptor? Find(string typeId) => Types.TryGetValue(typeId, out var entry) ? entry.Descriptor : null;
+    /// <summary>The descriptor of a stock type or of one the external host owns, or null.</summary>
+    public static ModuleDescriptor? Find(string typeId) => ExternalModules.Owns(typeId) ? ExternalModules.Host.Describe(typeId)
+        : Types.TryGetValue(typeId, out var entry) ? entry.Descriptor : null;
 
     /// <summary>
     /// A component's descriptor: its stock type's, or for a <c>user.</c> type one read off the
@@ -339,9 +340,27 @@ public static class ModuleRegistry
         MaxVoices = definition.MaxVoices,
     };
 
-    /// <summary>The node that runs a stock component, or null when its type has none.</summary>
-    internal static GraphNode? CreateNode(ModuleInstance component, GraphContext ctx) =>
-        Types.TryGetValue(component.ModuleTypeId, out var entry) ? entry.Create?.Invoke(component, ctx) : null;
+    /// <summary>
+    /// The node that runs a stock component or one the external host owns, or null when its type has
+    /// none; <paramref name="reason"/> says why when no one knows the type or its host cannot make it.
+    /// </summary>
+    internal static GraphNode? CreateNode(ModuleInstance component, GraphContext ctx, out string? reason)
+    {
+        var type = component.ModuleTypeId;
+        reason = null;
+        if (ExternalModules.Owns(type))
+        {
+            var host = ExternalModules.Host;
+            var descriptor = host.Describe(type);
+            reason = host.FailureReason(type, component.Id) ?? (descriptor is null ? $"{type} is not a module its host knows" : null);
+            return reason is null
+                ? new ExternalNode(component, descriptor!, host.Create(type, component.Id, component, ctx.SampleRate, ChannelModuleGraph.TickFrames, null))
+                : null;
+        }
+        if (Types.TryGetValue(type, out var entry)) return entry.Create?.Invoke(component, ctx);
+        reason = $"{type} is not a module type the engine knows";
+        return null;
+    }
 
     /// <summary>
     /// A channel playing one <c>synth.basic</c> voice per note (eight at most), its notes and

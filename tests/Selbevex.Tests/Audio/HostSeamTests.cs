@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Text.Json;
 using Selbevex.Audio;
+using Selbevex.Core;
 
 namespace Selbevex.Tests.Audio;
 
@@ -74,5 +75,88 @@ public class HostSeamTests
         table.Apply(new WorkerStatusPacket { QueryVersion = table.SentVersion - 1, Values = [1, 9, 9, 1, 0, 0, 0, 0, 0], Taps = window });
         Assert.True(table.TryGet("param:cutoff", out a, out _) && a == 7);
         Assert.False(table.TryGet("meter:peak", out _, out _));
+    }
+
+    /// <summary>A host of the test's own: <c>vst3.half</c> scales its input by its gain; <c>vst3.broken</c> cannot be made here.</summary>
+    private sealed class HalfHost : IExternalModuleHost
+    {
+        public static readonly ModuleDescriptor Half = new()
+        {
+            TypeId = "vst3.half",
+            Ports =
+            [
+                new PortDescriptor { Id = "inL", Direction = PortDirection.Input, Rate = PortRate.Audio, Min = -1f, Max = 1f },
+                new PortDescriptor { Id = "inR", Direction = PortDirection.Input, Rate = PortRate.Audio, Min = -1f, Max = 1f },
+                new PortDescriptor { Id = "gain", Direction = PortDirection.Input, Rate = PortRate.Control, Default = 0.5f, Min = 0f, Max = 1f },
+                new PortDescriptor { Id = "outL", Direction = PortDirection.Output, Rate = PortRate.Audio, Min = -1f, Max = 1f },
+                new PortDescriptor { Id = "outR", Direction = PortDirection.Output, Rate = PortRate.Audio, Min = -1f, Max = 1f },
+            ],
+        };
+
+        public string TypeIdPrefix => "vst3.";
+        public string? FailureReason(string moduleTypeId, Guid instanceId) => moduleTypeId == "vst3.broken" ? "not installed" : null;
+        public ModuleDescriptor? Describe(string moduleTypeId) => moduleTypeId is "vst3.half" or "vst3.broken" ? Half : null;
+        public IReadOnlyList<string> Available() => ["vst3.half"];
+        public IExternalModuleNode Create(string moduleTypeId, Guid instanceId, object owner, double sampleRate, int maxBlockFrames, byte[] state) => new Node();
+
+        private sealed class Node : IExternalModuleNode
+        {
+            private float _gain;
+            public bool IsEffect => true;
+            public int LatencySamples => 0;
+            public void SetParameter(string portId, float normalized) => _gain = portId == "gain" ? normalized : _gain;
+            public void NoteOn(float pitch, float velocity, int frameOffset, Guid noteId) { }
+            public void NoteOff(Guid noteId, int frameOffset) { }
+            public void Process(float[] inL, float[] inR, int inOffset, float[] outL, float[] outR, int outOffset, int frames, double tempo, bool playing, long projectTimeSamples)
+            {
+                for (var i = 0; i < frames; i++) (outL[outOffset + i], outR[outOffset + i]) = (inL[inOffset + i] * _gain, inR[inOffset + i] * _gain);
+            }
+            public void Reset() { }
+            public void Dispose() { }
+        }
+    }
+
+    /// <summary>A note through a device of one component of the type; the bar's left.</summary>
+    private static (short[] Left, ChainDevice Device) Through(string type)
+    {
+        var component = Engine.Component(type);
+        var device = new ChainDevice
+        {
+            Kind = ChainDeviceKind.Effect, Components = { component },
+            Wires = { Engine.Wire(null, "inL", component, "inL"), Engine.Wire(null, "inR", component, "inR"), Engine.Wire(component, "outL", null, "outL"), Engine.Wire(component, "outR", null, "outR") },
+        };
+        var (song, channel) = ModuleCatalogTests.Through(Engine.Tone(1), Engine.Notes((0, 0.5, 69)), device);
+        return (Engine.RenderBar(song, channel, 0).L, device);
+    }
+
+    [Fact]
+    public void An_external_hosts_modules_are_described_made_and_run_by_it_and_one_it_cannot_make_is_bypassed()
+    {
+        var (song, channel) = Engine.Song(Engine.Tone(1), Engine.Notes((0, 0.5, 69)));
+        var dry = Engine.RenderBar(song, channel, 0).L;
+        ExternalModules.Host = new HalfHost();
+        try
+        {
+            Assert.Same(HalfHost.Half, ModuleRegistry.Find("vst3.half"));
+            var (half, device) = Through("vst3.half");
+            Assert.InRange(Engine.Peak(half, 0, Engine.Bar), Engine.Peak(dry, 0, Engine.Bar) / 2 - 2, Engine.Peak(dry, 0, Engine.Bar) / 2 + 2);
+            Assert.Null(device.BypassReason);
+
+            var (broken, bypassed) = Through("vst3.broken");
+            Assert.Equal(dry, broken);
+            Assert.Equal("not installed", bypassed.BypassReason);
+        }
+        finally
+        {
+            ExternalModules.Host = null;
+        }
+    }
+
+    [Fact]
+    public void A_device_holding_a_component_no_one_knows_is_bypassed_with_its_reason()
+    {
+        var (left, device) = Through("fx.nothing");
+        Assert.True(Engine.Peak(left, 0, Engine.Bar) > 30_000);
+        Assert.NotNull(device.BypassReason);
     }
 }
