@@ -327,10 +327,15 @@ public sealed class ChannelModuleGraph
         foreach (var module in _channel.Modules) nodes.Add((module.Id, builder.Node(module)));
         foreach (var device in _channel.Chain.Where(Keep))
         {
+            builder.Unavailable = null;
             GraphNode node = noteFed.Contains(device.Id)
                 ? new VoiceNode(device, builder)
                 : new LevelNode(null, builder.Device(device, null), device);
-            if (node is VoiceNode voiced) rt.Voiced.Add(voiced);
+            // A device with a component that cannot run here is bypassed: its input passes through.
+            if ((device.BypassReason = builder.Unavailable) is not null)
+                node = new LevelNode(null, GraphLevel.Compose([], [new Wire { FromPortId = ChainMath.BusInLeftPort, ToPortId = Left },
+                    new Wire { FromPortId = ChainMath.BusInRightPort, ToPortId = Right }], null));
+            else if (node is VoiceNode voiced) rt.Voiced.Add(voiced);
             nodes.Add((device.Id, node));
         }
 
@@ -454,10 +459,11 @@ public sealed class ChannelModuleGraph
         var sigma = host.ConsumerSigma(from);
         if (!_prePrimed || sigma != _consumed)
         {
-            _prePos = (long)_rt.Bar * _barFrames + from + LookaheadLeadFrames;
+            // The copy starts at the play position and its first lead frames, already played, are left behind.
+            _prePos = (long)_rt.Bar * _barFrames + from;
             _preArmed = false;
             host.Arm(_prePos, ref _preArmed);
-            _preSigma = sigma;
+            _preSigma = sigma - LookaheadLeadFrames;
             _preBar = -1;
             _prePrimed = true;
             host.PreRestarted(_pre);
