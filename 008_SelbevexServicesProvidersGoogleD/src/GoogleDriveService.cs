@@ -503,7 +503,7 @@ public sealed class GoogleDriveService : ServiceBase, ISongStorage
         // The entry leaves its folder's listing.
         Cache.PutListing(CacheKey("list", SplitPath(entry.Path).Folder), "");
         // A deleted folder's id, and those of the folders in it, are forgotten.
-        foreach (var gone in folderIdsByPath.Keys.Where(k => (k + "/").StartsWith(entry.Path + "/", StringComparison.OrdinalIgnoreCase)).ToList()) folderIdsByPath.Remove(gone);
+        ForgetFolderIds(entry.Path);
     }
 
     public async Task MoveAsync(StorageEntry entry, string newPath, CancellationToken cancellationToken = default)
@@ -544,7 +544,13 @@ public sealed class GoogleDriveService : ServiceBase, ISongStorage
         Cache.PutListing(CacheKey("list", oldFolder), "");
         Cache.PutListing(CacheKey("list", newFolder), "");
         // A moved folder's id, and those of the folders in it, no longer answer for its old path.
-        foreach (var gone in folderIdsByPath.Keys.Where(k => (k + "/").StartsWith(entry.Path + "/", StringComparison.OrdinalIgnoreCase)).ToList()) folderIdsByPath.Remove(gone);
+        ForgetFolderIds(entry.Path);
+    }
+
+    /// <summary>Forgets the folder id cached for <paramref name="path"/> and those of the folders under it.</summary>
+    private void ForgetFolderIds(string path)
+    {
+        foreach (var gone in folderIdsByPath.Keys.Where(k => (k + "/").StartsWith(path + "/", StringComparison.OrdinalIgnoreCase)).ToList()) folderIdsByPath.Remove(gone);
     }
 
     public async Task CreateFolderAsync(string path, CancellationToken cancellationToken = default)
