@@ -273,6 +273,7 @@ public sealed class GoogleDriveService : ServiceBase, ISongStorage
         if (!await EnsureAccessTokenAsync(cancellationToken).ConfigureAwait(false))
             return new StorageListing { Error = $"Connect {Name} in Preferences > Services." };
 
+        path = (path ?? "").Trim('/'); // entry paths and the listing key use the path the resolve walks
         var folderId = await ResolveFolderIdAsync(path, create: false, cancellationToken).ConfigureAwait(false);
         // A path whose folders don't exist yet is shown as an empty folder, not as a failure.
         if (folderId is null) return new StorageListing();
@@ -547,10 +548,17 @@ public sealed class GoogleDriveService : ServiceBase, ISongStorage
         ForgetFolderIds(entry.Path);
     }
 
-    /// <summary>Forgets the folder id cached for <paramref name="path"/> and those of the folders under it.</summary>
+    /// <summary>
+    /// Forgets the folder id cached for <paramref name="path"/> and those of the folders under it,
+    /// and drops their cached listings, which would teach ListAsync the old ids again.
+    /// </summary>
     private void ForgetFolderIds(string path)
     {
-        foreach (var gone in folderIdsByPath.Keys.Where(k => (k + "/").StartsWith(path + "/", StringComparison.OrdinalIgnoreCase)).ToList()) folderIdsByPath.Remove(gone);
+        foreach (var gone in folderIdsByPath.Keys.Where(k => (k + "/").StartsWith(path + "/", StringComparison.OrdinalIgnoreCase)).ToList())
+        {
+            folderIdsByPath.Remove(gone);
+            Cache.PutListing(CacheKey("list", gone), "");
+        }
     }
 
     public async Task CreateFolderAsync(string path, CancellationToken cancellationToken = default)

@@ -46,6 +46,33 @@ public class ProviderSlipTests
     }
 
     [Fact]
+    public async Task Google_drive_lists_a_folder_made_again_where_one_was_moved_or_deleted_as_empty()
+    {
+        using var host = new StandInHost();
+        var drive = host.Register("google-drive");
+        var storage = (ISongStorage)drive;
+        await host.SignInDriveAsync(drive);
+        await storage.CreateFolderAsync("Drafts/2025");
+        await storage.CreateFolderAsync("Gigs/Live/Set1/Stems");
+        Assert.Equal(["2025"], (await storage.ListAsync("Drafts")).Entries.Select(e => e.Name));
+        Assert.Equal(["Stems"], (await storage.ListAsync("Gigs/Live/Set1")).Entries.Select(e => e.Name));
+        Assert.Equal(["Gigs/Live"], (await storage.ListAsync("Gigs/")).Entries.Select(e => e.Path));
+
+        await storage.DeleteAsync((await storage.ListAsync("")).Entries.Single(e => e.Name == "Drafts"));
+        await storage.CreateFolderAsync("Drafts");
+        Assert.Empty((await storage.ListAsync("Drafts")).Entries);
+        await storage.WriteAsync("Drafts/2025/third.ezproj", [1], new SongWriteMetadata());
+        Assert.True(File.Exists(Path.Combine(host.Drive, "Drafts", "2025", "third.ezproj")));
+
+        await storage.MoveAsync((await storage.ListAsync("Gigs")).Entries.Single(), "Archive/Live");
+        Assert.Empty((await storage.ListAsync("Gigs/")).Entries);
+        await storage.CreateFolderAsync("Gigs/Live/Set1");
+        Assert.Empty((await storage.ListAsync("Gigs/Live/Set1")).Entries);
+        await storage.WriteAsync("Gigs/Live/Set1/Stems/kick.ezproj", [1], new SongWriteMetadata());
+        Assert.True(File.Exists(Path.Combine(host.Drive, "Gigs", "Live", "Set1", "Stems", "kick.ezproj")));
+    }
+
+    [Fact]
     public async Task Openverse_sends_its_token_to_its_own_api_only()
     {
         using var host = new StandInHost();
