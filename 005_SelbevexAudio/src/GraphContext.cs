@@ -54,6 +54,9 @@ internal sealed class GraphContext
     /// <summary>The voice whose graph is rendering, or null outside voices.</summary>
     public VoiceNode.Voice? Voice;
 
+    /// <summary>The blocks the voices of one device hand a tap, summed until the device writes them once.</summary>
+    public readonly List<(AudioTap Tap, float[] A, float[] B)> VoiceTapSums = new();
+
     /// <summary>Hears voices' audio by note; null when no one listens.</summary>
     public INoteVoiceTap? VoiceTap;
 

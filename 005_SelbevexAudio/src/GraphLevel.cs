@@ -131,7 +131,10 @@ internal sealed class GraphLevel
         if (AudioTaps.ThreadFeeds) Tap(ctx, n);
     }
 
-    /// <summary>Hands each active tap on a node of this level that node's block of its port(s), at the block's stream frame.</summary>
+    /// <summary>
+    /// Hands each active tap on a node of this level that node's block of its port(s), at the block's stream frame.
+    /// Inside a voice the block is added to the device's sum in <see cref="GraphContext.VoiceTapSums"/> instead.
+    /// </summary>
     private void Tap(GraphContext ctx, int n)
     {
         foreach (var tap in AudioTaps.Active)
@@ -142,10 +145,24 @@ internal sealed class GraphLevel
             if (a < 0 || (b < 0 && tap.PortB is not null)) continue;
             var first = node.Io[a].Buf.AsSpan(0, n);
             var second = b < 0 ? default : node.Io[b].Buf.AsSpan(0, n);
-            var position = AudioTaps.PositionOf(ctx.Frame);
-            if (position < 0) tap.Write(first, second);
-            else tap.Write(position, first, second);
+            if (ctx.Voice is null) Write(ctx, tap, first, second);
+            else
+            {
+                var at = ctx.VoiceTapSums.FindIndex(s => s.Tap == tap);
+                if (at < 0) ctx.VoiceTapSums.Add((tap, new float[n], new float[second.Length]));
+                var (_, sumA, sumB) = ctx.VoiceTapSums[at < 0 ? ^1 : at];
+                for (var i = 0; i < n; i++) sumA[i] += first[i];
+                for (var i = 0; i < second.Length; i++) sumB[i] += second[i];
+            }
         }
+    }
+
+    /// <summary>Writes a block to the tap at the stream frame of the slice.</summary>
+    public static void Write(GraphContext ctx, AudioTap tap, ReadOnlySpan<float> first, ReadOnlySpan<float> second)
+    {
+        var position = AudioTaps.PositionOf(ctx.Frame);
+        if (position < 0) tap.Write(first, second);
+        else tap.Write(position, first, second);
     }
 
     public void Reset()

@@ -126,6 +126,9 @@ internal sealed class VoiceNode : GraphNode
             if (voice.QuietFrames >= ctx.SampleRate / 2) voice.Active = false;
         }
         foreach (var (_, signal) in _outputs) signal.Ctl = signal.Buf[n - 1];
+        // A tap on a component in the voices gets one write of their summed blocks.
+        foreach (var (tap, a, b) in ctx.VoiceTapSums) GraphLevel.Write(ctx, tap, a, b);
+        ctx.VoiceTapSums.Clear();
         if (ctx.VoiceTap is not null && !ctx.PerVoice && _voices.Where(v => v.Active).MaxBy(v => v.Start) is { } latest)
             Tap(ctx, latest.Struck!.Id, id => Array.Find(_outputs, o => o.Id == id).Signal, n);
     }

@@ -83,10 +83,11 @@ public class HostSeamTests
     }
 
     [Fact]
-    public void A_tap_on_a_component_reads_what_the_song_played()
+    public void A_tap_on_a_component_reads_what_the_song_played_summed_over_its_voices()
     {
         var (device, osc) = Wavetable();
-        var (song, channel) = Engine.Song(device, Engine.Notes((0, 4, 69)));
+        device.MaxVoices = 4;
+        var (song, channel) = Engine.Song(device, Engine.Notes((0, 4, 69), (0, 4, 76)));
         var address = TapAddresses.ComponentOutput(osc)!.Value;
         var tap = AudioTaps.Request(channel.Id, address.Module, address.Ports);
         var renderer = new NaiveSongRenderer(song, Engine.Rate, false) { FeedsTaps = true };
@@ -94,7 +95,10 @@ public class HostSeamTests
         renderer.Render(new float[2 * Engine.Bar], Engine.Bar);
         var read = new float[Engine.Beat];
         Assert.Equal(read.Length, AudioTaps.Read(channel.Id, address.Module, address.Ports, read, Engine.Bar));
-        Assert.True(Signals.Amplitude(read, 440, Engine.Rate) > 0.1);
+        // Both voices of the chord are in the tap, at the levels they have in the channel's output.
+        var heard = Engine.RenderBar(song, channel, 0).L.Select(s => s / 32768f).ToArray();
+        double Level(double hz) => Signals.Amplitude(read, hz, Engine.Rate) / Signals.Amplitude(heard.AsSpan(Engine.Bar - Engine.Beat), hz, Engine.Rate);
+        Assert.InRange(Level(440) / Level(659.26), 0.95, 1.05);
         AudioTaps.Release([tap]);
     }
 
