@@ -65,7 +65,7 @@ public sealed class AutomationPass
         take.LastChangeMs = nowMs;
         // The take only ever becomes latched here, never unlatched: once a latching mode has
         // touched it, it stays latched for the pass.
-        take.Latched |= mode is AutomationMode.Latch or AutomationMode.Touch;
+        take.Latched |= mode is AutomationMode.Latch;
         // A touch after the run has ended opens a new run.
         take.Current ??= [];
         // Several touches at one beat keep only the latest value.
