@@ -18,6 +18,7 @@ public static class HoistMath
     {
         ArgumentNullException.ThrowIfNull(channels);
         ArgumentNullException.ThrowIfNull(channel);
+        Channel target = channel;
         foreach (Channel ancestor in ChannelTreeMath.AncestorsOf(channels, channel))
         {
             if (ancestor.IsMaster)
@@ -29,10 +30,10 @@ public static class HoistMath
             // channel is its own target.
             if (ancestor.HoistsDescendantClips && ancestor.IsCollapsed)
             {
-                return ancestor;
+                target = ancestor;
             }
         }
-        return channel;
+        return target;
     }
 
     public static bool IsHoisted(IReadOnlyList<Channel> channels, Channel channel)
