@@ -270,7 +270,7 @@ public static class ModuleBundle
         manifest.Name = content.Definition.Name ?? "";
         // A definition knows how many voices it has; the header repeats it so the store
         // can label a bundle without opening it.
-        if (content.Definition.MaxVoices > 1) manifest.MaxVoices = content.Definition.MaxVoices;
+        manifest.MaxVoices = content.Definition.MaxVoices;
 
         // The category the manifest was given wins; only when none was set does the
         // definition's own tag fill it in.
