@@ -18,6 +18,8 @@ public static class ModuleUiExpand
 
 		foreach (UiElementSpec root in layout.Elements)
 			ExpandOne(root, 0f, 0f, result);
+		for (int i = 0; i < result.Count; i++)
+			result[i] = new Expanded { Spec = Rebase(result[i].Spec, device) };
 		return result;
 	}
 
