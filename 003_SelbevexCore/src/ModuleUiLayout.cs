@@ -37,6 +37,8 @@ public sealed class ModuleUiLayout
 			Width = Width,
 			Height = Height,
 			ThemeId = ThemeId,
+			Revision = Revision,
+			UserEdited = UserEdited,
 			EmbeddedTheme = EmbeddedTheme,
 			BackgroundColor = BackgroundColor,
 			BackgroundColor2 = BackgroundColor2,
