@@ -106,6 +106,10 @@ public static class ModuleUiMath
         return null;
     }
 
+    // Quantizers whose "in" port is currently being resolved on this thread.
+    [ThreadStatic]
+    private static HashSet<Guid>? resolvingQuantizers;
+
     // What a source renders into a port: a quantizer snaps its input to its own steps, everything else is its
     // "value" parameter.
     private static float SourceValue(ChainDevice device, ModuleInstance source)
@@ -113,8 +117,25 @@ public static class ModuleUiMath
         if (string.Equals(source.ModuleTypeId, "math.quantize", StringComparison.Ordinal))
         {
             // A quantizer's value is itself resolved through its "in" port, so quantizers can be
-            // chained.
-            float value = ResolveInput(device, source, "in", 0f);
+            // chained. A quantizer reached again through its own wiring uses its own "in" param.
+            resolvingQuantizers ??= new HashSet<Guid>();
+            float value;
+            if (resolvingQuantizers.Add(source.Id))
+            {
+                try
+                {
+                    value = ResolveInput(device, source, "in", 0f);
+                }
+                finally
+                {
+                    resolvingQuantizers.Remove(source.Id);
+                }
+            }
+            else
+            {
+                value = source.Params.TryGetValue("in", out float own) ? own : 0f;
+            }
+
             // The cast truncates, so steps 4.9 acts as 4. A missing or sub-2 count passes the
             // input through unclamped.
             int steps = source.Params.TryGetValue("steps", out float configured) ? (int) configured : 0;
