@@ -36,7 +36,7 @@ public static class PackBindingMath
 
         // When the binding has no group name, a generic message is used so the tooltip does not
         // show an empty group.
-        reason = binding.Group.Length > 0
+        reason = !string.IsNullOrEmpty(binding.Group)
             ? $"This channel is locked to the {binding.Group} loops of its pack — unlock it to drop anything else."
             : "This channel is locked to its pack — unlock it to drop anything else.";
         return false;
