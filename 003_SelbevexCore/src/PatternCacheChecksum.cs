@@ -33,8 +33,8 @@ public static class PatternCacheChecksum
         // The salt is mixed only under a song-key stretch, so a stretched render and an
         // unstretched one of the same pattern get distinct keys.
         if (songTimeStretch && FollowsSongKey(generator)) h.Add(29012);
-        // A stretch version of 0 or 1 adds nothing here, so it keys the same as no bank stretch.
-        if (songTimeStretch && bankStretchVersion > 1 && SelectsStretchedPackLoop(pattern, bank))
+        // A stretch version of 0 adds nothing here, so it keys the same as no bank stretch.
+        if (songTimeStretch && bankStretchVersion > 0 && SelectsStretchedPackLoop(pattern, bank))
         {
             h.Add(24446);
             h.Add(bankStretchVersion);
