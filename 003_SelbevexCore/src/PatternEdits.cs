@@ -328,14 +328,21 @@ public sealed class MakePatternUniqueEdit : IEdit
     public void Apply(Song song)
     {
         song.Patterns.Add(Copy);
-        // The copy is not filed into any folder by this edit.
-        EditTargets.RequireClip(EditTargets.RequireChannel(song, ChannelId), ClipId).PatternId = Copy.Id;
+        // The copy is filed alongside its source; a source filed nowhere files into the intake.
+        Channel channel = EditTargets.RequireChannel(song, ChannelId);
+        PatternFolder folder = PatternBank.FolderOf(channel, FromPatternId) ?? channel.PatternFolders[0];
+        folder.PatternIds.Insert(folder.PatternIds.IndexOf(FromPatternId) + 1, Copy.Id);
+        EditTargets.RequireClip(channel, ClipId).PatternId = Copy.Id;
     }
 
     /// <inheritdoc />
     public void Revert(Song song)
     {
         EditTargets.RequireClip(EditTargets.RequireChannel(song, ChannelId), ClipId).PatternId = FromPatternId;
+        foreach (PatternFolder folder in EditTargets.RequireChannel(song, ChannelId).PatternFolders)
+        {
+            folder.PatternIds.Remove(Copy.Id);
+        }
         // RequirePattern throws if the copy is no longer in the pool, after the clip has already
         // been re-pointed.
         song.Patterns.Remove(EditTargets.RequirePattern(song, Copy.Id));
