@@ -257,8 +257,8 @@ public static class TrickLaneMath
         float next = faster ? s * 2 : s / 2;
         // Max/Min make a speed short of the limit land on it: 48 faster gives 64. A speed already
         // past the limit stays put.
-        if (faster && next > MaxSpeed) return Math.Max(s, MaxSpeed);
-        if (!faster && next < MinSpeed) return Math.Min(s, MinSpeed);
+        if (faster && Math.Abs(next) > MaxSpeed) return MathF.CopySign(Math.Max(Math.Abs(s), MaxSpeed), s);
+        if (!faster && Math.Abs(next) < MinSpeed) return MathF.CopySign(Math.Min(Math.Abs(s), MinSpeed), s);
         return next;
     }
 
