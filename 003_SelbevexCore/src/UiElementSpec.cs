@@ -59,6 +59,14 @@ public sealed class UiElementSpec
             copy.Targets.Add(target.Copy());
         }
 
+        copy.Children = new List<UiElementSpec>(Children.Count);
+        foreach (UiElementSpec child in Children)
+        {
+            copy.Children.Add(child.Copy());
+        }
+
+        copy.Palette = new List<string>(Palette);
+
         return copy;
     }
 
