@@ -65,7 +65,7 @@ public static class WaveBankMath
         if (normalize)
             for (int i = 0; i < n; i++)
             {
-                int magL = Math.Abs(left[i]), magR = Math.Abs(right[i]);
+                int magL = Math.Abs((int)left[i]), magR = Math.Abs((int)right[i]);
                 if (magL > peak) peak = magL;
                 if (magR > peak) peak = magR;
             }
