@@ -78,7 +78,7 @@ internal sealed class EchoEffectState
             // 64 frames, so that write has time to come back round before IsQuiet reports true.
             if (Math.Abs(writeL) > 0.0001f || Math.Abs(writeR) > 0.0001f)
             {
-                _quietCountdown = Math.Max(readL, readR) + 64;
+                _quietCountdown = Math.Max(readL == 0 ? size : readL, readR == 0 ? size : readR) + 64;
             }
             else if (_quietCountdown > 0)
             {
