@@ -89,7 +89,7 @@ public sealed class ExternalCallThread
         ArgumentNullException.ThrowIfNull(call);
         var wait = timeout ?? Timeout;
         result = default!;
-        var item = new Item<T>(label, call, orphan);
+        var item = new Item<T>(label, call, orphan) { Budget = wait };
         bool inline;
         lock (_sync)
         {
@@ -240,8 +240,10 @@ public sealed class ExternalCallThread
         {
             // _since marks either the current job's start or the start of an idle wait, so an idle
             // worker is never reported while it waits.
-            if (Stopwatch.GetElapsedTime(Volatile.Read(ref _since)) < limit) { return null; }
             var running = Volatile.Read(ref _running);
+            // A running job with a longer budget of its own is judged by that budget.
+            if (running?.Budget is TimeSpan own && own > limit) { limit = own; }
+            if (Stopwatch.GetElapsedTime(Volatile.Read(ref _since)) < limit) { return null; }
             // No running job with an elapsed budget means the worker is stuck outside any call.
             // That case is reported under the thread name.
             return running?.Label ?? name + " (between calls)";
@@ -272,6 +274,7 @@ public sealed class ExternalCallThread
     private interface IItem
     {
         string Label { get; }
+        TimeSpan? Budget { get; }
         void Execute();
     }
 
@@ -286,6 +289,7 @@ public sealed class ExternalCallThread
         private long _startedAt;       // the run's own stopwatch mark: a hang is measured from when this job started, not from when its caller began waiting on an earlier one
         public ManualResetEventSlim Done { get; } = new();
         public string Label { get; } = label;
+        public TimeSpan? Budget { get; set; }
         public T Result { get; private set; } = default!;
         public ExceptionDispatchInfo? Failure { get; private set; }
 
