@@ -29,7 +29,7 @@ internal sealed class FilterEffectState
 
     // The resonant filter's state decays over normal signals, so — like the other stateful
     // legacy effects — it stays in the path rather than folding to identity when quiet.
-    public bool IsQuiet => true;
+    public bool IsQuiet => false;
 
     internal float SlewedAmount => _slew.Value;
 
