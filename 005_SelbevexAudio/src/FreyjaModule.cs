@@ -140,6 +140,8 @@ public static class FreyjaModule
         definition.Components.Add(delayEnv);
         var delayedLfo = Amount("LFO Delayed", 400, 440);
         definition.Components.Add(delayedLfo);
+        var vibratoMod = Amount("LFO to Pitch", 400, 500);
+        definition.Components.Add(vibratoMod);
 
         // PWM source picker: LFO / manual / env.
         var manualPwm = Const("PWM Manual", 0f, 400, 560);
@@ -238,12 +240,13 @@ public static class FreyjaModule
         // Every oscillator can read the same LFO pitch path.
         foreach (var osc in new[] { saws, pulses, subOsc })
         {
-            definition.Wires.Add(Wire(delayedLfo.Id, "out", osc.Id, "pitch",
+            definition.Wires.Add(Wire(vibratoMod.Id, "out", osc.Id, "pitch",
                 -LfoPitchSemis, LfoPitchSemis));
         }
-        // This is a second wire into the same depth port the delay envelope feeds. Delayed LFO
-        // also drives PWM in0 and the cutoff LFO, so the vibrato knob reaches those paths too.
-        definition.Wires.Add(Wire(vibrato.Id, "out", delayedLfo.Id, "depth"));
+        // The vibrato knob sets the depth of the pitch path only. Delayed LFO also drives PWM in0
+        // and the cutoff LFO, which the knob does not reach.
+        definition.Wires.Add(Wire(delayedLfo.Id, "out", vibratoMod.Id, "source"));
+        definition.Wires.Add(Wire(vibrato.Id, "out", vibratoMod.Id, "depth"));
 
         // Pulse width: the manual knob, then the picked PWM source.
         definition.Wires.Add(Wire(pw.Id, "out", pulses.Id, "position", 0f, 1f));
