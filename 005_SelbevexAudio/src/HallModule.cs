@@ -129,8 +129,8 @@ public static class HallModule
         Wire(definition, shimmerHeadroom.Id, "out", shimmerAmount.Id, "b");
         Wire(definition, shimmerAmount.Id, "out", shimmerGain.Id, "b");
         Wire(definition, shimmerGain.Id, "out", shimmerBuffer.Id, "in");
-        Wire(definition, shimmerBuffer.Id, "out", tank.Id, "inL");
-        Wire(definition, shimmerBuffer.Id, "out", tank.Id, "inR");
+        Wire(definition, shimmerBuffer.Id, "out", inputTrim.Id, "inL");
+        Wire(definition, shimmerBuffer.Id, "out", inputTrim.Id, "inR");
 
         Wire(definition, mix.Id, "out", blend.Id, "in", scaleMin: 0f, scaleMax: 1f);
         Wire(definition, null, "inL", dryL.Id, "a");
