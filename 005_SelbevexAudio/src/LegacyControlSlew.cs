@@ -70,7 +70,8 @@ public sealed class LegacyControlSlew
         float value = _value + (target - _value) * _rate;
         // Without this snap the value only approaches the target geometrically and might never
         // equal it exactly, so IsSettledAt, which compares exactly, could stay false.
-        if (MathF.Abs(target - value) < SnapDistance) value = target;
+        // A step that rounds back to the same value can make no further progress, so it snaps too.
+        if (MathF.Abs(target - value) < SnapDistance || value == _value) value = target;
         _value = value;
         return value;
     }
