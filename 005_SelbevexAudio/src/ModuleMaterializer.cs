@@ -71,6 +71,8 @@ public static class ModuleMaterializer
                     MaxVoices = chainDevice.MaxVoices,
                     SourceDefinitionId = chainDevice.SourceDefinitionId,
                     PatternEditor = chainDevice.PatternEditor,
+                    RefPreset = chainDevice.RefPreset,
+                    RefState = chainDevice.RefState,
                 };
                 Materialize(chainClone, ModuleRegistry.WrapDevice(chainDevice));
                 clone.Chain.Add(chainClone);
