@@ -191,7 +191,7 @@ public sealed partial class NaiveSongRenderer
         var wired = new List<ChannelState>();
         // Flags are cleared first so a rewire leaves no stale side chain on channels that lost
         // their source or filter.
-        foreach (var state in _channels) state.NeedsSideChain = false;
+        foreach (var state in _channels) { state.NeedsSideChain = false; state.ScSource = null; }
 
         foreach (var state in _channels)
         {
