@@ -38,7 +38,7 @@ public sealed class PackLoopWaveformSource : IWaveformSource
             int f = start + i;
             // Mono mix averages left and right and scales Int16 to about [-1, 1); for example,
             // 32767 and 32767 give 0.99997. Frames past either channel's end read as silence.
-            destination[i] = f < left.Length && f < right.Length
+            destination[i] = f >= 0 && f < left.Length && f < right.Length
                 ? (left[f] + right[f]) * (0.5f / 32768f)
                 : 0.0f;
         }
