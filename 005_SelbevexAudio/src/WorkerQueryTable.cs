@@ -43,7 +43,7 @@ public sealed class WorkerQueryTable
     public void Reset()
     {
         _lastSent.Clear();
-        _sent.Clear();
+        lock (_sent) _sent.Clear();
         _answeredVersion = -1;
         // Fresh containers are assigned instead of cleared so the reply side holds no arrays sized
         // for a previous set.
@@ -70,16 +70,19 @@ public sealed class WorkerQueryTable
         // The version is raised before storing, so the first set sent carries 1 and -1 never
         // matches a sent set.
         _nextVersion++;
-        _sent[_nextVersion] = deque;
-
-        // Cap the map at 16 sets by dropping the oldest, so a long-lived worker can't accumulate
-        // orphan versions.
-        if (_sent.Count > 16)
+        lock (_sent)
         {
-            int minKeep = int.MaxValue;
-            // With versions 1 through 17 held, the lowest, 1, is removed, leaving 16.
-            foreach (var v in _sent.Keys) if (v < minKeep) minKeep = v;
-            _sent.Remove(minKeep);
+            _sent[_nextVersion] = deque;
+
+            // Cap the map at 16 sets by dropping the oldest, so a long-lived worker can't accumulate
+            // orphan versions.
+            if (_sent.Count > 16)
+            {
+                int minKeep = int.MaxValue;
+                // With versions 1 through 17 held, the lowest, 1, is removed, leaving 16.
+                foreach (var v in _sent.Keys) if (v < minKeep) minKeep = v;
+                _sent.Remove(minKeep);
+            }
         }
 
         return JsonSerializer.Serialize(deque);
@@ -96,8 +99,12 @@ public sealed class WorkerQueryTable
         // reuse the index and arrays.
         if (version != _answeredVersion)
         {
-            if (!_sent.TryGetValue(version, out var deque))
-                return; // stale reply for a set the worker no longer sends
+            string[] deque;
+            lock (_sent)
+            {
+                if (!_sent.TryGetValue(version, out deque))
+                    return; // stale reply for a set the worker no longer sends
+            }
             var index = new Dictionary<string, int>(deque.Length);
             var tapIndex = new Dictionary<string, int>();
             for (int i = 0; i < deque.Length; i++)
@@ -121,8 +128,11 @@ public sealed class WorkerQueryTable
             var stale = new List<int>();
             // Versions below the one just answered can no longer arrive as a matching reply, so
             // their sets are removed; the answered set and any newer ones stay.
-            foreach (var v in _sent.Keys) if (v < version) stale.Add(v);
-            foreach (var v in stale) _sent.Remove(v);
+            lock (_sent)
+            {
+                foreach (var v in _sent.Keys) if (v < version) stale.Add(v);
+                foreach (var v in stale) _sent.Remove(v);
+            }
         }
 
         var flat = packet.Values;
