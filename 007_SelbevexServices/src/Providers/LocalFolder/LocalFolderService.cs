@@ -282,7 +282,8 @@ public sealed class LocalFolderService : ServiceBase, IWaveSource
         List<string> files = [];
         try
         {
-            foreach (string path in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
+            var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
+            foreach (string path in Directory.EnumerateFiles(root, "*", options))
                 if (IsAudio(path)) files.Add(path);
         }
         catch (Exception)
