@@ -328,7 +328,7 @@ public abstract class ServiceBase : IMuzeService
             if (State == ServiceConnectionState.Offline) State = ServiceConnectionState.Connected;
             return (json, FromCache: false, OfflineReason: null);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             // Recorded even when a stale copy follows, so the Services page still shows the
             // service as Offline or Error.
@@ -361,7 +361,7 @@ public abstract class ServiceBase : IMuzeService
             LastError = null;
             return (bytes, FromCache: false);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             RecordFailure(ex);
             return (null, FromCache: false);
