@@ -76,7 +76,7 @@ public sealed class SpliceService : ServiceBase, IWaveSource
 
         try
         {
-            samples = Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)
+            samples = Directory.EnumerateFiles(folder, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                 .Where(p => AudioExtensions.Contains(Path.GetExtension(p), StringComparer.OrdinalIgnoreCase))
                 .OrderBy(p => p, StringComparer.OrdinalIgnoreCase)
                 .ToList();
