@@ -33,7 +33,7 @@ public static class LoopPackBuild
             if (pack.SourceChannelId != Guid.Empty) continue;                         // an instrument, not a group
             // A binding without a group type belongs to the pack but is not a group, so it is
             // skipped.
-            if (pack.Group.Length == 0) continue;
+            if (string.IsNullOrEmpty(pack.Group)) continue;
             groups.Add(channel);
         }
         return groups;
