@@ -60,6 +60,17 @@ public class ModuleEffectTests
         Assert.InRange(Engine.Peak(dry, 2_000, 10_000), 30_000, 32_767);
         Assert.Equal(0, Engine.Peak(dry, 20_000, 60_000));
         Assert.True(Engine.Peak(Play(null, Hall(1f)).L, 20_000, 60_000) > 500, "the plate's tail");
+
+        // Frozen with shimmer up, the held tail does not grow.
+        var frozen = Hall(1f);
+        frozen.Components.First(c => c.Name == "Shimmer").Params["value"] = 1f;
+        var (song, channel) = ModuleCatalogTests.Through(Engine.Tone(1), Engine.Notes((0, 0.5, 69)), frozen);
+        var graph = Engine.Graph(song, channel);
+        Engine.RenderBar(song, channel, 0, graph);
+        frozen.Components.First(c => c.Name == "Freeze").Params["value"] = 1f;
+        var held = Engine.Peak(Engine.RenderBar(song, channel, 1, graph).L, 0, Engine.Bar);
+        for (var bar = 2; bar < 7; bar++) Engine.RenderBar(song, channel, bar, graph);
+        Assert.True(Engine.Peak(Engine.RenderBar(song, channel, 7, graph).L, 0, Engine.Bar) <= held, "the frozen tail");
     }
 
     [Fact]

@@ -131,6 +131,10 @@ public class ArrangementTests
         var body = PatternCacheChecksum.ComputeBodyChecksum(pattern, generator);
         Assert.Equal(body, PatternCacheChecksum.ComputeBodyChecksum(SongSerializer.DeepClone(pattern), generator));
         Assert.NotEqual(body, PatternCacheChecksum.ComputeTailChecksum(body));
+        // Song-key stretch of a streamed loop keys apart from the unstretched render.
+        var streamed = new WaveBank { Entries = [new WaveBankEntry { LoopId = Guid.NewGuid() }] };
+        Assert.NotEqual(PatternCacheChecksum.ComputeBodyChecksum(pattern, generator, streamed),
+            PatternCacheChecksum.ComputeBodyChecksum(pattern, generator, streamed, songTimeStretch: true, bankStretchVersion: 1));
         pattern.Notes[0].Velocity = 0.5f;
         Assert.NotEqual(body, PatternCacheChecksum.ComputeBodyChecksum(pattern, generator));
 

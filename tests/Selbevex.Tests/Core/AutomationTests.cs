@@ -29,6 +29,11 @@ public class AutomationTests
         pass.Tick(9, pointerDown: false, 500);
         pass.Finish(10);
         Assert.Equal((true, false, false), (pass.Takes[0].LaneExisted, pass.Takes[1].LaneExisted, pass.Takes[0].IsRecording));
+        // A touch take's run ends on release, as a write take's does; only latch holds on.
+        var touch = new AutomationPass();
+        touch.Touch(fresh, AutomationMode.Touch, 0, 0.5f, 1, 0, null);
+        touch.Tick(2, pointerDown: false, 300);
+        Assert.False(touch.Takes[0].IsRecording);
 
         var edit = pass.BuildEdit(song, _ => 0.01f);
         Assert.Equal(("record automation", 2), (edit.Description, edit.Edits.Count));

@@ -49,6 +49,11 @@ public class ModuleBundleTests
         using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(bytes));
         using var reader = new StreamReader(zip.GetEntry(ModuleBundle.ManifestEntry).Open());
         Assert.Equal(image.Id, BundleImage.ReadMap(reader.ReadToEnd()).Single().Id);
+
+        // Written again from what was read, with one voice now, the module and its header say one voice.
+        back.Definition.MaxVoices = 1;
+        var again = ModuleBundle.Read(ModuleBundle.Write(back)).content;
+        Assert.Equal((1, 1), (again.Definition.MaxVoices, again.Manifest.MaxVoices));
     }
 
     [Fact]

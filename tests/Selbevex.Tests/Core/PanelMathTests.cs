@@ -23,6 +23,11 @@ public class PanelMathTests
         Assert.Equal(200f, ModuleUiMath.ResolveInput(device, osc, "cutoff", -1));
         Assert.Equal(0.5f, ModuleUiMath.ResolveInput(device, osc, "detune", -1));
         Assert.Equal(-1f, ModuleUiMath.ResolveInput(device, osc, "gain", -1));
+        // A quantizer wired into its own input reads its own "in" there.
+        var loop = new ModuleInstance { ModuleTypeId = "math.quantize", Params = { ["steps"] = 5, ["in"] = 0.6f } };
+        var looped = new ChainDevice { Components = [loop] };
+        looped.Wires.Add(new Wire { FromModuleId = loop.Id, ToModuleId = loop.Id, ToPortId = "in" });
+        Assert.Equal(0.5f, ModuleUiMath.ResolveInput(looped, loop, "in", -1));
         var knobSpec = new UiElementSpec { Kind = UiElementKind.Knob, ComponentSlot = "gen.wave#0", ParamId = "cutoff", GroupId = "filter" };
         Assert.Equal(0.2f, ModuleUiMath.ReadValue(device, knobSpec, 9));
         Assert.Equal(9f, ModuleUiMath.ReadValue(device, new UiElementSpec { Kind = UiElementKind.Panel, ComponentSlot = "gen.wave#0", ParamId = "cutoff" }, 9));

@@ -76,6 +76,9 @@ public class SampleTests
 
         Assert.Equal((1.0, 0.25, 1.0, 16.0), (WaveBankMath.FitBars(0.97), WaveBankMath.FitBars(0.1), WaveBankMath.FitBars(double.NaN), WaveBankMath.FitBars(40)));
         Assert.Equal((3.0, 4.0, 0.0), (WaveBankMath.DeclaredOrLegacyBars(new WaveBankEntry { DeclaredBars = 3 }), WaveBankMath.DeclaredOrLegacyBars(new WaveBankEntry { LoopId = Guid.NewGuid() }), WaveBankMath.DeclaredOrLegacyBars(new WaveBankEntry())));
+        // A full-scale negative sample is normalised like any other.
+        var (shapedL, shapedR) = WaveBankMath.ShapeSource([short.MinValue, 100], [0, -50], 0, normalize: true);
+        Assert.Equal((-21298, 0), (shapedL[0], shapedR[0]));
         Assert.Equal((192, 288), (SampleClipMath.DropRegionTicks(44100, 44100, 120, 4, 1.4, null), SampleClipMath.DropRegionTicks(3 * 44100, 44100, 120, 4, null, null)));
     }
 

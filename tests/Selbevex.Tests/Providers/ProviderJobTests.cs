@@ -102,7 +102,7 @@ public class ProviderJobTests
         host.Sound("nature/field/wind.flac", StandInHost.Flac());
         host.Sound("nature/field/notes.txt", "recorded outside"u8.ToArray());
         host.Sound("drums/kick.wav", StandInHost.Wav());
-        host.Register("internet-archive");
+        var archive = host.Register("internet-archive");
         var source = Assert.Single(host.Registry.WaveSources()).Source;
         await host.Registry.ConnectEnabledAsync();
 
@@ -119,6 +119,10 @@ public class ProviderJobTests
 
         host.Settings["internet-archive/collection"] = "nature";
         Assert.Equal(["nature-field"], (await source.SearchAsync(new WaveQuery { Take = 10 })).Nodes.Select(n => n.Id));
+        // A search its caller cancels ends cancelled and leaves the service as it was, not offline.
+        var state = archive.State;
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => source.SearchAsync(new WaveQuery { Text = "wind", Take = 10 }, new CancellationToken(true)));
+        Assert.Equal(state, archive.State);
     }
 
     [Fact]
