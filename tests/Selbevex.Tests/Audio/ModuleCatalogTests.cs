@@ -81,6 +81,14 @@ public class ModuleCatalogTests
             var pitch = entry.Category == "Drums" ? 36 : 60;
             Assert.True(Peak(Play(device, pitch, services: services)) > 1_000, entry.Name + " plays");
         }
+
+        // Freyja's DCO Vibrato at its default of zero leaves a held note's pitch alone after the LFO delay.
+        var freyja = FreyjaModule.BuildDevice();
+        freyja.MaxVoices = 1;
+        var (song, channel) = Engine.Song(freyja, Engine.Notes((0, 4, 69)));
+        var held = Engine.RenderBar(song, channel, 0).L;
+        var hz = Enumerable.Range(3, 9).Select(w => Engine.Hz(held, w * 8_000, w * 8_000 + 8_000)).ToArray();
+        Assert.True(hz.Max() < hz.Min() * 1.15, "Freyja without vibrato");
     }
 
     [Fact]
