@@ -1,89 +1,96 @@
 namespace Selbevex.Core;
 
 /// <summary>
-/// What a new version of a module would do to a song that already uses it: the version in use,
-/// the version on offer, whether the offer breaks the module's controls, whether the version in use
-/// has been withdrawn, and whether the song is pinned.
+/// Everything an upgrade of one module would do: which modules line up, what is carried
+/// across and what would be dropped. No I/O, only data and the wording built from it.
 /// </summary>
-public sealed record ModuleVersionOffer(
-    int Current,
-    int? Offered,
-    bool Breaking,
-    bool CurrentYanked,
-    bool Pinned)
+public sealed record ModuleUpgradePlan
 {
-    /// <summary>Nothing to annotate.</summary>
-    public static readonly ModuleVersionOffer None = new(0, null, false, false, false);
+    /// <summary>The channel the module belongs to.</summary>
+    public Guid ChannelId { get; init; }
 
-    /// <summary><see langword="true"/> when there is anything to see — a move, or a withdrawal to flag.</summary>
-    public bool Any => Offered != null || CurrentYanked;
+    /// <summary>The device the module belongs to.</summary>
+    public Guid DeviceId { get; init; }
+
+    /// <summary>The module's product code.</summary>
+    public string ProductCode { get; init; } = "";
+
+    /// <summary>The module's name.</summary>
+    public string Name { get; init; } = "";
+
+    /// <summary>The name of the module's author.</summary>
+    public string AuthorName { get; init; } = "";
+
+    /// <summary>The module's version before the upgrade.</summary>
+    public int FromVersion { get; init; }
+
+    /// <summary>The module's version after the upgrade.</summary>
+    public int ToVersion { get; init; }
+
+    /// <summary>Whether the upgrade is compatible.</summary>
+    public bool Compatible { get; init; }
+
+    /// <summary>The changelog text for the upgrade, if any.</summary>
+    public string? Changelog { get; init; }
+
+    /// <summary>The modules the two sides lined up.</summary>
+    public IReadOnlyList<ModuleUpgradeLine> Lines { get; init; } = Array.Empty<ModuleUpgradeLine>();
+
+    /// <summary>The automation lanes that would be dropped.</summary>
+    public IReadOnlyList<ModuleUpgradeLane> Lanes { get; init; } = Array.Empty<ModuleUpgradeLane>();
+
+    /// <summary>The wires that would be dropped.</summary>
+    public IReadOnlyList<ModuleUpgradeWire> Wires { get; init; } = Array.Empty<ModuleUpgradeWire>();
+
+    /// <summary>The settings that would be dropped.</summary>
+    public IReadOnlyList<ModuleUpgradeSetting> Settings { get; init; } = Array.Empty<ModuleUpgradeSetting>();
 
     /// <summary>
-    /// The short note shown beside the module. A song on a withdrawn version says so before naming
-    /// any version it could move to.
+    /// What came across.
     /// </summary>
-    public string? Badge
+    public int Carried { get; init; }
+
+    /// <summary>
+    /// Whether anything would be dropped: a lane, a wire or a setting.
+    /// </summary>
+    public bool DropsAnything => Lanes.Count > 0 || Wires.Count > 0 || Settings.Count > 0;
+
+    /// <summary>
+    /// The warning line naming what would be dropped. Null when there is nothing to lose.
+    /// </summary>
+    public string? Cost
     {
         get
         {
-            // A withdrawn version is reported even when nothing is offered, so this check must
-            // stay ahead of the Offered test. For example, Current 3 with Offered 5 gives "v3
-            // withdrawn · v5 available", and Breaking is not shown then.
-            if (CurrentYanked)
+            List<string> parts = new();
+            // Parts are added as lanes, settings, wires, which is not the order the lists are
+            // declared, so the warning names settings before wires. Reordering these blocks
+            // changes the sentence.
+            if (Lanes.Count > 0)
             {
-                return Offered is int to
-                    ? $"v{Current} withdrawn · v{to} available"
-                    : $"v{Current} withdrawn by its author";
+                parts.Add(Plural(Lanes.Count, "automation lane"));
             }
-
-            // Null here matches Any being false. None (Offered null, not withdrawn) always ends
-            // here.
-            if (Offered is not int moves)
-                return null;
-
-            // The non-breaking text names Current as the version kept, e.g. Offered 5 and Current
-            // 3 give "v5 available · pinned to v3".
-            return Breaking
-                ? $"v{moves} available · breaking"
-                : $"v{moves} available · pinned to v{Current}";
+            if (Settings.Count > 0)
+            {
+                parts.Add(Plural(Settings.Count, "setting"));
+            }
+            if (Wires.Count > 0)
+            {
+                parts.Add(Plural(Wires.Count, "wire"));
+            }
+            // Null exactly when DropsAnything is false, because each part needs a count above
+            // zero. With 2 lanes and 1 wire, the parts are "2 automation lanes" and "1 wire".
+            return parts.Count == 0
+                ? null
+                : $"{ModuleUpgrade.JoinWithAnd(parts)} will be dropped";
         }
     }
 
     /// <summary>
-    /// The longer explanation shown on hover. Version numbers are integers, so nothing interpolated
-    /// here is untrusted text.
+    /// A plain "s" goes on the end of the whole phrase, so "automation lane" becomes "automation
+    /// lanes". Any count other than exactly 1, including 0 or a negative, takes the plural form; 3
+    /// gives "3 settings".
     /// </summary>
-    public string? Tooltip
-    {
-        get
-        {
-            // Same order as Badge, so the badge and its tooltip agree about withdrawal.
-            if (CurrentYanked)
-            {
-                return Offered is int carried
-                    ? $"The author has withdrawn v{Current}. Nothing has been deleted and this song still plays it — v{carried} is the nearest version that costs nothing to move to."
-                    : $"The author has withdrawn v{Current}. Nothing has been deleted and this song still plays it.";
-            }
-
-            // Returns null in exactly the cases where Badge does.
-            if (Offered is not int moves)
-                return null;
-
-            return Breaking
-                ? $"v{moves} changes this module's controls, so it is never applied on its own. Upgrading is an explicit, undoable step that says first what it has to drop."
-                : $"v{moves} keeps every control exactly where it is. This device is pinned to v{Current}, so it stays there until you say otherwise.";
-        }
-    }
+    internal static string Plural(int n, string noun) =>
+        n == 1 ? $"1 {noun}" : $"{n} {noun}s";
 }
-
-/// <summary>One line of the upgrade message, already rendered.</summary>
-public sealed record ModuleUpgradeLine(ModuleUpgradeMark Mark, string Text);
-
-/// <summary>A channel lane affected by an upgrade, by reference.</summary>
-public sealed record ModuleUpgradeLane(Guid ChannelId, Guid LaneId, string ChannelName, string Slot, string ParamId);
-
-/// <summary>A channel's wire port affected by an upgrade.</summary>
-public sealed record ModuleUpgradeWire(Guid ChannelId, Guid WireId, string ChannelName, string PortName);
-
-/// <summary>A module setting affected by an upgrade, with its recorded value.</summary>
-public sealed record ModuleUpgradeSetting(string Slot, string ParamId, float Value, string Label);
