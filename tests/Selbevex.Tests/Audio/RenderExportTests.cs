@@ -4,6 +4,7 @@ using Selbevex.Studio;
 
 namespace Selbevex.Tests.Audio;
 
+[Collection(nameof(Program))]
 public class RenderExportTests
 {
     [Fact]
