@@ -3,7 +3,7 @@ namespace Selbevex.Core;
 /// <summary>
 /// Place a pattern as a clip on a channel's timeline: adds the Pattern to the
 /// song-wide table, appends its LoopClip to the channel and files the pattern
-/// in the channel's pattern bank. Revert removes both by id.
+/// in the channel's pattern bank. Revert removes both by id and unfiles the pattern.
 /// </summary>
 public sealed class AddPatternClipEdit : IEdit
 {
@@ -32,7 +32,7 @@ public sealed class AddPatternClipEdit : IEdit
         song.Patterns.Add(Pattern);
         Channel channel = EditTargets.RequireChannel(song, ChannelId);
         channel.Clips.Add(Clip);
-        // Only clips that carry a pattern id are filed. Revert does not unfile it from the bank.
+        // Only clips that carry a pattern id are filed.
         if (Clip.PatternId is { } pid) PatternBank.File(channel, pid, null);
     }
 
@@ -43,5 +43,6 @@ public sealed class AddPatternClipEdit : IEdit
         // elsewhere.
         channel.Clips.Remove(EditTargets.RequireClip(channel, Clip.Id));
         song.Patterns.Remove(EditTargets.RequirePattern(song, Pattern.Id));
+        PatternBank.Unfile(channel, Pattern.Id);
     }
 }

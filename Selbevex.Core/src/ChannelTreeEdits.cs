@@ -246,11 +246,11 @@ public sealed class ReplaceNestedGraphEdit : IEdit
         foreach (var level in levels)
         {
             var device = EditTargets.RequireDevice(channel, level.DeviceId);
-            // Assigns the snapshot lists themselves, so later edits to the device's lists also
-            // change this snapshot, and the same edit reapplied would carry those changes.
-            device.Components = level.Components;
-            device.Wires = level.Wires;
-            device.CustomPorts = level.CustomPorts;
+            // Copies of the snapshot lists, so later edits to the device's lists leave this
+            // snapshot as captured for the next undo or redo.
+            device.Components = new List<ModuleInstance>(level.Components);
+            device.Wires = new List<Wire>(level.Wires);
+            device.CustomPorts = new List<CustomPort>(level.CustomPorts);
         }
     }
 }

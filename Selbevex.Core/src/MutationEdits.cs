@@ -142,6 +142,7 @@ public sealed class ImportPackLoopEdit : IEdit
         // Removal is by id instead of by reference, so it still works if an equal-id copy took the
         // original's place.
         if (Pattern is not null) song.Patterns.RemoveAll(p => p.Id == Pattern.Id);
+        if (Pattern is not null) PatternBank.Unfile(channel, Pattern.Id);
         foreach (ContentRef reference in Content)
             song.Content.RemoveAll(c => c.ItemId == reference.ItemId);
         foreach (SoundFontEntry font in SoundFonts)

@@ -14,8 +14,11 @@ public sealed class MoveClipEdit : IEdit
     public int ToBar { get; }
     public int ToTick { get; }
 
+    /// <summary>The clip's start tick before the last move.</summary>
+    private int priorTick = -1;
+
     /// <summary>
-    /// A tick of -1 is the default for both ends and is written to StartTick unchanged.
+    /// A tick of -1 is the default for both ends; Apply writes it to StartTick unchanged.
     /// </summary>
     public MoveClipEdit(Guid clipId, Guid fromChannelId, int fromBar,
         Guid toChannelId, int toBar, int fromTick = -1, int toTick = -1)
@@ -33,10 +36,10 @@ public sealed class MoveClipEdit : IEdit
 
     public void Apply(Song song) => Move(song, FromChannelId, ToChannelId, ToBar, ToTick);
     /// <summary>
-    /// Revert runs the same move backwards; with the default -1 FromTick it writes -1 as the start
-    /// tick, not the clip's old tick.
+    /// Revert runs the same move backwards; with the default -1 FromTick it writes back the start
+    /// tick the clip had before Apply.
     /// </summary>
-    public void Revert(Song song) => Move(song, ToChannelId, FromChannelId, FromBar, FromTick);
+    public void Revert(Song song) => Move(song, ToChannelId, FromChannelId, FromBar, FromTick >= 0 ? FromTick : priorTick);
 
     private void Move(Song song, Guid fromChannelId, Guid toChannelId, int bar, int tick)
     {
@@ -54,6 +57,7 @@ public sealed class MoveClipEdit : IEdit
             // The clip's pattern is filed with the target channel.
             if (clip.PatternId is { } id) PatternBank.File(target, id, null);
         }
+        priorTick = clip.StartTick;
         clip.Bar = bar;
         clip.StartTick = tick;
     }

@@ -35,5 +35,24 @@ public class EditFamilyTests
             s => Assert.Contains(s.WaveBank.Entries, e => e.Name == "snare"));
         SongFiles.AppliesAndReverts(song, new AddContentRefEdit(new ContentRef { PackId = Guid.NewGuid(), ItemId = Guid.NewGuid(), Name = "kit" }),
             s => Assert.Contains(s.Content, c => c.Name == "kit"));
+        // A clip placed off the bar goes back to its tick; a placed pattern clip leaves the bank as it found it.
+        clip.StartTick = 40;
+        SongFiles.AppliesAndReverts(song, new MoveClipEdit(clip.Id, lead.Id, 0, lead.Id, 3), s => Assert.Equal(-1, s.Channels[1].Clips[0].StartTick));
+        var hook = new Pattern { Name = "Hook" };
+        var place = new AddPatternClipEdit(lead.Id, hook, new LoopClip { PatternId = hook.Id, Bar = 4 });
+        place.Apply(song);
+        Assert.True(PatternBank.Holds(lead, hook.Id));
+        place.Revert(song);
+        Assert.False(PatternBank.Holds(lead, hook.Id));
+        // A graph swap keeps its snapshots as captured when the device's lists change between undo and redo.
+        var tone = lead.Chain[0];
+        var after = DeviceGraphLevel.Snapshot(tone);
+        after.Components.Add(new ModuleInstance { ModuleTypeId = "gen.wave", Name = "sub" });
+        var swap = new ReplaceNestedGraphEdit(lead.Id, [DeviceGraphLevel.Snapshot(tone)], [after], "swap graph");
+        swap.Apply(song);
+        tone.Components.Clear();
+        swap.Revert(song);
+        swap.Apply(song);
+        Assert.Equal("sub", Assert.Single(tone.Components).Name);
     }
 }

@@ -61,6 +61,12 @@ public class PackTests
         });
         LoopPackUpdate.DismissEdit(song, update).Apply(song);
         Assert.True(LoopPackUpdate.Plan(song, v2, v1).Dismissed);
+        // A second loop of the same instrument brings its pattern into the bank, and undoing it takes the filing out again.
+        var wobble = LoopPackImport.Plan(song, v2.Manifest, v2.PackSong, v2.Manifest.Loops.Single(l => l.Name == "Wobble").Id, 8, out _)!;
+        wobble.Apply(song);
+        Assert.True(PatternBank.Holds(copy, wobble.Pattern!.Id));
+        wobble.Revert(song);
+        Assert.False(PatternBank.Holds(copy, wobble.Pattern.Id));
         song.Patterns.Single(p => p.Id == pattern.Id).Notes[0].Velocity = 0.1f;
         Assert.True(LoopPackUpdate.Plan(song, v2, v1).Changes.Single(c => c.Kind == PackChangeKind.Pattern).Touched);
         import.Revert(song);
