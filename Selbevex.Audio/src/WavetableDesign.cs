@@ -82,17 +82,18 @@ public static class WavetableDesign
         // Clearing first removes stale character and value entries when the new text or list is
         // shorter than the old one.
         Clear(component);
-        if (component.ImportedWavetable is not null)
-        {
-            // A recipe supersedes authored frames (both are the table override).
-            component.Params["importedBypass"] = 1.0f;
-        }
 
         // A null recipe or empty family leaves the node cleared, matching Read, which returns null
         // for an empty family.
         if (recipe is null || string.IsNullOrEmpty(recipe.Value.FamilyId))
         {
             return;
+        }
+
+        if (component.ImportedWavetable is not null)
+        {
+            // A recipe supersedes authored frames (both are the table override).
+            component.Params["importedBypass"] = 1.0f;
         }
 
         WavetableRecipe value = recipe.Value;

@@ -76,6 +76,9 @@ public class HostSeamTests
         var imported = Play().AsSpan(Engine.Beat, Engine.Beat);
         // A square's third harmonic is a third of its fundamental.
         Assert.InRange(Signals.Amplitude(imported, 1320, Engine.Rate) / Signals.Amplitude(imported, 440, Engine.Rate), 0.3, 0.37);
+        // Clearing a designed recipe that was never there leaves the imported table sounding.
+        WavetableDesign.Write(osc, null);
+        Assert.Equal(imported.ToArray(), Play().AsSpan(Engine.Beat, Engine.Beat).ToArray());
         osc.Params["importedBypass"] = 1f;
         var bypassed = Play();
         osc.ImportedWavetable = null;
